@@ -5,6 +5,5 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.EnableVisualStyles();
         // Must run before any form or control is created, or the setting no longer applies.
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
     }
 }

@@ -187,9 +187,9 @@ internal static class DesignForces
     }
 
     private sealed record Cols(int Story, int Label, int? UniqueName, int Combo, int? Location, int? Station, int P, int? V2, int? V3, int? T, int M2, int M3);
-    private static string Key(string field) => Regex.Replace(field ?? "", "[^A-Za-z0-9]", "").ToLowerInvariant();
+    internal static string Key(string field) => Regex.Replace(field ?? "", "[^A-Za-z0-9]", "").ToLowerInvariant();
 
-    private static Dictionary<string, string> FieldUnits(cSapModel sapModel, string table)
+    internal static Dictionary<string, string> FieldUnits(cSapModel sapModel, string table)
     {
         var result = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
         try
@@ -211,13 +211,13 @@ internal static class DesignForces
         return result;
     }
 
-    private static string Unit(Dictionary<string, string> units, string field) => units.TryGetValue(field, out string unit) ? unit : "";
+    internal static string Unit(Dictionary<string, string> units, string field) => units.TryGetValue(field, out string unit) ? unit : "";
 
     /// <summary>
     /// Invariant culture is tried first, so "1.5" parses everywhere; current culture is used only
     /// when that fails, for example with comma decimals.
     /// </summary>
-    private static bool Number(string s, out double v) =>
+    internal static bool Number(string s, out double v) =>
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v)
         || double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out v);
 

@@ -581,7 +581,7 @@ public sealed class DiaphragmEccentricity
             if (set != 0 || fatal > 0 || errors > 0)
             {
                 // Only the first four non-empty log lines are kept, to keep the note short.
-                var reason = string.Join(" ", (log ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Take(4));
+                var reason = string.Join(" ", (log ?? "").Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).Take(4));
                 return $"ETABS didn't take it ({fatal} fatal, {errors} errors){(reason.Length > 0 ? ": " + reason : "")}";
             }
             return null;

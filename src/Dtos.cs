@@ -79,6 +79,7 @@ public sealed class ColumnDesignRowDto
     public double? Y { get; set; }
     public double? Angle { get; set; }
     public string Combo { get; set; } = "";
+    public bool Designed { get; set; }
     /// <summary>
     /// Warnings and Errors are plain strings, defaulting to empty, so the client can test for text
     /// without null checks.
@@ -237,4 +238,91 @@ public sealed class EccentricityWrittenDto
     public int OverridesAsked { get; set; }
     public int OverridesWritten { get; set; }
     public string How { get; set; } = "";
+}
+
+/// <summary>
+/// The beams asked for, the joints at their ends and the combos their forces came from.
+/// </summary>
+public sealed class BeamDesignDto
+{
+    public string Units { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string Gravity { get; set; } = "";
+    public List<string> StrengthCombos { get; set; } = new();
+    public List<BeamFrameDto> Frames { get; set; } = new();
+    public List<BeamJointDto> Joints { get; set; } = new();
+    public List<string> Notes { get; set; } = new();
+}
+
+public sealed class DiaphragmsDto
+{
+    public StoryUnitsDto Units { get; set; } = new();
+    /// <summary>
+    /// Top first, the base left out.
+    /// </summary>
+    public List<string> Stories { get; set; } = new();
+    public List<DiaphragmDto> Diaphragms { get; set; } = new();
+    public List<string> Tables { get; set; } = new();
+    public List<LateralLoadDto> Loads { get; set; } = new();
+    public List<string> Notes { get; set; } = new();
+}
+
+/// <summary>
+/// One diaphragm on one story, with the plan extent of its points.
+/// </summary>
+public sealed class DiaphragmDto
+{
+    public string Story { get; set; } = "";
+    public string Name { get; set; } = "";
+    public double XMin { get; set; }
+    public double YMin { get; set; }
+    public double XMax { get; set; }
+    public double YMax { get; set; }
+    public int Points { get; set; }
+    /// <summary>
+    /// Null when the diaphragm's definition couldn't be read.
+    /// </summary>
+    public bool? SemiRigid { get; set; }
+}
+
+/// <summary>
+/// A seismic load pattern or response spectrum case, with its eccentricity.
+/// </summary>
+public sealed class LateralLoadDto
+{
+    public string Name { get; set; } = "";
+    public string Kind { get; set; } = "";
+    public string Code { get; set; } = "";
+    public double? Ratio { get; set; }
+    public string Dir { get; set; } = "";
+    public bool? Eccentric { get; set; }
+    public List<EccentricityOverrideDto> Overrides { get; set; } = new();
+}
+
+/// <summary>
+/// One load to write: its ratio (null leaves the ratio as it is) and its diaphragm overrides.
+/// </summary>
+public sealed class EccentricityLoadDto
+{
+    public string Name { get; set; } = "";
+    /// <summary>
+    /// "seismic" for a load pattern, "spectrum" for a response spectrum case.
+    /// </summary>
+    public string Kind { get; set; } = "";
+    public double? Ratio { get; set; }
+    public List<EccentricityOverrideDto>? Overrides { get; set; } = new();
+}
+
+public sealed class EccentricityResultDto
+{
+    public bool Cancelled { get; set; }
+    public List<EccentricityWrittenDto> Written { get; set; } = new();
+    public List<string> Notes { get; set; } = new();
+}
+
+public sealed class StoryResultsDto
+{
+    public StoryUnitsDto Units { get; set; } = new();
+    public List<StoryTableDto> Tables { get; set; } = new();
+    public List<string> Notes { get; set; } = new();
 }

@@ -306,7 +306,7 @@ public sealed class HttpBridgeServer : IDisposable
                 // dropped, so "A,,B " gives ["A","B"].
                 var cases = string.IsNullOrWhiteSpace(csv)
                     ? null
-                    : csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : csv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 WriteJson(ctx, 200, RunOnUiThread(() => _reader.GetJointReactions(joint!, cases)));
                 break;
             }
@@ -316,7 +316,7 @@ public sealed class HttpBridgeServer : IDisposable
                 query.TryGetValue("cases", out var csv);
                 var cases = string.IsNullOrWhiteSpace(csv)
                     ? null
-                    : csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : csv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 WriteJson(ctx, 200, RunOnUiThread(() => _reader.GetBaseReactions(cases)));
                 break;
             }
@@ -341,7 +341,7 @@ public sealed class HttpBridgeServer : IDisposable
                 query.TryGetValue("cases", out var csv);
                 var cases = string.IsNullOrWhiteSpace(csv)
                     ? null
-                    : csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : csv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 query.TryGetValue("forces", out var forcesWhich);
                 // Only "design", in any case, selects design forces. An absent or other value
                 // means the default forces.
@@ -379,7 +379,7 @@ public sealed class HttpBridgeServer : IDisposable
                     query.TryGetValue("cases", out var csv);
                     var cases = string.IsNullOrWhiteSpace(csv)
                         ? null
-                        : csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                        : csv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                     query.TryGetValue("forces", out var forcesWhich);
                     var design = string.Equals(forcesWhich, "design", StringComparison.OrdinalIgnoreCase);
                     WriteJson(ctx, 200, RunOnUiThread(() => _members.GetMemberForces(kind!, name!, story, cases, design)));
@@ -392,7 +392,7 @@ public sealed class HttpBridgeServer : IDisposable
                 query.TryGetValue("cases", out var pierCsv);
                 var pierCases = string.IsNullOrWhiteSpace(pierCsv)
                     ? null
-                    : pierCsv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : pierCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 query.TryGetValue("forces", out var pierWhich);
                 var pierDesign = string.Equals(pierWhich, "design", StringComparison.OrdinalIgnoreCase);
                 WriteJson(ctx, 200, RunOnUiThread(() => _members.GetPierModel(pierCases, pierDesign)));
@@ -416,7 +416,7 @@ public sealed class HttpBridgeServer : IDisposable
                 query.TryGetValue("frames", out var framesCsv);
                 var frames = string.IsNullOrWhiteSpace(framesCsv)
                     ? null
-                    : framesCsv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : framesCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 query.TryGetValue("gravity", out var gravity);
                 // Only the exact strings "1" and "true" turn this on. "True", "yes" and an empty
                 // value leave it off.
@@ -430,7 +430,7 @@ public sealed class HttpBridgeServer : IDisposable
                 query.TryGetValue("cases", out var srCsv);
                 var srCases = string.IsNullOrWhiteSpace(srCsv)
                     ? null
-                    : srCsv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : srCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 WriteJson(ctx, 200, RunOnUiThread(() => _stories.GetStoryResults(srCases)));
                 break;
             }
@@ -443,7 +443,7 @@ public sealed class HttpBridgeServer : IDisposable
                 // checks below need no null test.
                 var stNames = string.IsNullOrWhiteSpace(stCsv)
                     ? Array.Empty<string>()
-                    : stCsv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : stCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 if (stNames.Length == 0)
                 {
                     WriteJson(ctx, 400, new ErrorDto
@@ -466,7 +466,7 @@ public sealed class HttpBridgeServer : IDisposable
                 query.TryGetValue("cases", out var stCases);
                 var stCaseList = string.IsNullOrWhiteSpace(stCases)
                     ? null
-                    : stCases.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    : stCases.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 WriteJson(ctx, 200, RunOnUiThread(() => _stories.GetStoryTables(stNames, stCaseList)));
                 break;
             }

@@ -98,3 +98,175 @@ public sealed class PierModelDto
     public List<PierPanelDto> Panels { get; set; } = new();
     public List<string> Notes { get; set; } = new();
 }
+
+public sealed class ReactionRowDto
+{
+    public string Story { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string UniqueName { get; set; } = "";
+    public string OutputCase { get; set; } = "";
+    public string CaseType { get; set; } = "";
+    public string StepType { get; set; } = "";
+    public double StepNumber { get; set; }
+    public double Fx { get; set; }
+    public double Fy { get; set; }
+    public double Fz { get; set; }
+    public double Mx { get; set; }
+    public double My { get; set; }
+    public double Mz { get; set; }
+}
+
+public sealed class FrameSectionDto
+{
+    public string Name { get; set; } = "";
+    public string Shape { get; set; } = "";
+    public string Material { get; set; } = "";
+    /// <summary>
+    /// Dimensions by name ("depth", "width", ...), converted to feet.
+    /// </summary>
+    public Dictionary<string, double> DimensionsFt { get; set; } = new();
+}
+
+public sealed class MemberRefDto
+{
+    public string Kind { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string UniqueName { get; set; } = "";
+    public string Story { get; set; } = "";
+}
+
+public sealed class MemberEntryDto
+{
+    public string Kind { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string UniqueName { get; set; } = "";
+    public string Story { get; set; } = "";
+    public MemberGeometryDto? Geometry { get; set; }
+}
+
+public sealed class MemberForceRowDto
+{
+    public string Kind { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string UniqueName { get; set; } = "";
+    public string Story { get; set; } = "";
+    public string Combo { get; set; } = "";
+    public string StepType { get; set; } = "";
+    public string Location { get; set; } = "";
+    /// <summary>
+    /// Null where the row is at a pier's top or bottom rather than at a station.
+    /// </summary>
+    public double? Station { get; set; }
+    public string Source { get; set; } = "";
+    public double P { get; set; }
+    public double M2 { get; set; }
+    public double M3 { get; set; }
+}
+
+/// <summary>
+/// A pier's or column's section for the check, lengths in inches and strengths in psi; null where
+/// it couldn't be read.
+/// </summary>
+public sealed class MemberGeometryDto
+{
+    public string Kind { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Story { get; set; } = "";
+    public string SectionName { get; set; } = "";
+    public double? B { get; set; }
+    public double? H { get; set; }
+    public bool SwapAxes { get; set; }
+    public double? Cover { get; set; }
+    public int? Nb { get; set; }
+    public int? Nh { get; set; }
+    public double? BarDiaMm { get; set; }
+    public double? Fc { get; set; }
+    public double? Fy { get; set; }
+    public double? HeightFt { get; set; }
+    public List<string> Notes { get; set; } = new();
+}
+
+public sealed class PierForceRowDto
+{
+    public string Pier { get; set; } = "";
+    public string Story { get; set; } = "";
+    public string Combo { get; set; } = "";
+    public string StepType { get; set; } = "";
+    public string Location { get; set; } = "";
+    public double P { get; set; }
+    public double V2 { get; set; }
+    public double V3 { get; set; }
+    public double T { get; set; }
+    public double M2 { get; set; }
+    public double M3 { get; set; }
+}
+
+public sealed class PierPanelDto
+{
+    public string Area { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Pier { get; set; } = "";
+    public string Story { get; set; } = "";
+    public double X1 { get; set; }
+    public double Y1 { get; set; }
+    public double X2 { get; set; }
+    public double Y2 { get; set; }
+    public double ZMin { get; set; }
+    public double ZMax { get; set; }
+    public string Property { get; set; } = "";
+    public double? Thickness { get; set; }
+}
+
+public sealed class FoundationJointDto
+{
+    public string Label { get; set; } = "";
+    public string UniqueName { get; set; } = "";
+    public string Story { get; set; } = "";
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Z { get; set; }
+    /// <summary>
+    /// The column standing on the joint; null where none does.
+    /// </summary>
+    public FoundationColumnDto? Column { get; set; }
+}
+
+public sealed class FoundationColumnDto
+{
+    public string UniqueName { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Story { get; set; } = "";
+    public string PointI { get; set; } = "";
+    public string PointJ { get; set; } = "";
+    public string Section { get; set; } = "";
+    public string Shape { get; set; } = "";
+    public double? T3 { get; set; }
+    public double? T2 { get; set; }
+    public double Angle { get; set; }
+}
+
+public sealed class FoundationWallDto
+{
+    public string Area { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Story { get; set; } = "";
+    public string Pier { get; set; } = "";
+    public double? Thickness { get; set; }
+    public double X1 { get; set; }
+    public double Y1 { get; set; }
+    public double X2 { get; set; }
+    public double Y2 { get; set; }
+    public List<string> Joints { get; set; } = new();
+}
+
+public sealed class FoundationPierDto
+{
+    public string Pier { get; set; } = "";
+    public string Story { get; set; } = "";
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Z { get; set; }
+    public double Width { get; set; }
+    public double Thickness { get; set; }
+    public double AxisAngle { get; set; }
+}

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 using CSiAPIv1;
 
 namespace EtabsWebBridge;
@@ -25,9 +24,9 @@ internal static class Program
 
         // The handler runs only after normal probing fails, so a CSiAPIv1 beside the exe would be
         // loaded before ETABS's copy.
-        AssemblyLoadContext.Default.Resolving += (ctx, name) =>
-            string.Equals(name.Name, "CSiAPIv1", StringComparison.OrdinalIgnoreCase)
-                ? ctx.LoadFromAssemblyPath(api)
+        AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+            string.Equals(new System.Reflection.AssemblyName(e.Name).Name, "CSiAPIv1", StringComparison.OrdinalIgnoreCase)
+                ? System.Reflection.Assembly.LoadFrom(api)
                 : null;
         return Run(args, api);
     }
