@@ -14,6 +14,9 @@ namespace CSiAPIv1
         internal readonly string Path;
         private bool _locked;
 
+        /// <summary>The cases and combos selected for output (Results.Setup); results give only these.</summary>
+        internal readonly System.Collections.Generic.HashSet<string> Output = new System.Collections.Generic.HashSet<string>();
+
         private SapModel(string path, JsonObject root)
         {
             Path = path;
@@ -76,6 +79,9 @@ namespace CSiAPIv1
         /// <summary>The object of that kind with that name, or null.</summary>
         internal JsonObject Find(string kind, string name)
             => List(kind).FirstOrDefault(o => (string)o["name"] == name);
+
+        /// <summary>A number of an object, 0 where the file lacks it.</summary>
+        internal static double Num(JsonObject o, string key) => (double?)o[key] ?? 0;
 
         /// <summary>The names of one kind, as a name list call gives them; 0 also for none.</summary>
         internal int Names(string kind, ref int n, ref string[] names, System.Func<JsonObject, bool> where = null)

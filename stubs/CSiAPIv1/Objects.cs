@@ -46,9 +46,39 @@ namespace CSiAPIv1
     {
         internal cPropFrame(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName, eFramePropType PropType = 0) => M.Names("frameSections", ref NumberNames, ref MyName);
-        public int GetRectangle(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref int Color, ref string Notes, ref string GUID) => 1;
-        public int GetCircle(string Name, ref string FileName, ref string MatProp, ref double T3, ref int Color, ref string Notes, ref string GUID) => 1;
-        public int GetISection(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double Tw, ref double T2b, ref double Tfb, ref int Color, ref string Notes, ref string GUID) => 1;
+        public int GetRectangle(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref int Color, ref string Notes, ref string GUID)
+        {
+            var o = Shaped(Name, "rectangle", ref MatProp);
+            if (o == null) return 1;
+            T3 = SapModel.Num(o, "t3"); T2 = SapModel.Num(o, "t2");
+            return 0;
+        }
+
+        public int GetCircle(string Name, ref string FileName, ref string MatProp, ref double T3, ref int Color, ref string Notes, ref string GUID)
+        {
+            var o = Shaped(Name, "circle", ref MatProp);
+            if (o == null) return 1;
+            T3 = SapModel.Num(o, "t3");
+            return 0;
+        }
+
+        public int GetISection(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double Tw, ref double T2b, ref double Tfb, ref int Color, ref string Notes, ref string GUID)
+        {
+            var o = Shaped(Name, "i", ref MatProp);
+            if (o == null) return 1;
+            T3 = SapModel.Num(o, "t3"); T2 = SapModel.Num(o, "t2"); Tf = SapModel.Num(o, "tf");
+            Tw = SapModel.Num(o, "tw"); T2b = SapModel.Num(o, "t2b"); Tfb = SapModel.Num(o, "tfb");
+            return 0;
+        }
+
+        /// <summary>The section of that name when it has that shape, with its material; else null.</summary>
+        private JsonObject Shaped(string name, string shape, ref string mat)
+        {
+            var o = M.Find("frameSections", name);
+            if (o == null || (string)o["shape"] != shape) return null;
+            mat = (string)o["material"] ?? "";
+            return o;
+        }
         public int GetMaterial(string Name, ref string MatProp) => 1;
         public int GetTypeOAPI(string Name, ref eFramePropType PropType) => 1;
         public int GetRebarBeam(string Name, ref string MatPropLong, ref string MatPropConfine, ref double CoverTop, ref double CoverBot, ref double TopLeftArea, ref double TopRightArea, ref double BotLeftArea, ref double BotRightArea) => 1;
@@ -131,16 +161,42 @@ namespace CSiAPIv1
     public class cAnalysisResultsSetup : ModelPart
     {
         internal cAnalysisResultsSetup(SapModel m) : base(m) { }
-        public int DeselectAllCasesAndCombosForOutput() => 0;
-        public int SetCaseSelectedForOutput(string Name, bool Selected = true) => 1;
-        public int SetComboSelectedForOutput(string Name, bool Selected = true) => 1;
+        public int DeselectAllCasesAndCombosForOutput() { M.Output.Clear(); return 0; }
+        public int SetCaseSelectedForOutput(string Name, bool Selected = true) => Select("loadCases", Name, Selected);
+        public int SetComboSelectedForOutput(string Name, bool Selected = true) => Select("combos", Name, Selected);
+
+        private int Select(string kind, string name, bool selected)
+        {
+            if (M.Find(kind, name) == null) return 1;
+            if (selected) M.Output.Add(name); else M.Output.Remove(name);
+            return 0;
+        }
     }
 
     public class cAnalysisResults : ModelPart
     {
         internal cAnalysisResults(SapModel m) : base(m) { Setup = new cAnalysisResultsSetup(m); }
         public cAnalysisResultsSetup Setup { get; }
-        public int JointReact(string Name, eItemTypeElm ItemTypeElm, ref int NumberResults, ref string[] Obj, ref string[] Elm, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum, ref double[] F1, ref double[] F2, ref double[] F3, ref double[] M1, ref double[] M2, ref double[] M3) => 1;
+        public int JointReact(string Name, eItemTypeElm ItemTypeElm, ref int NumberResults, ref string[] Obj, ref string[] Elm, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum, ref double[] F1, ref double[] F2, ref double[] F3, ref double[] M1, ref double[] M2, ref double[] M3)
+        {
+            // A group call answers for every joint of the group; the file's only group is "All".
+            if (ItemTypeElm == eItemTypeElm.GroupElm ? Name != "All" : M.Find("points", Name) == null) return 1;
+            var rows = Rows("jointReactions", o => ItemTypeElm == eItemTypeElm.GroupElm || (string)o["joint"] == Name);
+            NumberResults = rows.Length;
+            Obj = Elm = rows.Select(o => (string)o["joint"]).ToArray();
+            LoadCase = rows.Select(o => (string)o["case"]).ToArray();
+            StepType = rows.Select(o => (string)o["stepType"] ?? "").ToArray();
+            StepNum = rows.Select(o => SapModel.Num(o, "stepNum")).ToArray();
+            F1 = Col(rows, 0); F2 = Col(rows, 1); F3 = Col(rows, 2); M1 = Col(rows, 3); M2 = Col(rows, 4); M3 = Col(rows, 5);
+            return 0;
+        }
+
+        /// <summary>The file's result rows of one kind for the cases and combos selected for output.</summary>
+        private JsonObject[] Rows(string kind, System.Func<JsonObject, bool> where)
+            => M.List(kind).Where(o => M.Output.Contains((string)o["case"]) && where(o)).ToArray();
+
+        /// <summary>Column i of the rows' "values".</summary>
+        private static double[] Col(JsonObject[] rows, int i) => rows.Select(o => (double)o["values"][i]).ToArray();
         public int FrameForce(string Name, eItemTypeElm ItemTypeElm, ref int NumberResults, ref string[] Obj, ref double[] ObjSta, ref string[] Elm, ref double[] ElmSta, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum, ref double[] P, ref double[] V2, ref double[] V3, ref double[] T, ref double[] M2, ref double[] M3) => 1;
         public int PierForce(ref int NumberResults, ref string[] StoryName, ref string[] PierName, ref string[] LoadCase, ref string[] Location, ref double[] P, ref double[] V2, ref double[] V3, ref double[] T, ref double[] M2, ref double[] M3) => 1;
     }
@@ -170,7 +226,14 @@ namespace CSiAPIv1
     public class cSelect : ModelPart
     {
         internal cSelect(SapModel m) : base(m) { }
-        public int GetSelected(ref int NumberItems, ref int[] ObjectType, ref string[] ObjectName) => 1;
+        public int GetSelected(ref int NumberItems, ref int[] ObjectType, ref string[] ObjectName)
+        {
+            var items = M.List("selected");
+            NumberItems = items.Length;
+            ObjectType = items.Select(o => (int)o["type"]).ToArray();
+            ObjectName = items.Select(o => (string)o["name"]).ToArray();
+            return 0;
+        }
     }
 
     public class cView
