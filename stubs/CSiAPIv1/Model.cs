@@ -22,7 +22,7 @@ namespace CSiAPIv1
             Path = path;
             Root = root;
             PointObj = new cPointObj(this); FrameObj = new cFrameObj(this); AreaObj = new cAreaObj(this);
-            PropFrame = new cPropFrame(this); PropArea = new cPropArea(); PropMaterial = new cPropMaterial(this);
+            PropFrame = new cPropFrame(this); PropArea = new cPropArea(this); PropMaterial = new cPropMaterial(this);
             PropRebar = new cPropRebar(); Story = new cStory(this); PierLabel = new cPierLabel(this);
             GridSys = new cGridSys(this); LoadCases = new cLoadCases(this); LoadPatterns = new cLoadPatterns(this);
             RespCombo = new cCombo(this); Results = new cAnalysisResults(this); DatabaseTables = new cDatabaseTables(this);

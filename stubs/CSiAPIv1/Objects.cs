@@ -13,7 +13,13 @@ namespace CSiAPIv1
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("points", ref NumberNames, ref MyName);
         public int GetNameListOnStory(string StoryName, ref int NumberNames, ref string[] MyName) => M.Names("points", ref NumberNames, ref MyName, o => (string)o["story"] == StoryName);
         public int GetLabelFromName(string Name, ref string Label, ref string Story) => Labels.Of(M.Find("points", Name), ref Label, ref Story);
-        public int GetCoordCartesian(string Name, ref double X, ref double Y, ref double Z, string CSys = "Global") => 1;
+        public int GetCoordCartesian(string Name, ref double X, ref double Y, ref double Z, string CSys = "Global")
+        {
+            var o = M.Find("points", Name);
+            if (o == null) return 1;
+            X = SapModel.Num(o, "x"); Y = SapModel.Num(o, "y"); Z = SapModel.Num(o, "z");
+            return 0;
+        }
         public int GetRestraint(string Name, ref bool[] Value) => 1;
         public int GetDiaphragm(string Name, ref eDiaphragmOption DiaphragmOption, ref string DiaphragmName) => 1;
     }
@@ -23,11 +29,25 @@ namespace CSiAPIv1
         internal cFrameObj(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("frames", ref NumberNames, ref MyName);
         public int GetLabelFromName(string Name, ref string Label, ref string Story) => Labels.Of(M.Find("frames", Name), ref Label, ref Story);
-        public int GetPier(string Name, ref string PierName) => 1;
+        public int GetPier(string Name, ref string PierName) => Text(M.Find("frames", Name), "pier", "None", ref PierName);
         public int GetPoints(string Name, ref string Point1, ref string Point2) => 1;
-        public int GetSection(string Name, ref string PropName, ref string SAuto) => 1;
+        public int GetSection(string Name, ref string PropName, ref string SAuto) => Text(M.Find("frames", Name), "section", "", ref PropName);
         public int GetLocalAxes(string Name, ref double Ang, ref bool Advanced) => 1;
-        public int GetDesignOrientation(string Name, ref eFrameDesignOrientation DesignOrientation) => 1;
+        public int GetDesignOrientation(string Name, ref eFrameDesignOrientation DesignOrientation)
+        {
+            var o = M.Find("frames", Name);
+            if (o == null) return 1;
+            DesignOrientation = (eFrameDesignOrientation)System.Enum.Parse(typeof(eFrameDesignOrientation), (string)o["orientation"] ?? "Other");
+            return 0;
+        }
+
+        /// <summary>A text member of an object, or the default where the file lacks it; 1 when there is no such object.</summary>
+        internal static int Text(JsonObject o, string key, string absent, ref string value)
+        {
+            if (o == null) return 1;
+            value = (string)o[key] ?? absent;
+            return 0;
+        }
     }
 
     public class cAreaObj : ModelPart
@@ -36,9 +56,17 @@ namespace CSiAPIv1
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("areas", ref NumberNames, ref MyName);
         public int GetNameListOnStory(string StoryName, ref int NumberNames, ref string[] MyName) => M.Names("areas", ref NumberNames, ref MyName, o => (string)o["story"] == StoryName);
         public int GetLabelFromName(string Name, ref string Label, ref string Story) => Labels.Of(M.Find("areas", Name), ref Label, ref Story);
-        public int GetPier(string Name, ref string PierName) => 1;
-        public int GetPoints(string Name, ref int NumberPoints, ref string[] Point) => 1;
-        public int GetProperty(string Name, ref string PropName) => 1;
+        public int GetPier(string Name, ref string PierName) => cFrameObj.Text(M.Find("areas", Name), "pier", "None", ref PierName);
+        public int GetProperty(string Name, ref string PropName) => cFrameObj.Text(M.Find("areas", Name), "property", "", ref PropName);
+
+        public int GetPoints(string Name, ref int NumberPoints, ref string[] Point)
+        {
+            var o = M.Find("areas", Name);
+            if (o == null) return 1;
+            Point = ((JsonArray)o["points"]).Select(p => (string)p).ToArray();
+            NumberPoints = Point.Length;
+            return 0;
+        }
         public int GetDiaphragm(string Name, ref string DiaphragmName) => 1;
     }
 
@@ -82,11 +110,31 @@ namespace CSiAPIv1
         public int GetMaterial(string Name, ref string MatProp) => 1;
         public int GetTypeOAPI(string Name, ref eFramePropType PropType) => 1;
         public int GetRebarBeam(string Name, ref string MatPropLong, ref string MatPropConfine, ref double CoverTop, ref double CoverBot, ref double TopLeftArea, ref double TopRightArea, ref double BotLeftArea, ref double BotRightArea) => 1;
-        public int GetRebarColumn(string Name, ref string MatPropLong, ref string MatPropConfine, ref int Pattern, ref int ConfineType, ref double Cover, ref int NumberCBars, ref int NumberR3Bars, ref int NumberR2Bars, ref string RebarSize, ref string TieSize, ref double TieSpacingLongit, ref int Number2DirTieBars, ref int Number3DirTieBars, ref bool ToBeDesigned) => 1;
+        public int GetRebarColumn(string Name, ref string MatPropLong, ref string MatPropConfine, ref int Pattern, ref int ConfineType, ref double Cover, ref int NumberCBars, ref int NumberR3Bars, ref int NumberR2Bars, ref string RebarSize, ref string TieSize, ref double TieSpacingLongit, ref int Number2DirTieBars, ref int Number3DirTieBars, ref bool ToBeDesigned)
+        {
+            // A column's rebar: a "rebar" object on its section.
+            if (!(M.Find("frameSections", Name)?["rebar"] is JsonObject r)) return 1;
+            MatPropLong = (string)r["material"] ?? ""; MatPropConfine = (string)r["confineMaterial"] ?? MatPropLong;
+            Pattern = (int?)r["pattern"] ?? 1; ConfineType = (int?)r["confineType"] ?? 1; Cover = SapModel.Num(r, "cover");
+            NumberCBars = (int?)r["cornerBars"] ?? 4; NumberR3Bars = (int?)r["r3Bars"] ?? 0; NumberR2Bars = (int?)r["r2Bars"] ?? 0;
+            RebarSize = (string)r["size"] ?? ""; TieSize = (string)r["tieSize"] ?? ""; TieSpacingLongit = SapModel.Num(r, "tieSpacing");
+            Number2DirTieBars = (int?)r["ties2"] ?? 0; Number3DirTieBars = (int?)r["ties3"] ?? 0; ToBeDesigned = (bool?)r["toBeDesigned"] ?? false;
+            return 0;
+        }
     }
 
-    /// <summary>Area properties: the bridge reads them only by name, where present.</summary>
-    public class cPropArea { }
+    /// <summary>Area properties: "areaSections" of the file.</summary>
+    public class cPropArea : ModelPart
+    {
+        internal cPropArea(SapModel m) : base(m) { }
+        public int GetWall(string Name, ref int WallPropType, ref int ShellType, ref string MatProp, ref double Thickness, ref int color, ref string notes, ref string GUID)
+        {
+            var o = M.Find("areaSections", Name);
+            if (o == null || (string)o["type"] != "wall") return 1;
+            MatProp = (string)o["material"] ?? ""; Thickness = SapModel.Num(o, "thickness");
+            return 0;
+        }
+    }
 
     /// <summary>Rebar properties: the bridge reads them only by name, where present.</summary>
     public class cPropRebar { }
@@ -94,8 +142,28 @@ namespace CSiAPIv1
     public class cPropMaterial : ModelPart
     {
         internal cPropMaterial(SapModel m) : base(m) { }
-        public int GetOConcrete_1(string Name, ref double Fc, ref bool IsLightweight, ref double FcsFactor, ref int SSType, ref int SSHysType, ref double StrainAtFc, ref double StrainUltimate, ref double FinalSlope, ref double FrictionAngle, ref double DilatationalAngle, double Temp = 0) => 1;
-        public int GetORebar_1(string Name, ref double Fy, ref double Fu, ref double EFy, ref double EFu, ref int SSType, ref int SSHysType, ref double StrainAtHardening, ref double StrainUltimate, ref double FinalSlope, ref bool UseCaltransSSDefaults, double Temp = 0) => 1;
+        public int GetOConcrete_1(string Name, ref double Fc, ref bool IsLightweight, ref double FcsFactor, ref int SSType, ref int SSHysType, ref double StrainAtFc, ref double StrainUltimate, ref double FinalSlope, ref double FrictionAngle, ref double DilatationalAngle, double Temp = 0)
+        {
+            var o = Of(Name, "concrete");
+            if (o == null) return 1;
+            Fc = SapModel.Num(o, "fc");
+            return 0;
+        }
+
+        public int GetORebar_1(string Name, ref double Fy, ref double Fu, ref double EFy, ref double EFu, ref int SSType, ref int SSHysType, ref double StrainAtHardening, ref double StrainUltimate, ref double FinalSlope, ref bool UseCaltransSSDefaults, double Temp = 0)
+        {
+            var o = Of(Name, "rebar");
+            if (o == null) return 1;
+            Fy = SapModel.Num(o, "fy"); Fu = SapModel.Num(o, "fu");
+            return 0;
+        }
+
+        /// <summary>The material of that name when it has that type; else null.</summary>
+        private JsonObject Of(string name, string type)
+        {
+            var o = M.Find("materials", name);
+            return o != null && (string)o["type"] == type ? o : null;
+        }
         public int GetTypeOAPI(string Name, ref eMatType MatType, ref int SymType) => 1;
     }
 
@@ -104,14 +172,51 @@ namespace CSiAPIv1
         internal cStory(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("stories", ref NumberNames, ref MyName);
         public int GetElevation(string Name, ref double Elevation) => 1;
-        public int GetHeight(string Name, ref double Height) => 1;
+        public int GetHeight(string Name, ref double Height)
+        {
+            var o = M.Find("stories", Name);
+            if (o == null) return 1;
+            Height = SapModel.Num(o, "height");
+            return 0;
+        }
     }
 
     public class cPierLabel : ModelPart
     {
         internal cPierLabel(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("piers", ref NumberNames, ref MyName);
-        public int GetSectionProperties(string Name, ref int NumberStories, ref string[] StoryName, ref double[] AxisAngle, ref int[] NumAreaObjs, ref int[] NumLineObjs, ref double[] WidthBot, ref double[] ThicknessBot, ref double[] WidthTop, ref double[] ThicknessTop, ref string[] MatProp, ref double[] CGBotX, ref double[] CGBotY, ref double[] CGBotZ, ref double[] CGTopX, ref double[] CGTopY, ref double[] CGTopZ) => 1;
+        public int GetSectionProperties(string Name, ref int NumberStories, ref string[] StoryName, ref double[] AxisAngle, ref int[] NumAreaObjs, ref int[] NumLineObjs, ref double[] WidthBot, ref double[] ThicknessBot, ref double[] WidthTop, ref double[] ThicknessTop, ref string[] MatProp, ref double[] CGBotX, ref double[] CGBotY, ref double[] CGBotZ, ref double[] CGTopX, ref double[] CGTopY, ref double[] CGTopZ)
+        {
+            // A pier's section on each story it spans, worked out from the wall areas labelled with it:
+            // width = the panels' length in plan, thickness from their wall property, centroid at the
+            // middle of the panels at their bottom and top.
+            var areas = M.List("areas").Where(a => (string)a["pier"] == Name).ToArray();
+            if (M.Find("piers", Name) == null || areas.Length == 0) return 1;
+            var stories = M.List("stories").Select(o => (string)o["name"]).Where(st => areas.Any(a => (string)a["story"] == st)).ToArray();
+            NumberStories = stories.Length;
+            StoryName = stories;
+            int n = stories.Length;
+            AxisAngle = new double[n]; NumAreaObjs = new int[n]; NumLineObjs = new int[n]; WidthBot = new double[n]; ThicknessBot = new double[n];
+            WidthTop = new double[n]; ThicknessTop = new double[n]; MatProp = new string[n];
+            CGBotX = new double[n]; CGBotY = new double[n]; CGBotZ = new double[n]; CGTopX = new double[n]; CGTopY = new double[n]; CGTopZ = new double[n];
+            for (int i = 0; i < n; i++)
+            {
+                var on = areas.Where(a => (string)a["story"] == stories[i]).ToArray();
+                var pts = on.SelectMany(a => ((JsonArray)a["points"]).Select(p => M.Find("points", (string)p))).ToArray();
+                double x0 = pts.Min(p => SapModel.Num(p, "x")), x1 = pts.Max(p => SapModel.Num(p, "x"));
+                double y0 = pts.Min(p => SapModel.Num(p, "y")), y1 = pts.Max(p => SapModel.Num(p, "y"));
+                var wall = M.Find("areaSections", (string)on[0]["property"]);
+                NumAreaObjs[i] = on.Length;
+                NumLineObjs[i] = M.List("frames").Count(f => (string)f["pier"] == Name && (string)f["story"] == stories[i]);
+                AxisAngle[i] = System.Math.Atan2(y1 - y0, x1 - x0) * 180 / System.Math.PI;
+                WidthBot[i] = WidthTop[i] = System.Math.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0));
+                ThicknessBot[i] = ThicknessTop[i] = wall == null ? 0 : SapModel.Num(wall, "thickness");
+                MatProp[i] = wall == null ? "" : (string)wall["material"] ?? "";
+                CGBotX[i] = CGTopX[i] = (x0 + x1) / 2; CGBotY[i] = CGTopY[i] = (y0 + y1) / 2;
+                CGBotZ[i] = pts.Min(p => SapModel.Num(p, "z")); CGTopZ[i] = pts.Max(p => SapModel.Num(p, "z"));
+            }
+            return 0;
+        }
     }
 
     public class cGridSys : ModelPart
@@ -197,8 +302,31 @@ namespace CSiAPIv1
 
         /// <summary>Column i of the rows' "values".</summary>
         private static double[] Col(JsonObject[] rows, int i) => rows.Select(o => (double)o["values"][i]).ToArray();
-        public int FrameForce(string Name, eItemTypeElm ItemTypeElm, ref int NumberResults, ref string[] Obj, ref double[] ObjSta, ref string[] Elm, ref double[] ElmSta, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum, ref double[] P, ref double[] V2, ref double[] V3, ref double[] T, ref double[] M2, ref double[] M3) => 1;
-        public int PierForce(ref int NumberResults, ref string[] StoryName, ref string[] PierName, ref string[] LoadCase, ref string[] Location, ref double[] P, ref double[] V2, ref double[] V3, ref double[] T, ref double[] M2, ref double[] M3) => 1;
+        public int FrameForce(string Name, eItemTypeElm ItemTypeElm, ref int NumberResults, ref string[] Obj, ref double[] ObjSta, ref string[] Elm, ref double[] ElmSta, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum, ref double[] P, ref double[] V2, ref double[] V3, ref double[] T, ref double[] M2, ref double[] M3)
+        {
+            if (ItemTypeElm != eItemTypeElm.ObjectElm || M.Find("frames", Name) == null) return 1;
+            var rows = Rows("frameForces", o => (string)o["frame"] == Name);
+            NumberResults = rows.Length;
+            Obj = Elm = rows.Select(o => (string)o["frame"]).ToArray();
+            ObjSta = ElmSta = rows.Select(o => SapModel.Num(o, "station")).ToArray();
+            LoadCase = rows.Select(o => (string)o["case"]).ToArray();
+            StepType = rows.Select(o => (string)o["stepType"] ?? "").ToArray();
+            StepNum = rows.Select(o => SapModel.Num(o, "stepNum")).ToArray();
+            P = Col(rows, 0); V2 = Col(rows, 1); V3 = Col(rows, 2); T = Col(rows, 3); M2 = Col(rows, 4); M3 = Col(rows, 5);
+            return 0;
+        }
+
+        public int PierForce(ref int NumberResults, ref string[] StoryName, ref string[] PierName, ref string[] LoadCase, ref string[] Location, ref double[] P, ref double[] V2, ref double[] V3, ref double[] T, ref double[] M2, ref double[] M3)
+        {
+            var rows = Rows("pierForces", o => true);
+            NumberResults = rows.Length;
+            StoryName = rows.Select(o => (string)o["story"]).ToArray();
+            PierName = rows.Select(o => (string)o["pier"]).ToArray();
+            LoadCase = rows.Select(o => (string)o["case"]).ToArray();
+            Location = rows.Select(o => (string)o["location"]).ToArray();
+            P = Col(rows, 0); V2 = Col(rows, 1); V3 = Col(rows, 2); T = Col(rows, 3); M2 = Col(rows, 4); M3 = Col(rows, 5);
+            return 0;
+        }
     }
 
     public class cDatabaseTables : ModelPart
@@ -220,7 +348,8 @@ namespace CSiAPIv1
     public class cDesignConcrete : ModelPart
     {
         internal cDesignConcrete(SapModel m) : base(m) { }
-        public int GetComboStrength(ref int NumberItems, ref string[] MyName) => 1;
+        /// <summary>The combos marked "concreteStrength" in the file.</summary>
+        public int GetComboStrength(ref int NumberItems, ref string[] MyName) => M.Names("combos", ref NumberItems, ref MyName, o => (bool?)o["concreteStrength"] == true);
     }
 
     public class cSelect : ModelPart
