@@ -20,7 +20,13 @@ namespace CSiAPIv1
             X = SapModel.Num(o, "x"); Y = SapModel.Num(o, "y"); Z = SapModel.Num(o, "z");
             return 0;
         }
-        public int GetRestraint(string Name, ref bool[] Value) => 1;
+        public int GetRestraint(string Name, ref bool[] Value)
+        {
+            var o = M.Find("points", Name);
+            if (o == null) return 1;
+            Value = (o["restraint"] as JsonArray)?.Select(r => (bool)r).ToArray() ?? new bool[6];
+            return 0;
+        }
         public int GetDiaphragm(string Name, ref eDiaphragmOption DiaphragmOption, ref string DiaphragmName) => 1;
     }
 
@@ -30,9 +36,20 @@ namespace CSiAPIv1
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("frames", ref NumberNames, ref MyName);
         public int GetLabelFromName(string Name, ref string Label, ref string Story) => Labels.Of(M.Find("frames", Name), ref Label, ref Story);
         public int GetPier(string Name, ref string PierName) => Text(M.Find("frames", Name), "pier", "None", ref PierName);
-        public int GetPoints(string Name, ref string Point1, ref string Point2) => 1;
+        public int GetPoints(string Name, ref string Point1, ref string Point2)
+        {
+            if (!(M.Find("frames", Name)?["points"] is JsonArray p)) return 1;
+            Point1 = (string)p[0]; Point2 = (string)p[1];
+            return 0;
+        }
         public int GetSection(string Name, ref string PropName, ref string SAuto) => Text(M.Find("frames", Name), "section", "", ref PropName);
-        public int GetLocalAxes(string Name, ref double Ang, ref bool Advanced) => 1;
+        public int GetLocalAxes(string Name, ref double Ang, ref bool Advanced)
+        {
+            var o = M.Find("frames", Name);
+            if (o == null) return 1;
+            Ang = SapModel.Num(o, "angle");
+            return 0;
+        }
         public int GetDesignOrientation(string Name, ref eFrameDesignOrientation DesignOrientation)
         {
             var o = M.Find("frames", Name);
@@ -134,6 +151,14 @@ namespace CSiAPIv1
             MatProp = (string)o["material"] ?? ""; Thickness = SapModel.Num(o, "thickness");
             return 0;
         }
+
+        public int GetSlab(string Name, ref int SlabType, ref int ShellType, ref string MatProp, ref double Thickness, ref int color, ref string notes, ref string GUID)
+        {
+            var o = M.Find("areaSections", Name);
+            if (o == null || (string)o["type"] != "slab") return 1;
+            MatProp = (string)o["material"] ?? ""; Thickness = SapModel.Num(o, "thickness");
+            return 0;
+        }
     }
 
     /// <summary>Rebar properties: the bridge reads them only by name, where present.</summary>
@@ -223,7 +248,22 @@ namespace CSiAPIv1
     {
         internal cGridSys(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("grids", ref NumberNames, ref MyName);
-        public int GetGridSys_2(string Name, ref double Xo, ref double Yo, ref double RZ, ref string GridSysType, ref int NumXLines, ref int NumYLines, ref string[] GridLineIDX, ref string[] GridLineIDY, ref double[] OrdinateX, ref double[] OrdinateY, ref bool[] VisibleX, ref bool[] VisibleY, ref string[] BubbleLocX, ref string[] BubbleLocY) => 1;
+        public int GetGridSys_2(string Name, ref double Xo, ref double Yo, ref double RZ, ref string GridSysType, ref int NumXLines, ref int NumYLines, ref string[] GridLineIDX, ref string[] GridLineIDY, ref double[] OrdinateX, ref double[] OrdinateY, ref bool[] VisibleX, ref bool[] VisibleY, ref string[] BubbleLocX, ref string[] BubbleLocY)
+        {
+            // A grid system: its origin, rotation and the lines along each axis ({ "id", "ordinate" }).
+            var o = M.Find("grids", Name);
+            if (o == null) return 1;
+            Xo = SapModel.Num(o, "x0"); Yo = SapModel.Num(o, "y0"); RZ = SapModel.Num(o, "rz");
+            GridSysType = (string)o["type"] ?? "Cartesian";
+            var xs = (o["x"] as JsonArray)?.OfType<JsonObject>().ToArray() ?? new JsonObject[0];
+            var ys = (o["y"] as JsonArray)?.OfType<JsonObject>().ToArray() ?? new JsonObject[0];
+            NumXLines = xs.Length; NumYLines = ys.Length;
+            GridLineIDX = xs.Select(l => (string)l["id"]).ToArray(); GridLineIDY = ys.Select(l => (string)l["id"]).ToArray();
+            OrdinateX = xs.Select(l => SapModel.Num(l, "ordinate")).ToArray(); OrdinateY = ys.Select(l => SapModel.Num(l, "ordinate")).ToArray();
+            VisibleX = xs.Select(l => true).ToArray(); VisibleY = ys.Select(l => true).ToArray();
+            BubbleLocX = xs.Select(l => "End").ToArray(); BubbleLocY = ys.Select(l => "Start").ToArray();
+            return 0;
+        }
     }
 
     public class cLoadCases : ModelPart
