@@ -124,7 +124,7 @@ namespace CSiAPIv1
             mat = (string)o["material"] ?? "";
             return o;
         }
-        public int GetMaterial(string Name, ref string MatProp) => 1;
+        public int GetMaterial(string Name, ref string MatProp) => cFrameObj.Text(M.Find("frameSections", Name), "material", "", ref MatProp);
         public int GetTypeOAPI(string Name, ref eFramePropType PropType) => 1;
         public int GetRebarBeam(string Name, ref string MatPropLong, ref string MatPropConfine, ref double CoverTop, ref double CoverBot, ref double TopLeftArea, ref double TopRightArea, ref double BotLeftArea, ref double BotRightArea) => 1;
         public int GetRebarColumn(string Name, ref string MatPropLong, ref string MatPropConfine, ref int Pattern, ref int ConfineType, ref double Cover, ref int NumberCBars, ref int NumberR3Bars, ref int NumberR2Bars, ref string RebarSize, ref string TieSize, ref double TieSpacingLongit, ref int Number2DirTieBars, ref int Number3DirTieBars, ref bool ToBeDesigned)
@@ -189,14 +189,26 @@ namespace CSiAPIv1
             var o = M.Find("materials", name);
             return o != null && (string)o["type"] == type ? o : null;
         }
-        public int GetTypeOAPI(string Name, ref eMatType MatType, ref int SymType) => 1;
+        public int GetTypeOAPI(string Name, ref eMatType MatType, ref int SymType)
+        {
+            var o = M.Find("materials", Name);
+            if (o == null) return 1;
+            MatType = (eMatType)System.Enum.Parse(typeof(eMatType), (string)o["type"], true);
+            return 0;
+        }
     }
 
     public class cStory : ModelPart
     {
         internal cStory(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("stories", ref NumberNames, ref MyName);
-        public int GetElevation(string Name, ref double Elevation) => 1;
+        public int GetElevation(string Name, ref double Elevation)
+        {
+            var o = M.Find("stories", Name);
+            if (o == null) return 1;
+            Elevation = SapModel.Num(o, "elevation");
+            return 0;
+        }
         public int GetHeight(string Name, ref double Height)
         {
             var o = M.Find("stories", Name);
@@ -372,9 +384,44 @@ namespace CSiAPIv1
     public class cDatabaseTables : ModelPart
     {
         internal cDatabaseTables(SapModel m) : base(m) { }
-        public int GetAllTables(ref int NumberTables, ref string[] TableKey, ref string[] TableName, ref int[] ImportType, ref bool[] IsEmpty) => 1;
-        public int GetAllFieldsInTable(string TableKey, ref int TableVersion, ref int NumberFields, ref string[] FieldKey, ref string[] FieldName, ref string[] Description, ref string[] UnitsString, ref bool[] IsImportable) => 1;
-        public int GetTableForDisplayArray(string TableKey, ref string[] FieldKeyList, string GroupName, ref int TableVersion, ref string[] FieldsKeysIncluded, ref int NumberRecords, ref string[] TableData) => 1;
+        // A table of the file: { "name", "fields": [keys], "units": { key: unit }, "rows": [[cells]] }.
+        public int GetAllTables(ref int NumberTables, ref string[] TableKey, ref string[] TableName, ref int[] ImportType, ref bool[] IsEmpty)
+        {
+            var tables = M.List("tables");
+            NumberTables = tables.Length;
+            TableKey = TableName = tables.Select(t => (string)t["name"]).ToArray();
+            ImportType = new int[tables.Length];
+            IsEmpty = tables.Select(t => ((JsonArray)t["rows"]).Count == 0).ToArray();
+            return 0;
+        }
+
+        public int GetAllFieldsInTable(string TableKey, ref int TableVersion, ref int NumberFields, ref string[] FieldKey, ref string[] FieldName, ref string[] Description, ref string[] UnitsString, ref bool[] IsImportable)
+        {
+            var t = M.Find("tables", TableKey);
+            if (t == null) return 1;
+            FieldKey = FieldName = Description = Fields(t);
+            NumberFields = FieldKey.Length;
+            UnitsString = FieldKey.Select(f => (string)t["units"]?[f] ?? "").ToArray();
+            IsImportable = new bool[NumberFields];
+            return 0;
+        }
+
+        public int GetTableForDisplayArray(string TableKey, ref string[] FieldKeyList, string GroupName, ref int TableVersion, ref string[] FieldsKeysIncluded, ref int NumberRecords, ref string[] TableData)
+        {
+            // Every object is in the group "All" (or no group); the fields asked for, else all of them.
+            var t = M.Find("tables", TableKey);
+            if (t == null || GroupName != "All" && GroupName != "") return 1;
+            var all = Fields(t);
+            var wanted = FieldKeyList != null && FieldKeyList.Length > 0 ? all.Where(FieldKeyList.Contains).ToArray() : all;
+            var at = wanted.Select(f => System.Array.IndexOf(all, f)).ToArray();
+            var rows = ((JsonArray)t["rows"]).OfType<JsonArray>().ToArray();
+            FieldsKeysIncluded = wanted;
+            NumberRecords = rows.Length;
+            TableData = rows.SelectMany(r => at.Select(i => (string)r[i])).ToArray();
+            return 0;
+        }
+
+        private static string[] Fields(JsonObject t) => ((JsonArray)t["fields"]).Select(f => (string)f).ToArray();
         public int GetTableForEditingArray(string TableKey, string GroupName, ref int TableVersion, ref string[] FieldsKeysIncluded, ref int NumberRecords, ref string[] TableData) => 1;
         public int SetTableForEditingArray(string TableKey, ref int TableVersion, ref string[] FieldsKeysIncluded, int NumberRecords, ref string[] TableData) => 1;
         public int ApplyEditedTables(bool FillImportLog, ref int NumFatalErrors, ref int NumErrorMsgs, ref int NumWarnMsgs, ref int NumInfoMsgs, ref string ImportLog) => 1;
