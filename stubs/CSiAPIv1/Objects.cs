@@ -126,7 +126,15 @@ namespace CSiAPIv1
         }
         public int GetMaterial(string Name, ref string MatProp) => cFrameObj.Text(M.Find("frameSections", Name), "material", "", ref MatProp);
         public int GetTypeOAPI(string Name, ref eFramePropType PropType) => 1;
-        public int GetRebarBeam(string Name, ref string MatPropLong, ref string MatPropConfine, ref double CoverTop, ref double CoverBot, ref double TopLeftArea, ref double TopRightArea, ref double BotLeftArea, ref double BotRightArea) => 1;
+        public int GetRebarBeam(string Name, ref string MatPropLong, ref string MatPropConfine, ref double CoverTop, ref double CoverBot, ref double TopLeftArea, ref double TopRightArea, ref double BotLeftArea, ref double BotRightArea)
+        {
+            // A beam's rebar: a "rebar" object on its section with covers and corner areas.
+            if (!(M.Find("frameSections", Name)?["rebar"] is JsonObject r)) return 1;
+            MatPropLong = (string)r["material"] ?? ""; MatPropConfine = (string)r["confineMaterial"] ?? MatPropLong;
+            CoverTop = SapModel.Num(r, "coverTop"); CoverBot = SapModel.Num(r, "coverBot");
+            TopLeftArea = TopRightArea = SapModel.Num(r, "topArea"); BotLeftArea = BotRightArea = SapModel.Num(r, "botArea");
+            return 0;
+        }
         public int GetRebarColumn(string Name, ref string MatPropLong, ref string MatPropConfine, ref int Pattern, ref int ConfineType, ref double Cover, ref int NumberCBars, ref int NumberR3Bars, ref int NumberR2Bars, ref string RebarSize, ref string TieSize, ref double TieSpacingLongit, ref int Number2DirTieBars, ref int Number3DirTieBars, ref bool ToBeDesigned)
         {
             // A column's rebar: a "rebar" object on its section.
@@ -437,6 +445,21 @@ namespace CSiAPIv1
         internal cDesignConcrete(SapModel m) : base(m) { }
         /// <summary>The combos marked "concreteStrength" in the file.</summary>
         public int GetComboStrength(ref int NumberItems, ref string[] MyName) => M.Names("combos", ref NumberItems, ref MyName, o => (bool?)o["concreteStrength"] == true);
+
+        /// <summary>A beam's design stations: the file's "beamDesign" rows of that frame; 1 when it has none.</summary>
+        public int GetSummaryResultsBeam(string Name, ref int NumberItems, ref string[] FrameName, ref double[] Location, ref string[] TopCombo, ref double[] TopArea, ref string[] BotCombo, ref double[] BotArea, ref string[] VMajorCombo, ref double[] VMajorArea, ref string[] TLCombo, ref double[] TLArea, ref string[] TTCombo, ref double[] TTArea, ref string[] ErrorSummary, ref string[] WarningSummary, eItemType ItemType = eItemType.Objects)
+        {
+            var rows = M.List("beamDesign").Where(o => (string)o["frame"] == Name).ToArray();
+            if (rows.Length == 0) return 1;
+            string[] Texts(string key) => rows.Select(o => (string)o[key] ?? "").ToArray();
+            double[] Nums(string key) => rows.Select(o => SapModel.Num(o, key)).ToArray();
+            NumberItems = rows.Length;
+            FrameName = Texts("frame"); Location = Nums("location");
+            TopCombo = Texts("topCombo"); TopArea = Nums("topArea"); BotCombo = Texts("botCombo"); BotArea = Nums("botArea");
+            VMajorCombo = Texts("vCombo"); VMajorArea = Nums("vArea"); TLCombo = Texts("tlCombo"); TLArea = Nums("tlArea");
+            TTCombo = Texts("ttCombo"); TTArea = Nums("ttArea"); ErrorSummary = Texts("error"); WarningSummary = Texts("warning");
+            return 0;
+        }
     }
 
     public class cSelect : ModelPart
