@@ -17,6 +17,9 @@ namespace CSiAPIv1
         /// <summary>The cases and combos selected for output (Results.Setup); results give only these.</summary>
         internal readonly System.Collections.Generic.HashSet<string> Output = new System.Collections.Generic.HashSet<string>();
 
+        /// <summary>The cases and combos selected for display (DatabaseTables); result tables give only these.</summary>
+        internal string[] DisplayCases = new string[0], DisplayCombos = new string[0];
+
         private SapModel(string path, JsonObject root)
         {
             Path = path;

@@ -422,7 +422,10 @@ namespace CSiAPIv1
             var all = Fields(t);
             var wanted = FieldKeyList != null && FieldKeyList.Length > 0 ? all.Where(FieldKeyList.Contains).ToArray() : all;
             var at = wanted.Select(f => System.Array.IndexOf(all, f)).ToArray();
-            var rows = ((JsonArray)t["rows"]).OfType<JsonArray>().ToArray();
+            // A results table (one with an OutputCase field) gives the rows of the cases and combos selected for display.
+            int caseAt = System.Array.IndexOf(all, "OutputCase");
+            var rows = ((JsonArray)t["rows"]).OfType<JsonArray>()
+                .Where(r => caseAt < 0 || M.DisplayCases.Concat(M.DisplayCombos).Contains((string)r[caseAt])).ToArray();
             FieldsKeysIncluded = wanted;
             NumberRecords = rows.Length;
             TableData = rows.SelectMany(r => at.Select(i => (string)r[i])).ToArray();
@@ -434,10 +437,31 @@ namespace CSiAPIv1
         public int SetTableForEditingArray(string TableKey, ref int TableVersion, ref string[] FieldsKeysIncluded, int NumberRecords, ref string[] TableData) => 1;
         public int ApplyEditedTables(bool FillImportLog, ref int NumFatalErrors, ref int NumErrorMsgs, ref int NumWarnMsgs, ref int NumInfoMsgs, ref string ImportLog) => 1;
         public int CancelTableEditing() => 0;
-        public int GetLoadCasesSelectedForDisplay(ref int NumberSelectedLoadCases, ref string[] LoadCaseList) => 1;
-        public int SetLoadCasesSelectedForDisplay(ref string[] LoadCaseList) => 1;
-        public int GetLoadCombinationsSelectedForDisplay(ref int NumberSelectedLoadCombinations, ref string[] LoadCombinationList) => 1;
-        public int SetLoadCombinationsSelectedForDisplay(ref string[] LoadCombinationList) => 1;
+        public int GetLoadCasesSelectedForDisplay(ref int NumberSelectedLoadCases, ref string[] LoadCaseList)
+        {
+            LoadCaseList = M.DisplayCases.ToArray();
+            NumberSelectedLoadCases = LoadCaseList.Length;
+            return 0;
+        }
+
+        public int SetLoadCasesSelectedForDisplay(ref string[] LoadCaseList)
+        {
+            M.DisplayCases = LoadCaseList.Where(n => M.Find("loadCases", n) != null).ToArray();
+            return 0;
+        }
+
+        public int GetLoadCombinationsSelectedForDisplay(ref int NumberSelectedLoadCombinations, ref string[] LoadCombinationList)
+        {
+            LoadCombinationList = M.DisplayCombos.ToArray();
+            NumberSelectedLoadCombinations = LoadCombinationList.Length;
+            return 0;
+        }
+
+        public int SetLoadCombinationsSelectedForDisplay(ref string[] LoadCombinationList)
+        {
+            M.DisplayCombos = LoadCombinationList.Where(n => M.Find("combos", n) != null).ToArray();
+            return 0;
+        }
     }
 
     public class cDesignConcrete : ModelPart
