@@ -12,7 +12,7 @@ public class ModelReadTests
     {
         using var bridge = new Bridge();
         Assert.Equal("[\"C1\",\"S1\"]", bridge.Get("api/combos").Body);
-        Assert.Equal("[\"DEAD\",\"LIVE\"]", bridge.Get("api/load-cases").Body);
+        Assert.Equal("[\"DEAD\",\"LIVE\",\"RS\"]", bridge.Get("api/load-cases").Body);
         // The first joint in the selection, skipping the frame selected before it.
         Assert.Contains("\"label\":\"7\"", bridge.Get("api/selected-joint").Body);
     }

@@ -27,7 +27,14 @@ namespace CSiAPIv1
             Value = (o["restraint"] as JsonArray)?.Select(r => (bool)r).ToArray() ?? new bool[6];
             return 0;
         }
-        public int GetDiaphragm(string Name, ref eDiaphragmOption DiaphragmOption, ref string DiaphragmName) => 1;
+        public int GetDiaphragm(string Name, ref eDiaphragmOption DiaphragmOption, ref string DiaphragmName)
+        {
+            var o = M.Find("points", Name);
+            if (o == null) return 1;
+            DiaphragmName = (string)o["diaphragm"] ?? "";
+            DiaphragmOption = DiaphragmName.Length > 0 ? eDiaphragmOption.DefinedDiaphragm : eDiaphragmOption.FromShellObject;
+            return 0;
+        }
     }
 
     public class cFrameObj : ModelPart
@@ -84,7 +91,7 @@ namespace CSiAPIv1
             NumberPoints = Point.Length;
             return 0;
         }
-        public int GetDiaphragm(string Name, ref string DiaphragmName) => 1;
+        public int GetDiaphragm(string Name, ref string DiaphragmName) => cFrameObj.Text(M.Find("areas", Name), "diaphragm", "None", ref DiaphragmName);
     }
 
     public class cPropFrame : ModelPart
@@ -290,16 +297,52 @@ namespace CSiAPIv1
     {
         internal cLoadCases(SapModel m) : base(m) { ResponseSpectrum = new cCaseResponseSpectrum(m); }
         public cCaseResponseSpectrum ResponseSpectrum { get; }
-        public int GetNameList(ref int NumberNames, ref string[] MyName, eLoadCaseType CaseType = 0) => M.Names("loadCases", ref NumberNames, ref MyName);
+        /// <summary>The cases of that type ("type" in the file), or all of them for the default 0.</summary>
+        public int GetNameList(ref int NumberNames, ref string[] MyName, eLoadCaseType CaseType = 0)
+            => M.Names("loadCases", ref NumberNames, ref MyName, o => CaseType == 0 || (string)o["type"] == CaseType.ToString());
     }
 
     public class cCaseResponseSpectrum : ModelPart
     {
         internal cCaseResponseSpectrum(SapModel m) : base(m) { }
-        public int GetLoads(string Name, ref int NumberLoads, ref string[] LoadName, ref string[] Func, ref double[] SF, ref string[] CSys, ref double[] Ang) => 1;
-        public int GetEccentricity(string Name, ref double Eccen) => 1;
-        public int SetEccentricity(string Name, double Eccen) => 1;
-        public int GetDiaphragmEccentricityOverride(string Name, ref int Num, ref string[] Diaph, ref double[] Eccen) => 1;
+        // A response spectrum case: "loads" ({ "dir", "func", "sf", "ang" }), "eccentricity", "overrides".
+        public int GetLoads(string Name, ref int NumberLoads, ref string[] LoadName, ref string[] Func, ref double[] SF, ref string[] CSys, ref double[] Ang)
+        {
+            var o = Case(Name);
+            if (o == null) return 1;
+            var loads = (o["loads"] as JsonArray)?.OfType<JsonObject>().ToArray() ?? new JsonObject[0];
+            NumberLoads = loads.Length;
+            LoadName = loads.Select(l => (string)l["dir"]).ToArray();
+            Func = loads.Select(l => (string)l["func"] ?? "").ToArray();
+            SF = loads.Select(l => (double?)l["sf"] ?? 1).ToArray();
+            CSys = loads.Select(l => "Global").ToArray();
+            Ang = loads.Select(l => SapModel.Num(l, "ang")).ToArray();
+            return 0;
+        }
+
+        public int GetEccentricity(string Name, ref double Eccen)
+        {
+            var o = Case(Name);
+            if (o == null) return 1;
+            Eccen = SapModel.Num(o, "eccentricity");
+            return 0;
+        }
+
+        public int SetEccentricity(string Name, double Eccen)
+        {
+            var o = Case(Name);
+            if (o == null) return 1;
+            o["eccentricity"] = Eccen;
+            return 0;
+        }
+
+        public int GetDiaphragmEccentricityOverride(string Name, ref int Num, ref string[] Diaph, ref double[] Eccen) => Overrides.Of(Case(Name), ref Num, ref Diaph, ref Eccen);
+
+        private JsonObject Case(string name)
+        {
+            var o = M.Find("loadCases", name);
+            return (string)o?["type"] == "ResponseSpectrum" ? o : null;
+        }
     }
 
     public class cLoadPatterns : ModelPart
@@ -307,14 +350,53 @@ namespace CSiAPIv1
         internal cLoadPatterns(SapModel m) : base(m) { AutoSeismic = new cAutoSeismic(m); }
         public cAutoSeismic AutoSeismic { get; }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("loadPatterns", ref NumberNames, ref MyName);
-        public int GetLoadType(string Name, ref eLoadPatternType MyType) => 1;
-        public int GetAutoSeismicCode(string Name, ref string CodeName) => 1;
+        public int GetLoadType(string Name, ref eLoadPatternType MyType)
+        {
+            var o = M.Find("loadPatterns", Name);
+            if (o == null) return 1;
+            MyType = (eLoadPatternType)System.Enum.Parse(typeof(eLoadPatternType), (string)o["type"] ?? "Dead");
+            return 0;
+        }
+
+        public int GetAutoSeismicCode(string Name, ref string CodeName) => cFrameObj.Text(M.Find("loadPatterns", Name), "code", "", ref CodeName);
     }
 
     public class cAutoSeismic : ModelPart
     {
         internal cAutoSeismic(SapModel m) : base(m) { }
-        public int GetDiaphragmEccentricityOverride(string Name, ref int Num, ref string[] Diaph, ref double[] Eccen) => 1;
+        public int GetDiaphragmEccentricityOverride(string Name, ref int Num, ref string[] Diaph, ref double[] Eccen) => Overrides.Of(M.Find("loadPatterns", Name), ref Num, ref Diaph, ref Eccen);
+
+        // One code's auto seismic settings of a pattern ("seismic": { "dirFlag", "eccentricity", "r", "cd", "i" }).
+        public int GetASCE716(string Name, ref int DirFlag, ref double Eccen, ref double R, ref double Cd, ref double I)
+        {
+            if (!(M.Find("loadPatterns", Name)?["seismic"] is JsonObject o)) return 1;
+            DirFlag = (int?)o["dirFlag"] ?? 1; Eccen = SapModel.Num(o, "eccentricity");
+            R = SapModel.Num(o, "r"); Cd = SapModel.Num(o, "cd"); I = SapModel.Num(o, "i");
+            return 0;
+        }
+
+        public int SetASCE716(string Name, int DirFlag, double Eccen, double R, double Cd, double I)
+        {
+            var p = M.Find("loadPatterns", Name);
+            if (p == null) return 1;
+            p["code"] = "ASCE 7-16";
+            p["seismic"] = new JsonObject { ["dirFlag"] = DirFlag, ["eccentricity"] = Eccen, ["r"] = R, ["cd"] = Cd, ["i"] = I };
+            return 0;
+        }
+    }
+
+    internal static class Overrides
+    {
+        /// <summary>A load's diaphragm eccentricity overrides ({ "diaphragm", "eccentricity" }); 1 when there is no such load.</summary>
+        internal static int Of(JsonObject o, ref int n, ref string[] diaphragms, ref double[] eccentricities)
+        {
+            if (o == null) return 1;
+            var rows = (o["overrides"] as JsonArray)?.OfType<JsonObject>().ToArray() ?? new JsonObject[0];
+            n = rows.Length;
+            diaphragms = rows.Select(r => (string)r["diaphragm"]).ToArray();
+            eccentricities = rows.Select(r => SapModel.Num(r, "eccentricity")).ToArray();
+            return 0;
+        }
     }
 
     public class cCombo : ModelPart
@@ -433,10 +515,47 @@ namespace CSiAPIv1
         }
 
         private static string[] Fields(JsonObject t) => ((JsonArray)t["fields"]).Select(f => (string)f).ToArray();
-        public int GetTableForEditingArray(string TableKey, string GroupName, ref int TableVersion, ref string[] FieldsKeysIncluded, ref int NumberRecords, ref string[] TableData) => 1;
-        public int SetTableForEditingArray(string TableKey, ref int TableVersion, ref string[] FieldsKeysIncluded, int NumberRecords, ref string[] TableData) => 1;
-        public int ApplyEditedTables(bool FillImportLog, ref int NumFatalErrors, ref int NumErrorMsgs, ref int NumWarnMsgs, ref int NumInfoMsgs, ref string ImportLog) => 1;
-        public int CancelTableEditing() => 0;
+        public int GetTableForEditingArray(string TableKey, string GroupName, ref int TableVersion, ref string[] FieldsKeysIncluded, ref int NumberRecords, ref string[] TableData)
+        {
+            var t = M.Find("tables", TableKey);
+            if (t == null) return 1;
+            var rows = ((JsonArray)t["rows"]).OfType<JsonArray>().ToArray();
+            FieldsKeysIncluded = Fields(t);
+            NumberRecords = rows.Length;
+            TableData = rows.SelectMany(r => r.Select(c => (string)c)).ToArray();
+            return 0;
+        }
+
+        /// <summary>Tables staged for ApplyEditedTables: key, fields and flat rows.</summary>
+        private readonly System.Collections.Generic.List<(string Key, string[] Fields, string[] Data)> _edited = new System.Collections.Generic.List<(string, string[], string[])>();
+
+        public int SetTableForEditingArray(string TableKey, ref int TableVersion, ref string[] FieldsKeysIncluded, int NumberRecords, ref string[] TableData)
+        {
+            var t = M.Find("tables", TableKey);
+            if (t == null || FieldsKeysIncluded.Length == 0 || TableData.Length != NumberRecords * FieldsKeysIncluded.Length
+                || FieldsKeysIncluded.Except(Fields(t)).Any()) return 1;
+            _edited.Add((TableKey, FieldsKeysIncluded, TableData));
+            return 0;
+        }
+
+        public int ApplyEditedTables(bool FillImportLog, ref int NumFatalErrors, ref int NumErrorMsgs, ref int NumWarnMsgs, ref int NumInfoMsgs, ref string ImportLog)
+        {
+            // Each staged table replaces the rows of its table; fields not sent are left blank.
+            foreach (var (key, fields, data) in _edited)
+            {
+                var t = M.Find("tables", key);
+                var all = Fields(t);
+                var rows = new JsonArray();
+                for (int r = 0; r * fields.Length < data.Length; r++)
+                    rows.Add(new JsonArray(all.Select(f => (JsonNode)(System.Array.IndexOf(fields, f) is int i && i >= 0 ? data[r * fields.Length + i] : "")).ToArray()));
+                t["rows"] = rows;
+            }
+            ImportLog = $"{_edited.Count} table(s) applied.";
+            _edited.Clear();
+            return 0;
+        }
+
+        public int CancelTableEditing() { _edited.Clear(); return 0; }
         public int GetLoadCasesSelectedForDisplay(ref int NumberSelectedLoadCases, ref string[] LoadCaseList)
         {
             LoadCaseList = M.DisplayCases.ToArray();
@@ -507,7 +626,13 @@ namespace CSiAPIv1
     public class cDiaphragm : ModelPart
     {
         internal cDiaphragm(SapModel m) : base(m) { }
-        public int GetDiaphragm(string Name, ref bool SemiRigid) => 1;
+        public int GetDiaphragm(string Name, ref bool SemiRigid)
+        {
+            var o = M.Find("diaphragms", Name);
+            if (o == null) return 1;
+            SemiRigid = (bool?)o["semiRigid"] ?? false;
+            return 0;
+        }
     }
 
     internal static class Labels
