@@ -167,7 +167,7 @@ public class frmBridge : Form
 
         lblUrl.Text = "";
         lblUrl.Location = new Point(12, 80);
-        lblUrl.Size = new Size(612, 23);
+        lblUrl.Size = new Size(496, 23);
         lblUrl.ForeColor = Color.DarkGreen;
         lblUrl.Font = new Font("Consolas", 9.5F);
         btnCopyUrl.Text = "Copy URL";
