@@ -18,9 +18,20 @@ public class ColumnDesignTests
         Assert.Contains("\"uniqueName\":\"F4\",\"section\":\"O\",\"shape\":\"circle\",\"t3\":null,\"t2\":null,\"pieces\":null,\"diameter\":19.685", body);
         Assert.Contains("\"as\":null,\"ratio\":null,\"x\":393.7", body);
         // F3 has no row in the table; the steel column F5 and the beam F2 aren't concrete columns.
-        Assert.Contains("No design results from ETABS for 1 column(s): C3 at L1 (R)", body);
+        Assert.Contains("No design results from ETABS for 4 column(s): C7 at L1 (SD1), C8 at L1 (SD2), C9 at L1 (X), C3 at L1 (R)", body);
         Assert.DoesNotContain("\"uniqueName\":\"F5\"", body);
         Assert.DoesNotContain("\"uniqueName\":\"F2\"", body);
+    }
+
+    [Fact]
+    public void SectionDesignerRectanglesArePiecesAndALoneCircleIsACircle()
+    {
+        using var bridge = new Bridge();
+        var body = bridge.Get("api/column-design").Body;
+        Assert.Contains("\"section\":\"SD1\",\"shape\":\"sd\",\"t3\":null,\"t2\":null,\"pieces\":[[[0,0],[7.87", body);
+        Assert.Contains("[23.622,0],[23.622,7.87", body);
+        Assert.Contains("\"section\":\"SD2\",\"shape\":\"circle\",\"t3\":null,\"t2\":null,\"pieces\":null,\"diameter\":17.7165", body);
+        Assert.Contains("The shape of section X couldn\\u0027t be read: PropFrame.GetSDSection gave nothing for it", body);
     }
 
     [Fact]

@@ -132,7 +132,28 @@ namespace CSiAPIv1
             return o;
         }
         public int GetMaterial(string Name, ref string MatProp) => cFrameObj.Text(M.Find("frameSections", Name), "material", "", ref MatProp);
-        public int GetTypeOAPI(string Name, ref eFramePropType PropType) => 1;
+        public int GetTypeOAPI(string Name, ref eFramePropType PropType)
+        {
+            var shape = (string)M.Find("frameSections", Name)?["shape"];
+            if (shape == null) return 1;
+            PropType = shape == "rectangle" ? eFramePropType.Rectangular : shape == "sd" ? eFramePropType.General
+                : (eFramePropType)System.Enum.Parse(typeof(eFramePropType), shape, true);
+            return 0;
+        }
+
+        /// <summary>A Section Designer section ("shape": "sd"): its material and the shapes in it.</summary>
+        public int GetSDSection(string Name, ref string MatProp, ref int NumberItems, ref string[] ShapeName, ref int[] MyType, ref int DesignType, ref int Color, ref string Notes, ref string GUID)
+        {
+            var shapes = cPropFrameSDShape.Shapes(M, Name);
+            if (shapes == null) return 1;
+            MatProp = (string)M.Find("frameSections", Name)["material"] ?? "";
+            NumberItems = shapes.Length;
+            ShapeName = shapes.Select(o => (string)o["name"]).ToArray();
+            MyType = shapes.Select(o => (int)o["type"]).ToArray();
+            return 0;
+        }
+
+        public cPropFrameSDShape SDShape => new cPropFrameSDShape(M);
         public int GetRebarBeam(string Name, ref string MatPropLong, ref string MatPropConfine, ref double CoverTop, ref double CoverBot, ref double TopLeftArea, ref double TopRightArea, ref double BotLeftArea, ref double BotRightArea)
         {
             // A beam's rebar: a "rebar" object on its section with covers and corner areas.
@@ -151,6 +172,38 @@ namespace CSiAPIv1
             NumberCBars = (int?)r["cornerBars"] ?? 4; NumberR3Bars = (int?)r["r3Bars"] ?? 0; NumberR2Bars = (int?)r["r2Bars"] ?? 0;
             RebarSize = (string)r["size"] ?? ""; TieSize = (string)r["tieSize"] ?? ""; TieSpacingLongit = SapModel.Num(r, "tieSpacing");
             Number2DirTieBars = (int?)r["ties2"] ?? 0; Number3DirTieBars = (int?)r["ties3"] ?? 0; ToBeDesigned = (bool?)r["toBeDesigned"] ?? false;
+            return 0;
+        }
+    }
+
+    /// <summary>The shapes of a Section Designer section: 101 a solid rectangle, 102 a solid circle.</summary>
+    public class cPropFrameSDShape : ModelPart
+    {
+        internal cPropFrameSDShape(SapModel m) : base(m) { }
+
+        internal static JsonObject[] Shapes(SapModel m, string section)
+        {
+            var o = m.Find("frameSections", section);
+            return (string)o?["shape"] == "sd" ? ((JsonArray)o["shapes"]).OfType<JsonObject>().ToArray() : null;
+        }
+
+        private JsonObject Shape(string section, string shape, int type)
+            => Shapes(M, section)?.FirstOrDefault(o => (string)o["name"] == shape && (int)o["type"] == type);
+
+        public int GetSolidRect(string Name, string ShapeName, ref string MatProp, ref string SSOverwrite, ref double XCenter, ref double YCenter, ref double H, ref double W, ref double Rotation, ref int Color)
+        {
+            var o = Shape(Name, ShapeName, 101);
+            if (o == null) return 1;
+            XCenter = SapModel.Num(o, "x"); YCenter = SapModel.Num(o, "y");
+            H = SapModel.Num(o, "h"); W = SapModel.Num(o, "w"); Rotation = SapModel.Num(o, "rotation");
+            return 0;
+        }
+
+        public int GetSolidCircle(string Name, string ShapeName, ref string MatProp, ref string SSOverwrite, ref double XCenter, ref double YCenter, ref double Diameter, ref int Color)
+        {
+            var o = Shape(Name, ShapeName, 102);
+            if (o == null) return 1;
+            XCenter = SapModel.Num(o, "x"); YCenter = SapModel.Num(o, "y"); Diameter = SapModel.Num(o, "diameter");
             return 0;
         }
     }
