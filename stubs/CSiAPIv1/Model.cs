@@ -86,6 +86,22 @@ namespace CSiAPIv1
         /// <summary>A number of an object, 0 where the file lacks it.</summary>
         internal static double Num(JsonObject o, string key) => (double?)o[key] ?? 0;
 
+        /// <summary>A number member of an object, 0 where the file lacks it; 1 when there is no such object.</summary>
+        internal static int Number(JsonObject o, string key, ref double value)
+        {
+            if (o == null) return 1;
+            value = Num(o, key);
+            return 0;
+        }
+
+        /// <summary>A text member of an object, or the default where the file lacks it; 1 when there is no such object.</summary>
+        internal static int Text(JsonObject o, string key, string absent, ref string value)
+        {
+            if (o == null) return 1;
+            value = (string)o[key] ?? absent;
+            return 0;
+        }
+
         /// <summary>The names of one kind, as a name list call gives them; 0 also for none.</summary>
         internal int Names(string kind, ref int n, ref string[] names, System.Func<JsonObject, bool> where = null)
         {

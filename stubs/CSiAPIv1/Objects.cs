@@ -42,34 +42,20 @@ namespace CSiAPIv1
         internal cFrameObj(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("frames", ref NumberNames, ref MyName);
         public int GetLabelFromName(string Name, ref string Label, ref string Story) => Labels.Of(M.Find("frames", Name), ref Label, ref Story);
-        public int GetPier(string Name, ref string PierName) => Text(M.Find("frames", Name), "pier", "None", ref PierName);
+        public int GetPier(string Name, ref string PierName) => SapModel.Text(M.Find("frames", Name), "pier", "None", ref PierName);
         public int GetPoints(string Name, ref string Point1, ref string Point2)
         {
             if (!(M.Find("frames", Name)?["points"] is JsonArray p)) return 1;
             Point1 = (string)p[0]; Point2 = (string)p[1];
             return 0;
         }
-        public int GetSection(string Name, ref string PropName, ref string SAuto) => Text(M.Find("frames", Name), "section", "", ref PropName);
-        public int GetLocalAxes(string Name, ref double Ang, ref bool Advanced)
-        {
-            var o = M.Find("frames", Name);
-            if (o == null) return 1;
-            Ang = SapModel.Num(o, "angle");
-            return 0;
-        }
+        public int GetSection(string Name, ref string PropName, ref string SAuto) => SapModel.Text(M.Find("frames", Name), "section", "", ref PropName);
+        public int GetLocalAxes(string Name, ref double Ang, ref bool Advanced) => SapModel.Number(M.Find("frames", Name), "angle", ref Ang);
         public int GetDesignOrientation(string Name, ref eFrameDesignOrientation DesignOrientation)
         {
             var o = M.Find("frames", Name);
             if (o == null) return 1;
             DesignOrientation = (eFrameDesignOrientation)System.Enum.Parse(typeof(eFrameDesignOrientation), (string)o["orientation"] ?? "Other");
-            return 0;
-        }
-
-        /// <summary>A text member of an object, or the default where the file lacks it; 1 when there is no such object.</summary>
-        internal static int Text(JsonObject o, string key, string absent, ref string value)
-        {
-            if (o == null) return 1;
-            value = (string)o[key] ?? absent;
             return 0;
         }
     }
@@ -80,8 +66,8 @@ namespace CSiAPIv1
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("areas", ref NumberNames, ref MyName);
         public int GetNameListOnStory(string StoryName, ref int NumberNames, ref string[] MyName) => M.Names("areas", ref NumberNames, ref MyName, o => (string)o["story"] == StoryName);
         public int GetLabelFromName(string Name, ref string Label, ref string Story) => Labels.Of(M.Find("areas", Name), ref Label, ref Story);
-        public int GetPier(string Name, ref string PierName) => cFrameObj.Text(M.Find("areas", Name), "pier", "None", ref PierName);
-        public int GetProperty(string Name, ref string PropName) => cFrameObj.Text(M.Find("areas", Name), "property", "", ref PropName);
+        public int GetPier(string Name, ref string PierName) => SapModel.Text(M.Find("areas", Name), "pier", "None", ref PierName);
+        public int GetProperty(string Name, ref string PropName) => SapModel.Text(M.Find("areas", Name), "property", "", ref PropName);
 
         public int GetPoints(string Name, ref int NumberPoints, ref string[] Point)
         {
@@ -91,12 +77,12 @@ namespace CSiAPIv1
             NumberPoints = Point.Length;
             return 0;
         }
-        public int GetDiaphragm(string Name, ref string DiaphragmName) => cFrameObj.Text(M.Find("areas", Name), "diaphragm", "None", ref DiaphragmName);
+        public int GetDiaphragm(string Name, ref string DiaphragmName) => SapModel.Text(M.Find("areas", Name), "diaphragm", "None", ref DiaphragmName);
     }
 
     public class cPropFrame : ModelPart
     {
-        internal cPropFrame(SapModel m) : base(m) { }
+        internal cPropFrame(SapModel m) : base(m) { SDShape = new cPropFrameSDShape(m); }
         public int GetNameList(ref int NumberNames, ref string[] MyName, eFramePropType PropType = 0) => M.Names("frameSections", ref NumberNames, ref MyName);
         public int GetRectangle(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref int Color, ref string Notes, ref string GUID)
         {
@@ -131,7 +117,7 @@ namespace CSiAPIv1
             mat = (string)o["material"] ?? "";
             return o;
         }
-        public int GetMaterial(string Name, ref string MatProp) => cFrameObj.Text(M.Find("frameSections", Name), "material", "", ref MatProp);
+        public int GetMaterial(string Name, ref string MatProp) => SapModel.Text(M.Find("frameSections", Name), "material", "", ref MatProp);
         public int GetTypeOAPI(string Name, ref eFramePropType PropType)
         {
             var shape = (string)M.Find("frameSections", Name)?["shape"];
@@ -153,7 +139,7 @@ namespace CSiAPIv1
             return 0;
         }
 
-        public cPropFrameSDShape SDShape => new cPropFrameSDShape(M);
+        public cPropFrameSDShape SDShape { get; }
         public int GetRebarBeam(string Name, ref string MatPropLong, ref string MatPropConfine, ref double CoverTop, ref double CoverBot, ref double TopLeftArea, ref double TopRightArea, ref double BotLeftArea, ref double BotRightArea)
         {
             // A beam's rebar: a "rebar" object on its section with covers and corner areas.
@@ -270,20 +256,8 @@ namespace CSiAPIv1
     {
         internal cStory(SapModel m) : base(m) { }
         public int GetNameList(ref int NumberNames, ref string[] MyName) => M.Names("stories", ref NumberNames, ref MyName);
-        public int GetElevation(string Name, ref double Elevation)
-        {
-            var o = M.Find("stories", Name);
-            if (o == null) return 1;
-            Elevation = SapModel.Num(o, "elevation");
-            return 0;
-        }
-        public int GetHeight(string Name, ref double Height)
-        {
-            var o = M.Find("stories", Name);
-            if (o == null) return 1;
-            Height = SapModel.Num(o, "height");
-            return 0;
-        }
+        public int GetElevation(string Name, ref double Elevation) => SapModel.Number(M.Find("stories", Name), "elevation", ref Elevation);
+        public int GetHeight(string Name, ref double Height) => SapModel.Number(M.Find("stories", Name), "height", ref Height);
     }
 
     public class cPierLabel : ModelPart
@@ -373,13 +347,7 @@ namespace CSiAPIv1
             return 0;
         }
 
-        public int GetEccentricity(string Name, ref double Eccen)
-        {
-            var o = Case(Name);
-            if (o == null) return 1;
-            Eccen = SapModel.Num(o, "eccentricity");
-            return 0;
-        }
+        public int GetEccentricity(string Name, ref double Eccen) => SapModel.Number(Case(Name), "eccentricity", ref Eccen);
 
         public int SetEccentricity(string Name, double Eccen)
         {
@@ -411,7 +379,7 @@ namespace CSiAPIv1
             return 0;
         }
 
-        public int GetAutoSeismicCode(string Name, ref string CodeName) => cFrameObj.Text(M.Find("loadPatterns", Name), "code", "", ref CodeName);
+        public int GetAutoSeismicCode(string Name, ref string CodeName) => SapModel.Text(M.Find("loadPatterns", Name), "code", "", ref CodeName);
     }
 
     public class cAutoSeismic : ModelPart
