@@ -14,7 +14,7 @@ public class BeamDesignTests
         Assert.Contains("\"frames\":[{\"uniqueName\":\"F6\",\"label\":\"B6\"", body);
         Assert.Contains("1 column(s) among the frames left out", body);
         Assert.Contains("1 selected frame(s) with no concrete beam design results", body);
-        Assert.Contains("\"section\":\"RB\",\"shape\":\"rectangle\",\"framingType\":\"\",\"h\":19.685", body);
+        Assert.Contains("\"section\":\"RB\",\"shape\":\"rectangle\",\"framingType\":\"Sway Intermediate\",\"h\":19.685", body);
         Assert.Contains("\"stations\":[{\"location\":0,\"topArea\":1.24", body);
         Assert.Contains("\"coverTop\":1.9685", body);
         // Vg from DEAD at each end: 40 kN and 30 kN.
@@ -22,6 +22,16 @@ public class BeamDesignTests
         Assert.Contains("\"vgJ\":6.7442", body);
         Assert.Contains("\"columns\":[{\"uniqueName\":\"F1\"", body);
         Assert.Contains("\"columns\":[{\"uniqueName\":\"F4\"", body);
+    }
+
+    [Fact]
+    public void TheCodeSelectsItsFramingTypeOverwrite()
+    {
+        using var bridge = new Bridge();
+        var body = bridge.Get("api/beam-design?frames=F6").Body;
+        Assert.Contains("\"code\":\"ACI 318-14\"", body);
+        // Item 1 of the ACI 318-14 overwrites is 2.
+        Assert.Contains("\"framingType\":\"Sway Intermediate\"", body);
     }
 
     [Fact]

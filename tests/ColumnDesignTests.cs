@@ -17,10 +17,31 @@ public class ColumnDesignTests
         // A checked circular column: its diameter, no steel to design.
         Assert.Contains("\"uniqueName\":\"F4\",\"section\":\"O\",\"shape\":\"circle\",\"t3\":null,\"t2\":null,\"pieces\":null,\"diameter\":19.685", body);
         Assert.Contains("\"as\":null,\"ratio\":null,\"x\":393.7", body);
-        // F3 has no row in the table; the steel column F5 and the beam F2 aren't concrete columns.
-        Assert.Contains("No design results from ETABS for 4 column(s): C7 at L1 (SD1), C8 at L1 (SD2), C9 at L1 (X), C3 at L1 (R)", body);
+        // The steel column F5 and the beam F2 aren't concrete columns.
+        Assert.Contains("No design results from ETABS for 3 column(s): C7 at L1 (SD1), C8 at L1 (SD2), C9 at L1 (X) ", body);
         Assert.DoesNotContain("\"uniqueName\":\"F5\"", body);
         Assert.DoesNotContain("\"uniqueName\":\"F2\"", body);
+    }
+
+    [Fact]
+    public void DesignResultsGiveTheCodeTheGoverningStationAndTheWarnings()
+    {
+        using var bridge = new Bridge();
+        var body = bridge.Get("api/column-design").Body;
+        Assert.Contains("\"code\":\"ACI 318-14\"", body);
+        // F3's larger area (0.0025 m²) governs: its combo, the largest ratio; "No Message" is dropped.
+        Assert.Contains("\"as\":3.875", body);
+        Assert.Contains("\"ratio\":0.75,\"x\":null,\"y\":null,\"angle\":0,\"combo\":\"S1\",\"designed\":true,\"warnings\":\"Slender\"", body);
+        Assert.Contains("The steel of 2 column(s) is read from", body);
+    }
+
+    [Fact]
+    public void ConcreteLIsOneOutlinePiece()
+    {
+        using var bridge = new Bridge();
+        var body = bridge.Get("api/column-design").Body;
+        // A 0.5 m flange 0.2 m thick along the bottom, a 0.25 m web up the left side, 0.6 m deep.
+        Assert.Matches(@"""section"":""LC"",""shape"":""L"",""t3"":null,""t2"":null,""pieces"":\[\[\[0,0\],\[19.68\d*,0\],\[19.68\d*,7.87\d*\],\[9.84\d*,7.87\d*\],\[9.84\d*,23.622\],\[0,23.622\]\]\]", body);
     }
 
     [Fact]

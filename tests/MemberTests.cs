@@ -75,6 +75,14 @@ public class MemberTests
     }
 
     [Fact]
+    public void PiersDefaultToTheShearWallStrengthCombos()
+    {
+        using var bridge = new Bridge();
+        // C1 is a combination, but no shear-wall strength one.
+        Assert.Contains("\"combos\":[\"S1\"]", bridge.Get("api/piers").Body);
+    }
+
+    [Fact]
     public void PierModelHasSectionsPanelsAndForces()
     {
         using var bridge = new Bridge();

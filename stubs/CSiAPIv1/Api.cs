@@ -79,5 +79,6 @@ namespace CSiAPIv1
         cSelect SelectObj { get; }
         cView View { get; }
         cDiaphragm Diaphragm { get; }
+        cDesignShearWall DesignShearWall { get; }
     }
 }

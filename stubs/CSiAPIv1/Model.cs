@@ -30,7 +30,7 @@ namespace CSiAPIv1
             GridSys = new cGridSys(this); LoadCases = new cLoadCases(this); LoadPatterns = new cLoadPatterns(this);
             RespCombo = new cCombo(this); Results = new cAnalysisResults(this); DatabaseTables = new cDatabaseTables(this);
             DesignConcrete = new cDesignConcrete(this); SelectObj = new cSelect(this); View = new cView();
-            Diaphragm = new cDiaphragm(this);
+            Diaphragm = new cDiaphragm(this); DesignShearWall = new cDesignShearWall(this);
             _locked = (bool?)root["locked"] ?? false;
         }
 
@@ -74,6 +74,7 @@ namespace CSiAPIv1
         public cSelect SelectObj { get; }
         public cView View { get; }
         public cDiaphragm Diaphragm { get; }
+        public cDesignShearWall DesignShearWall { get; }
 
         /// <summary>The objects of one kind in the file ("points", "frames", ...), in file order.</summary>
         internal JsonObject[] List(string kind)

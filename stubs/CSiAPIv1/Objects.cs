@@ -109,6 +109,28 @@ namespace CSiAPIv1
             return 0;
         }
 
+        /// <summary>A concrete L ("shape": "concreteL"): depth, flange width and thickness, web thicknesses, mirroring.</summary>
+        public int GetConcreteL(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double TwC, ref double TwT, ref bool MirrorAbout2, ref bool MirrorAbout3, ref int Color, ref string Notes, ref string GUID)
+        {
+            var o = Shaped(Name, "concreteL", ref MatProp);
+            if (o == null) return 1;
+            T3 = SapModel.Num(o, "t3"); T2 = SapModel.Num(o, "t2"); Tf = SapModel.Num(o, "tf");
+            TwC = SapModel.Num(o, "twC"); TwT = SapModel.Num(o, "twT");
+            MirrorAbout2 = (bool?)o["mirror2"] ?? false; MirrorAbout3 = (bool?)o["mirror3"] ?? false;
+            return 0;
+        }
+
+        /// <summary>A concrete Tee ("shape": "concreteTee"): depth, flange width and thickness, web thicknesses, mirroring.</summary>
+        public int GetConcreteTee(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double TwF, ref double TwT, ref bool MirrorAbout3, ref int Color, ref string Notes, ref string GUID)
+        {
+            var o = Shaped(Name, "concreteTee", ref MatProp);
+            if (o == null) return 1;
+            T3 = SapModel.Num(o, "t3"); T2 = SapModel.Num(o, "t2"); Tf = SapModel.Num(o, "tf");
+            TwF = SapModel.Num(o, "twF"); TwT = SapModel.Num(o, "twT");
+            MirrorAbout3 = (bool?)o["mirror3"] ?? false;
+            return 0;
+        }
+
         /// <summary>The section of that name when it has that shape, with its material; else null.</summary>
         private JsonObject Shaped(string name, string shape, ref string mat)
         {
@@ -606,7 +628,38 @@ namespace CSiAPIv1
 
     public class cDesignConcrete : ModelPart
     {
-        internal cDesignConcrete(SapModel m) : base(m) { }
+        internal cDesignConcrete(SapModel m) : base(m) { ACI318_08_IBC2009 = ACI318_11 = ACI318_14 = ACI318_19 = new cDesignConcreteCode(m); }
+
+        /// <summary>The design code, "designCode" of the file; 1 when it names none.</summary>
+        public int GetCode(ref string CodeName)
+        {
+            CodeName = (string)M.Root["designCode"] ?? "";
+            return CodeName.Length == 0 ? 1 : 0;
+        }
+
+        /// <summary>Whether the design has been run: the file holds column or beam design results.</summary>
+        public bool GetResultsAvailable() => M.List("columnDesign").Length + M.List("beamDesign").Length > 0;
+
+        /// <summary>The overwrites of each ACI 318 edition's design.</summary>
+        public cDesignConcreteCode ACI318_08_IBC2009 { get; }
+        public cDesignConcreteCode ACI318_11 { get; }
+        public cDesignConcreteCode ACI318_14 { get; }
+        public cDesignConcreteCode ACI318_19 { get; }
+
+        /// <summary>A column's design stations: the file's "columnDesign" rows of that frame; 1 when it has none.</summary>
+        public int GetSummaryResultsColumn(string Name, ref int NumberItems, ref string[] FrameName, ref int[] MyOption, ref double[] Location, ref string[] PMMCombo, ref double[] PMMArea, ref double[] PMMRatio, ref string[] ErrorSummary, ref string[] WarningSummary, eItemType ItemType = eItemType.Objects)
+        {
+            // "option": 1 a check, 2 a design of the steel.
+            var rows = M.List("columnDesign").Where(o => (string)o["frame"] == Name).ToArray();
+            if (rows.Length == 0) return 1;
+            string[] Texts(string key) => rows.Select(o => (string)o[key] ?? "").ToArray();
+            double[] Nums(string key) => rows.Select(o => SapModel.Num(o, key)).ToArray();
+            NumberItems = rows.Length;
+            FrameName = Texts("frame"); MyOption = rows.Select(o => (int)SapModel.Num(o, "option")).ToArray(); Location = Nums("location");
+            PMMCombo = Texts("pmmCombo"); PMMArea = Nums("pmmArea"); PMMRatio = Nums("pmmRatio");
+            ErrorSummary = Texts("error"); WarningSummary = Texts("warning");
+            return 0;
+        }
         /// <summary>The combos marked "concreteStrength" in the file.</summary>
         public int GetComboStrength(ref int NumberItems, ref string[] MyName) => M.Names("combos", ref NumberItems, ref MyName, o => (bool?)o["concreteStrength"] == true);
 
@@ -624,6 +677,27 @@ namespace CSiAPIv1
             TTCombo = Texts("ttCombo"); TTArea = Nums("ttArea"); ErrorSummary = Texts("error"); WarningSummary = Texts("warning");
             return 0;
         }
+    }
+
+    /// <summary>One code's concrete frame design overwrites of a frame; item 1 is its framing type ("framingType" of the frame, 1 to 4).</summary>
+    public class cDesignConcreteCode : ModelPart
+    {
+        internal cDesignConcreteCode(SapModel m) : base(m) { }
+        public int GetOverwrite(string Name, int Item, ref double Value, ref bool ProgDeterminedValue)
+        {
+            var o = M.Find("frames", Name);
+            if (o == null || Item != 1) return 1;
+            ProgDeterminedValue = o["framingType"] == null;
+            Value = SapModel.Num(o, "framingType");
+            return 0;
+        }
+    }
+
+    public class cDesignShearWall : ModelPart
+    {
+        internal cDesignShearWall(SapModel m) : base(m) { }
+        /// <summary>The combos marked "shearWallStrength" in the file.</summary>
+        public int GetComboStrength(ref int NumberItems, ref string[] MyName) => M.Names("combos", ref NumberItems, ref MyName, o => (bool?)o["shearWallStrength"] == true);
     }
 
     public class cSelect : ModelPart
