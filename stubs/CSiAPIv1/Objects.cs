@@ -650,14 +650,12 @@ namespace CSiAPIv1
         public int GetSummaryResultsColumn(string Name, ref int NumberItems, ref string[] FrameName, ref int[] MyOption, ref double[] Location, ref string[] PMMCombo, ref double[] PMMArea, ref double[] PMMRatio, ref string[] ErrorSummary, ref string[] WarningSummary, eItemType ItemType = eItemType.Objects)
         {
             // "option": 1 a check, 2 a design of the steel.
-            var rows = M.List("columnDesign").Where(o => (string)o["frame"] == Name).ToArray();
+            var rows = DesignRows("columnDesign", Name);
             if (rows.Length == 0) return 1;
-            string[] Texts(string key) => rows.Select(o => (string)o[key] ?? "").ToArray();
-            double[] Nums(string key) => rows.Select(o => SapModel.Num(o, key)).ToArray();
             NumberItems = rows.Length;
-            FrameName = Texts("frame"); MyOption = rows.Select(o => (int)SapModel.Num(o, "option")).ToArray(); Location = Nums("location");
-            PMMCombo = Texts("pmmCombo"); PMMArea = Nums("pmmArea"); PMMRatio = Nums("pmmRatio");
-            ErrorSummary = Texts("error"); WarningSummary = Texts("warning");
+            FrameName = Texts(rows, "frame"); MyOption = rows.Select(o => (int)SapModel.Num(o, "option")).ToArray(); Location = Nums(rows, "location");
+            PMMCombo = Texts(rows, "pmmCombo"); PMMArea = Nums(rows, "pmmArea"); PMMRatio = Nums(rows, "pmmRatio");
+            ErrorSummary = Texts(rows, "error"); WarningSummary = Texts(rows, "warning");
             return 0;
         }
         /// <summary>The combos marked "concreteStrength" in the file.</summary>
@@ -666,17 +664,20 @@ namespace CSiAPIv1
         /// <summary>A beam's design stations: the file's "beamDesign" rows of that frame; 1 when it has none.</summary>
         public int GetSummaryResultsBeam(string Name, ref int NumberItems, ref string[] FrameName, ref double[] Location, ref string[] TopCombo, ref double[] TopArea, ref string[] BotCombo, ref double[] BotArea, ref string[] VMajorCombo, ref double[] VMajorArea, ref string[] TLCombo, ref double[] TLArea, ref string[] TTCombo, ref double[] TTArea, ref string[] ErrorSummary, ref string[] WarningSummary, eItemType ItemType = eItemType.Objects)
         {
-            var rows = M.List("beamDesign").Where(o => (string)o["frame"] == Name).ToArray();
+            var rows = DesignRows("beamDesign", Name);
             if (rows.Length == 0) return 1;
-            string[] Texts(string key) => rows.Select(o => (string)o[key] ?? "").ToArray();
-            double[] Nums(string key) => rows.Select(o => SapModel.Num(o, key)).ToArray();
             NumberItems = rows.Length;
-            FrameName = Texts("frame"); Location = Nums("location");
-            TopCombo = Texts("topCombo"); TopArea = Nums("topArea"); BotCombo = Texts("botCombo"); BotArea = Nums("botArea");
-            VMajorCombo = Texts("vCombo"); VMajorArea = Nums("vArea"); TLCombo = Texts("tlCombo"); TLArea = Nums("tlArea");
-            TTCombo = Texts("ttCombo"); TTArea = Nums("ttArea"); ErrorSummary = Texts("error"); WarningSummary = Texts("warning");
+            FrameName = Texts(rows, "frame"); Location = Nums(rows, "location");
+            TopCombo = Texts(rows, "topCombo"); TopArea = Nums(rows, "topArea"); BotCombo = Texts(rows, "botCombo"); BotArea = Nums(rows, "botArea");
+            VMajorCombo = Texts(rows, "vCombo"); VMajorArea = Nums(rows, "vArea"); TLCombo = Texts(rows, "tlCombo"); TLArea = Nums(rows, "tlArea");
+            TTCombo = Texts(rows, "ttCombo"); TTArea = Nums(rows, "ttArea"); ErrorSummary = Texts(rows, "error"); WarningSummary = Texts(rows, "warning");
             return 0;
         }
+
+        /// <summary>The file's design rows of one kind for that frame, and their texts and numbers by key.</summary>
+        private JsonObject[] DesignRows(string kind, string frame) => M.List(kind).Where(o => (string)o["frame"] == frame).ToArray();
+        private static string[] Texts(JsonObject[] rows, string key) => rows.Select(o => (string)o[key] ?? "").ToArray();
+        private static double[] Nums(JsonObject[] rows, string key) => rows.Select(o => SapModel.Num(o, key)).ToArray();
     }
 
     /// <summary>One code's concrete frame design overwrites of a frame; item 1 is its framing type ("framingType" of the frame, 1 to 4).</summary>
