@@ -14,6 +14,7 @@ public class BeamDesignTests
         Assert.Contains("\"frames\":[{\"uniqueName\":\"F6\",\"label\":\"B6\"", body);
         Assert.Contains("1 column(s) among the frames left out", body);
         Assert.Contains("1 selected frame(s) with no concrete beam design results", body);
+        // The design section RB, not F6's analysis section R.
         Assert.Contains("\"section\":\"RB\",\"shape\":\"rectangle\",\"framingType\":\"Sway Intermediate\",\"h\":19.685", body);
         Assert.Contains("\"stations\":[{\"location\":0,\"topArea\":1.24", body);
         Assert.Contains("\"coverTop\":1.9685", body);

@@ -18,7 +18,7 @@ public class ColumnDesignTests
         Assert.Contains("\"uniqueName\":\"F4\",\"section\":\"O\",\"shape\":\"circle\",\"t3\":null,\"t2\":null,\"pieces\":null,\"diameter\":19.685", body);
         Assert.Contains("\"as\":null,\"ratio\":null,\"x\":393.7", body);
         // The steel column F5 and the beam F2 aren't concrete columns.
-        Assert.Contains("No design results from ETABS for 3 column(s): C7 at L1 (SD1), C8 at L1 (SD2), C9 at L1 (X) ", body);
+        Assert.Contains("No design results from ETABS for 4 column(s): C7 at L1 (SD1), C8 at L1 (SD2), C9 at L1 (X), C10 at L1 (SD3) ", body);
         Assert.DoesNotContain("\"uniqueName\":\"F5\"", body);
         Assert.DoesNotContain("\"uniqueName\":\"F2\"", body);
     }
@@ -53,6 +53,18 @@ public class ColumnDesignTests
         Assert.Contains("[23.622,0],[23.622,7.87", body);
         Assert.Contains("\"section\":\"SD2\",\"shape\":\"circle\",\"t3\":null,\"t2\":null,\"pieces\":null,\"diameter\":17.7165", body);
         Assert.Contains("The shape of section X couldn\\u0027t be read: PropFrame.GetSDSection gave nothing for it", body);
+    }
+
+    [Fact]
+    public void SectionDesignerPolygonAndLArePiecesAndTheFoundationSizesThePolygon()
+    {
+        using var bridge = new Bridge();
+        var body = bridge.Get("api/column-design").Body;
+        // A triangle 0.6 m along X and 0.5 m up Y, then an L mirrored both ways with its corner at (0.6, 0.5).
+        Assert.Matches(@"""section"":""SD3"",""shape"":""sd"",""t3"":null,""t2"":null,""pieces"":\[\[\[0,0\],\[23.622,0\],\[0,19.68\d*\]\],\[\[23.622,19.68\d*\],\[11.811,19.68\d*\],\[11.811,15.74\d*\]", body);
+        // The foundation reads the polygon, not the L: 0.5 m along Y as t3, 0.6 m along X as t2.
+        body = bridge.Get("api/foundation-model").Body;
+        Assert.Matches(@"""section"":""SD3"",""shape"":""sd"",""t3"":19.68\d*,""t2"":23.62\d*", body);
     }
 
     [Fact]

@@ -25,4 +25,16 @@ public class FoundationTests
         Assert.Contains("\"grids\":[{\"id\":\"A\",\"dir\":\"x\",\"ordinate\":0},{\"id\":\"B\",\"dir\":\"x\",\"ordinate\":236.22", body);
         Assert.Contains("Grid system R is rotated 30", body);
     }
+
+    [Fact]
+    public void AnOpeningInTheMatHasNoPropertyOrThickness()
+    {
+        using var bridge = new Bridge();
+        var body = bridge.Get("api/foundation-model").Body;
+        Assert.Contains("\"area\":\"M1\",\"label\":\"M1\",\"story\":\"Base\",\"property\":\"MAT\",\"thickness\":39.37", body);
+        // H1's property "None" is not read for an opening.
+        Assert.Contains("\"area\":\"H1\",\"label\":\"H1\",\"story\":\"Base\",\"property\":\"\",\"thickness\":null,\"opening\":true", body);
+        Assert.Contains("1 slab area(s) and 1 opening(s) at the base level", body);
+        Assert.DoesNotContain("whose thickness couldn\\u0027t be read", body);
+    }
 }

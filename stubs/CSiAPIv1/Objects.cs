@@ -78,6 +78,15 @@ namespace CSiAPIv1
             return 0;
         }
         public int GetDiaphragm(string Name, ref string DiaphragmName) => SapModel.Text(M.Find("areas", Name), "diaphragm", "None", ref DiaphragmName);
+
+        /// <summary>Whether the area is an opening: its "opening" flag.</summary>
+        public int GetOpening(string Name, ref bool IsOpening)
+        {
+            var o = M.Find("areas", Name);
+            if (o == null) return 1;
+            IsOpening = (bool?)o["opening"] ?? false;
+            return 0;
+        }
     }
 
     public class cPropFrame : ModelPart
@@ -184,7 +193,10 @@ namespace CSiAPIv1
         }
     }
 
-    /// <summary>The shapes of a Section Designer section: 101 a solid rectangle, 102 a solid circle.</summary>
+    /// <summary>
+    /// The shapes of a Section Designer section: 101 a solid rectangle, 102 a solid circle, 201 a
+    /// polygon, 202 a concrete L, 203 a concrete Tee.
+    /// </summary>
     public class cPropFrameSDShape : ModelPart
     {
         internal cPropFrameSDShape(SapModel m) : base(m) { }
@@ -213,6 +225,40 @@ namespace CSiAPIv1
             if (o == null) return 1;
             XCenter = SapModel.Num(o, "x"); YCenter = SapModel.Num(o, "y"); Diameter = SapModel.Num(o, "diameter");
             return 0;
+        }
+
+        /// <summary>A polygon: its corners, "x" and "y" arrays.</summary>
+        public int GetPolygon(string Name, string ShapeName, ref string MatProp, ref int NumberPoints, ref double[] X, ref double[] Y)
+        {
+            var o = Shape(Name, ShapeName, 201);
+            if (o == null) return 1;
+            X = ((JsonArray)o["x"]).Select(v => (double)v).ToArray(); Y = ((JsonArray)o["y"]).Select(v => (double)v).ToArray();
+            NumberPoints = X.Length;
+            return 0;
+        }
+
+        public int GetConcreteL(string Name, string ShapeName, ref string MatProp, ref double XCenter, ref double YCenter, ref double H, ref double Bf, ref double Tf, ref double Tw, ref double Rotation, ref bool MirrorAbout2, ref bool MirrorAbout3)
+        {
+            var o = Shape(Name, ShapeName, 202);
+            if (o == null) return 1;
+            Legs(o, ref XCenter, ref YCenter, ref H, ref Bf, ref Tf, ref Tw, ref Rotation);
+            MirrorAbout2 = (bool?)o["mirror2"] ?? false; MirrorAbout3 = (bool?)o["mirror3"] ?? false;
+            return 0;
+        }
+
+        public int GetConcreteTee(string Name, string ShapeName, ref string MatProp, ref double XCenter, ref double YCenter, ref double H, ref double Bf, ref double Tf, ref double Tw, ref double Rotation, ref bool MirrorAbout3)
+        {
+            var o = Shape(Name, ShapeName, 203);
+            if (o == null) return 1;
+            Legs(o, ref XCenter, ref YCenter, ref H, ref Bf, ref Tf, ref Tw, ref Rotation);
+            MirrorAbout3 = (bool?)o["mirror3"] ?? false;
+            return 0;
+        }
+
+        private static void Legs(JsonObject o, ref double XCenter, ref double YCenter, ref double H, ref double Bf, ref double Tf, ref double Tw, ref double Rotation)
+        {
+            XCenter = SapModel.Num(o, "x"); YCenter = SapModel.Num(o, "y"); Rotation = SapModel.Num(o, "rotation");
+            H = SapModel.Num(o, "h"); Bf = SapModel.Num(o, "bf"); Tf = SapModel.Num(o, "tf"); Tw = SapModel.Num(o, "tw");
         }
     }
 
@@ -639,6 +685,13 @@ namespace CSiAPIv1
 
         /// <summary>Whether the design has been run: the file holds column or beam design results.</summary>
         public bool GetResultsAvailable() => M.List("columnDesign").Length + M.List("beamDesign").Length > 0;
+
+        /// <summary>The section the design uses: the frame's "designSection", else its analysis section.</summary>
+        public int GetDesignSection(string Name, ref string PropName)
+        {
+            var o = M.Find("frames", Name);
+            return SapModel.Text(o, o?["designSection"] != null ? "designSection" : "section", "", ref PropName);
+        }
 
         /// <summary>The overwrites of each ACI 318 edition's design.</summary>
         public cDesignConcreteCode ACI318_08_IBC2009 { get; }
