@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace EtabsWebBridge;
 
@@ -57,12 +58,13 @@ internal static class ApiLocator
             looked.Add(Path.Combine(vendor, "ETABS *", FileName));
             if (!Directory.Exists(vendor))
                 continue;
-            // Ordinal string order, so "ETABS 9" sorts above "ETABS 22"; the newest means the last
-            // by name, not by version number.
+            // By the version number in the folder's name, so "ETABS 22" comes before "ETABS 9";
+            // then by name.
             var newest = Directory.GetDirectories(vendor, "ETABS*")
                 .Select(d => Path.Combine(d, FileName))
                 .Where(File.Exists)
-                .OrderByDescending(f => f, StringComparer.OrdinalIgnoreCase)
+                .OrderByDescending(f => Regex.Match(Path.GetFileName(Path.GetDirectoryName(f)), @"\d+").Value.PadLeft(9, '0'))
+                .ThenByDescending(f => f, StringComparer.OrdinalIgnoreCase)
                 .FirstOrDefault();
             if (newest is not null) return newest;
         }

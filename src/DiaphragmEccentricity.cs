@@ -603,6 +603,9 @@ public sealed class DiaphragmEccentricity
         // valid values.
         var loads = (req.Loads ?? new()).Where(l => !string.IsNullOrWhiteSpace(l.Name)).ToList();
         if (loads.Count == 0) throw new ArgumentException("Name a load pattern or response spectrum case to write to.");
+        // Names are compared without case, as the results below key them.
+        var twice = loads.GroupBy(l => l.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
+        if (twice != null) throw new ArgumentException($"{twice.Key} is named twice.");
         foreach (var l in loads)
         {
             if (l.Kind is not ("seismic" or "spectrum")) throw new ArgumentException($"{l.Name}: kind must be \"seismic\" or \"spectrum\".");
@@ -661,8 +664,7 @@ public sealed class DiaphragmEccentricity
         // The table list is read once after unlocking and shared by the ratio fallback and the
         // overwrites.
         var tables = AllTables();
-        // Names are keyed without case; two requested loads whose names differ only in case make
-        // ToDictionary throw.
+        // Names are keyed without case; each is named once, as checked before asking.
         var written = loads.ToDictionary(l => l.Name, l => new EccentricityWrittenDto { Name = l.Name, OverridesAsked = l.Overrides.Count }, StringComparer.OrdinalIgnoreCase);
         var how = loads.ToDictionary(l => l.Name, _ => new List<string>(), StringComparer.OrdinalIgnoreCase);
 

@@ -302,10 +302,12 @@ public sealed class EtabsDataReader
         // The bridge assembly's own version, cut to three parts, for example 1.4.2.
         var b = typeof(EtabsDataReader).Assembly.GetName().Version?.ToString(3) ?? "";
 
+        // Open when the model answers with its file or its units.
+        var path = TryGetModelPath();
         return new HealthDto
         {
-            ModelOpen = true,
-            ModelPath = TryGetModelPath(),
+            ModelOpen = path is not null || units != "",
+            ModelPath = path,
             Version = version,
             Units = units,
             Bridge = b,

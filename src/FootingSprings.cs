@@ -61,7 +61,7 @@ public sealed class FootingSprings(CSiAPIv1.cSapModel sapModel)
         var rest = joints.Count <= 12 ? "" : $"\n  … and {joints.Count - 12} more";
         var question =
             $"{(string.IsNullOrWhiteSpace(origin) ? "A web page" : origin)} asks to put the footings into the model open in ETABS as soil springs, at {joints.Count} base joint{(joints.Count == 1 ? "" : "s")}:\n\n{preview}{rest}\n\n" +
-            "Each joint's UZ, RX and RY restraints are released and replaced by the spring (UX, UY and RZ stay restrained); a spring the joint already has is replaced. ETABS unlocks the model to change it, which deletes its analysis results: run the analysis again afterwards.\n\nWrite them?";
+            "Each joint's UZ, RX and RY restraints are released and replaced by the spring (UX, UY and RZ stay as drawn); a spring the joint already has is replaced. ETABS unlocks the model to change it, which deletes its analysis results: run the analysis again afterwards.\n\nWrite them?";
 
         var result = new FootingSpringsResultDto();
         // On refusal the model is untouched: there is no unlock and no unit change.
@@ -119,8 +119,10 @@ public sealed class FootingSprings(CSiAPIv1.cSapModel sapModel)
                 }
 
                 // A spring releases only what it models, and for a footing that is vertical and the two
-                // in-plane rotations. UX, UY and RZ stay restrained exactly as drawn.
-                bool[] restraint = [true, true, false, false, false, true];
+                // in-plane rotations. UX, UY and RZ stay exactly as drawn, restrained where unread.
+                bool[] restraint = [];
+                if (m.PointObj.GetRestraint(point, ref restraint) != 0 || restraint is not { Length: 6 }) restraint = [true, true, false, false, false, true];
+                restraint[2] = restraint[3] = restraint[4] = false;
                 // A failed release adds a note, and the joint stays out of Written because its
                 // spring now sits on a joint that is still fixed.
                 var rr = m.PointObj.SetRestraint(point, ref restraint, CSiAPIv1.eItemType.Objects);

@@ -520,7 +520,8 @@ public sealed class HttpBridgeServer : IDisposable
 
     private void ApplyCors(HttpListenerResponse response)
     {
-        response.Headers.Add("Access-Control-Allow-Origin", _allowedOrigin);
+        // With no origin allowed, no page of another origin may read the answers.
+        if (_allowedOrigin.Length > 0) response.Headers.Add("Access-Control-Allow-Origin", _allowedOrigin);
         // GET for the reads, POST for the one write this bridge makes.
         response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
         response.Headers.Add("Access-Control-Allow-Headers", "Content-Type");

@@ -51,8 +51,8 @@ public class LateBound : System.Reflection.DispatchProxy
     /// Every member on the API's interface binds, by name, to the COM object.
     /// <para>
     /// Getters without parameters are read as COM properties, and the objects they return are
-    /// cached per proxy. Everything else is invoked as a method; by-ref arguments are copied back
-    /// to the caller after conversion.
+    /// cached per proxy. Setters and indexed getters go to the property too; everything else is
+    /// invoked as a method. By-ref arguments are copied back to the caller after conversion.
     /// </para>
     /// </remarks>
     protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
@@ -65,8 +65,8 @@ public class LateBound : System.Reflection.DispatchProxy
         // Only the COM object's type is needed, since InvokeMember goes through IDispatch on it.
         var target = _target!.GetType();
 
-        // A getter without parameters is read as a property; one that takes arguments
-        // falls through to a method call.
+        // A getter without parameters is read as a property and cached; one that takes arguments
+        // is read below, uncached.
         if (method.IsSpecialName
             && method.Name.StartsWith("get_", StringComparison.Ordinal)
             && parameters.Length == 0)
@@ -95,8 +95,12 @@ public class LateBound : System.Reflection.DispatchProxy
             byRef = [modifier];
         }
 
-        object? value = target.InvokeMember(method.Name, BindingFlags.InvokeMethod, Type.DefaultBinder,
-            _target, passed, byRef, null, null);
+        // A setter, or a getter with arguments (an indexed property), binds as the property itself:
+        // the COM object has no method named with the accessor prefix.
+        var accessor = method.IsSpecialName && (method.Name.StartsWith("get_", StringComparison.Ordinal) || method.Name.StartsWith("set_", StringComparison.Ordinal));
+        object? value = target.InvokeMember(accessor ? method.Name[4..] : method.Name,
+            !accessor ? BindingFlags.InvokeMethod : method.Name[0] == 'g' ? BindingFlags.GetProperty : BindingFlags.SetProperty,
+            Type.DefaultBinder, _target, passed, byRef, null, null);
 
         // Out values are converted to the declared element type; for example a double[] out
         // parameter returned as an object[] SAFEARRAY becomes double[].

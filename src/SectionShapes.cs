@@ -180,8 +180,6 @@ internal static class SectionShapes
       // Without a type code, the type counts as 0, which lets each reader below be tried in turn
       // until one returns a usable region.
       int type = i < (types?.Length ?? 0) ? types![i] : 0;
-      // Type codes at or above SdTee are skipped outright.
-      if (type >= SdTee) continue;
       var args = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase) { ["Name"] = prop, ["ShapeName"] = names[i] };
       // The pattern test binds before &&, so the rectangle reader is called only for type 0 or
       // SdRect. A rectangle with zero height or width falls through to the next reader.
@@ -207,7 +205,8 @@ internal static class SectionShapes
       else if (type is 0 or SdPoly && FoundationModelReader.Call(instance, api, "GetPolygon", args) is { } poly &&
                poly.TryGetValue("X", out var xs) && xs is double[] px && poly.TryGetValue("Y", out var ys) && ys is double[] py && px.Length >= 3)
         pieces.Add([.. Enumerable.Range(0, Math.Min(px.Length, py.Length)).Select(k => new[] { px[k], py[k] })]);
-      // An L or a T that Section Designer has built itself, not taken off a library section.
+      // An L or a T that Section Designer has built itself, not taken off a library section: codes
+      // from SdTee up reach this reader alone.
       else if (type is not (SdRect or SdCircle or SdPoly) &&
                SdConcreteShape(instance, api, args) is { } cs)
         pieces.Add(cs);

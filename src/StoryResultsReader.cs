@@ -351,12 +351,13 @@ public sealed class StoryResultsReader(cSapModel sapModel)
     }
 
     /// <summary>
-    ///     Shows the given combinations, and of the load cases only those that
-    ///     were asked for by name.
+    ///     Shows the given combinations that the model has, and of the load
+    ///     cases only those that were asked for by name.
     /// </summary>
     private void Select(string[] combos, IReadOnlyCollection<string> asked)
     {
-        var shownCombos = combos;
+        // A load case or unknown name among the combinations would make the setter refuse them all.
+        var shownCombos = ListCombos().Where(c => combos.Contains(c, StringComparer.OrdinalIgnoreCase)).ToArray();
         // Unlike the setters in GetStoryTables, this call isn't guarded; a throw here goes to the
         // caller's finally, which still restores the selection.
         sapModel.DatabaseTables.SetLoadCombinationsSelectedForDisplay(ref shownCombos);

@@ -48,7 +48,8 @@ public class frmBridge : Form
         }
 
         int port = (int)numPort.Value;
-        string origin = string.IsNullOrWhiteSpace(txtOrigin.Text) ? "*" : txtOrigin.Text.Trim();
+        // A blank origin allows no web page: the one the user types is the only one let in.
+        string origin = txtOrigin.Text.Trim();
 
         var reader = new EtabsDataReader(_sapModel);
         try
@@ -59,7 +60,7 @@ public class frmBridge : Form
             btnStartStop.Text = "Stop Bridge";
             lblUrl.Text = $"http://localhost:{port}/";
             lblStatus.ForeColor = Color.DarkGreen;
-            lblStatus.Text = $"Running — allowing requests from '{origin}'.";
+            lblStatus.Text = origin.Length > 0 ? $"Running — allowing requests from '{origin}'." : "Running — no web page allowed: type its origin to allow it.";
         }
         catch (Exception ex)
         {
@@ -158,7 +159,7 @@ public class frmBridge : Form
         lblOrigin.TextAlign = ContentAlignment.MiddleLeft;
         txtOrigin.Location = new Point(284, 47);
         txtOrigin.Size = new Size(220, 23);
-        txtOrigin.Text = "*";
+        txtOrigin.Text = "";
 
         btnStartStop.Text = "Start Bridge";
         btnStartStop.Location = new Point(514, 46);

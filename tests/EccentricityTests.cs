@@ -68,6 +68,7 @@ public class EccentricityTests
         Assert.Contains("outside 0 to 0.5", body);
         Assert.Contains("kind must be", Post(bridge, "{\"loads\":[{\"name\":\"EQ\",\"kind\":\"wind\"}]}").Body);
         Assert.Contains("length unit", Post(bridge, "{\"length\":\"yd\",\"loads\":[{\"name\":\"EQ\",\"kind\":\"seismic\",\"overrides\":[{\"story\":\"L1\",\"diaphragm\":\"D1\",\"eccentricity\":1}]}]}").Body);
+        Assert.Contains("EQ is named twice", Post(bridge, "{\"loads\":[{\"name\":\"EQ\",\"kind\":\"seismic\",\"ratio\":0.1},{\"name\":\"eq\",\"kind\":\"seismic\",\"ratio\":0.2}]}").Body);
         Assert.False(asked);
         using var unasked = new Bridge();
         Assert.Equal((HttpStatusCode)501, Post(unasked, Write).Status);

@@ -44,6 +44,8 @@ public class PluginTests
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
             var health = http.GetStringAsync($"http://localhost:{port}/api/health").Result;
             Assert.Contains("Test.EDB", health);
+            // The origin box starts blank, so no web page may read the answers.
+            Assert.False(http.GetAsync($"http://localhost:{port}/api/health").Result.Headers.Contains("Access-Control-Allow-Origin"));
             var log = (string)form!.Invoke(new Func<string>(() => form.Controls.OfType<TextBox>().Single(t => t.Multiline).Text));
             Assert.Contains("GET /api/health", log);
             form.Invoke(new Action(() => Button("Stop Bridge").PerformClick()));

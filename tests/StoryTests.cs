@@ -10,6 +10,7 @@ public class StoryTests
     public void StoryResultsGiveTheRowsOfTheCasesNamedOrEveryCombo()
     {
         using var bridge = new Bridge();
+        // DEAD is a load case and S1 a combination: the combinations shown are S1 alone.
         var body = bridge.Get("api/story-results?cases=DEAD,S1").Body;
         Assert.Contains("{\"name\":\"Story Definitions\",\"fields\":[\"Story\",\"Height\"],\"units\":[\"\",\"m\"],\"rows\":[[\"L1\",\"3\"]]}", body);
         Assert.Contains("\"rows\":[[\"L1\",\"DEAD\",\"-500\",\"0\"],[\"L1\",\"S1\",\"-650\",\"15\"]]", body);

@@ -195,7 +195,7 @@ namespace CSiAPIv1
 
     /// <summary>
     /// The shapes of a Section Designer section: 101 a solid rectangle, 102 a solid circle, 201 a
-    /// polygon, 202 a concrete L, 203 a concrete Tee.
+    /// polygon, 300 a concrete Tee, 301 a concrete L.
     /// </summary>
     public class cPropFrameSDShape : ModelPart
     {
@@ -239,7 +239,7 @@ namespace CSiAPIv1
 
         public int GetConcreteL(string Name, string ShapeName, ref string MatProp, ref double XCenter, ref double YCenter, ref double H, ref double Bf, ref double Tf, ref double Tw, ref double Rotation, ref bool MirrorAbout2, ref bool MirrorAbout3)
         {
-            var o = Shape(Name, ShapeName, 202);
+            var o = Shape(Name, ShapeName, 301);
             if (o == null) return 1;
             Legs(o, ref XCenter, ref YCenter, ref H, ref Bf, ref Tf, ref Tw, ref Rotation);
             MirrorAbout2 = (bool?)o["mirror2"] ?? false; MirrorAbout3 = (bool?)o["mirror3"] ?? false;
@@ -248,7 +248,7 @@ namespace CSiAPIv1
 
         public int GetConcreteTee(string Name, string ShapeName, ref string MatProp, ref double XCenter, ref double YCenter, ref double H, ref double Bf, ref double Tf, ref double Tw, ref double Rotation, ref bool MirrorAbout3)
         {
-            var o = Shape(Name, ShapeName, 203);
+            var o = Shape(Name, ShapeName, 300);
             if (o == null) return 1;
             Legs(o, ref XCenter, ref YCenter, ref H, ref Bf, ref Tf, ref Tw, ref Rotation);
             MirrorAbout3 = (bool?)o["mirror3"] ?? false;
@@ -652,9 +652,11 @@ namespace CSiAPIv1
             return 0;
         }
 
+        /// <summary>Refuses the whole list, changing nothing, when it names one the model lacks.</summary>
         public int SetLoadCasesSelectedForDisplay(ref string[] LoadCaseList)
         {
-            M.DisplayCases = LoadCaseList.Where(n => M.Find("loadCases", n) != null).ToArray();
+            if (LoadCaseList.Any(n => M.Find("loadCases", n) == null)) return 1;
+            M.DisplayCases = LoadCaseList.ToArray();
             return 0;
         }
 
@@ -665,9 +667,11 @@ namespace CSiAPIv1
             return 0;
         }
 
+        /// <summary>Refuses the whole list, changing nothing, when it names one the model lacks.</summary>
         public int SetLoadCombinationsSelectedForDisplay(ref string[] LoadCombinationList)
         {
-            M.DisplayCombos = LoadCombinationList.Where(n => M.Find("combos", n) != null).ToArray();
+            if (LoadCombinationList.Any(n => M.Find("combos", n) == null)) return 1;
+            M.DisplayCombos = LoadCombinationList.ToArray();
             return 0;
         }
     }
