@@ -65,11 +65,13 @@ public class LateBound : System.Reflection.DispatchProxy
         // Only the COM object's type is needed, since InvokeMember goes through IDispatch on it.
         var target = _target!.GetType();
 
+        // A property's accessors: the COM object knows the property by its name without the prefix.
+        var getter = method.IsSpecialName && method.Name.StartsWith("get_", StringComparison.Ordinal);
+        var setter = method.IsSpecialName && method.Name.StartsWith("set_", StringComparison.Ordinal);
+
         // A getter without parameters is read as a property and cached; one that takes arguments
         // is read below, uncached.
-        if (method.IsSpecialName
-            && method.Name.StartsWith("get_", StringComparison.Ordinal)
-            && parameters.Length == 0)
+        if (getter && parameters.Length == 0)
         {
             var property = method.Name[4..];
             if (_objects.TryGetValue(property, out var cached))
@@ -97,9 +99,8 @@ public class LateBound : System.Reflection.DispatchProxy
 
         // A setter, or a getter with arguments (an indexed property), binds as the property itself:
         // the COM object has no method named with the accessor prefix.
-        var accessor = method.IsSpecialName && (method.Name.StartsWith("get_", StringComparison.Ordinal) || method.Name.StartsWith("set_", StringComparison.Ordinal));
-        object? value = target.InvokeMember(accessor ? method.Name[4..] : method.Name,
-            !accessor ? BindingFlags.InvokeMethod : method.Name[0] == 'g' ? BindingFlags.GetProperty : BindingFlags.SetProperty,
+        object? value = target.InvokeMember(getter || setter ? method.Name[4..] : method.Name,
+            getter ? BindingFlags.GetProperty : setter ? BindingFlags.SetProperty : BindingFlags.InvokeMethod,
             Type.DefaultBinder, _target, passed, byRef, null, null);
 
         // Out values are converted to the declared element type; for example a double[] out
