@@ -29,7 +29,7 @@ namespace EtabsWebBridge
     /// notes say why.</summary>
     public sealed class ColumnDesignReader
     {
-        private cSapModel dt;
+        private cSapModel model;
         /// <summary>
         /// Per-section cache for IsConcrete, keyed by section name with ordinal comparison; a null
         /// value means the material couldn't be told, and it is kept so the lookup isn't repeated
@@ -43,7 +43,7 @@ namespace EtabsWebBridge
         /// </summary>
         public ColumnDesignReader(cSapModel sapModel)
         {
-            dt = sapModel;
+            model = sapModel;
             concrete = new Dictionary<string, bool?>(StringComparer.Ordinal);
         }
 
@@ -55,14 +55,14 @@ namespace EtabsWebBridge
         /// </summary>
         public ColumnDesignDto GetColumnDesign()
         {
-            (double kip, _, double ft) = UnitConversion.FactorsFor((int)dt.GetPresentUnits());
+            (double kip, _, double ft) = UnitConversion.FactorsFor((int)model.GetPresentUnits());
             // Lengths are sent in inches and stresses in psi. If the factors for the present units
             // were 1 for both kip and ft, toIn would be 12 (1.5 ft becomes 18 in) and toPsi
             // 1000/144 ≈ 6.944, so 576 kip/ft² becomes 4000 psi.
             double toIn = ft * 12.0, toPsi = kip / (ft * ft) * 1_000 / (12.0 * 12.0); // kip/ft² -> psi
             ColumnDesignDto dto = new();
             // A failure here leaves Units at its default and adds no note.
-            try { dto.Units = dt.GetPresentUnits().ToString(); } catch { }
+            try { dto.Units = model.GetPresentUnits().ToString(); } catch { }
             // A story failure only adds a note; the columns are still read.
             try { dto.Stories = Stories(toIn, dto.Notes); }
             catch (Exception ex) { dto.Notes.Add("Couldn't read the stories (" + BridgeErrors.Describe(ex) + ") — the web page takes them from the columns at 10 ft."); }
@@ -70,7 +70,7 @@ namespace EtabsWebBridge
             cDesignConcrete design;
             // Without the design object no column can be read, so a failure returns with only the
             // units and stories.
-            try { design = dt.DesignConcrete; }
+            try { design = model.DesignConcrete; }
             catch (Exception ex) { dto.Notes.Add("Couldn't reach ETABS's concrete frame design (SapModel.DesignConcrete): " + BridgeErrors.Describe(ex) + "."); return dto; }
             // A null result leaves Code as it was; otherwise the first string output is taken, or
             // an empty string when there is none.
@@ -89,7 +89,7 @@ namespace EtabsWebBridge
             string[] names = Array.Empty<string>();
             // A non-zero return or a null array ends the read with no columns, since nothing below
             // can run without the names.
-            try { if (dt.FrameObj.GetNameList(ref count, ref names) != 0 || names == null) { dto.Notes.Add("Couldn't list the frame objects (FrameObj.GetNameList)."); return dto; } }
+            try { if (model.FrameObj.GetNameList(ref count, ref names) != 0 || names == null) { dto.Notes.Add("Couldn't list the frame objects (FrameObj.GetNameList)."); return dto; } }
             catch (Exception ex) { dto.Notes.Add("Couldn't list the frame objects (FrameObj.GetNameList): " + BridgeErrors.Describe(ex) + "."); return dto; }
 
             // Section name to its size, so each section's geometry is read once however many
@@ -121,7 +121,7 @@ namespace EtabsWebBridge
                     bool? column = null;
                     // column stays null when the call fails or throws; only a successful read can
                     // rule a frame out.
-                    try { eFrameDesignOrientation orient = eFrameDesignOrientation.Null; if (dt.FrameObj.GetDesignOrientation(frame, ref orient) == 0) column = orient == eFrameDesignOrientation.Column; }
+                    try { eFrameDesignOrientation orient = eFrameDesignOrientation.Null; if (model.FrameObj.GetDesignOrientation(frame, ref orient) == 0) column = orient == eFrameDesignOrientation.Column; }
                     catch (Exception ex) { nOrientation++; orientationError ??= BridgeErrors.Describe(ex); }
                     if (column == false) continue;
 
@@ -148,7 +148,7 @@ namespace EtabsWebBridge
                     string[] warnings = results == null ? Array.Empty<string>() : Strings(results, "WarningSummary", -1);
 
                     api = "FrameObj.GetLabelFromName";
-                    dt.FrameObj.GetLabelFromName(frame, ref label, ref storyName);
+                    model.FrameObj.GetLabelFromName(frame, ref label, ref storyName);
                     // Guards against null strings coming back, which would break the row labels
                     // and the table lookup.
                     label ??= ""; storyName ??= "";
@@ -162,7 +162,7 @@ namespace EtabsWebBridge
                     // When the design section is blank or only repeats the frame name, the frame's
                     // assigned section is used.
                     if (string.IsNullOrWhiteSpace(prop) || prop == frame)
-                    { api = "FrameObj.GetSection"; string f = "", auto = ""; if (dt.FrameObj.GetSection(frame, ref f, ref auto) == 0) prop = f ?? ""; }
+                    { api = "FrameObj.GetSection"; string f = "", auto = ""; if (model.FrameObj.GetSection(frame, ref f, ref auto) == 0) prop = f ?? ""; }
                     api = "the section " + prop;
 
                     // A frame with no design results of its own is left out when its section's material is known
@@ -192,7 +192,7 @@ namespace EtabsWebBridge
                         api = "the Concrete Column Design Summary table";
                         // The table is read at most once per call, on the first column that needs
                         // it, and shared by all later ones.
-                        table ??= ColumnDesignTable.Read(dt, toIn);
+                        table ??= ColumnDesignTable.Read(model, toIn);
                         ColumnDesignTable.Entry? t = table.Find(frame, storyName, label);
                         // An entry counts if it has steel or its Check flag is set; with Check
                         // set, the row is marked designed but carries no steel. Otherwise the
@@ -208,11 +208,11 @@ namespace EtabsWebBridge
                     try
                     {
                         string pi = "", pj = "";
-                        if (dt.FrameObj.GetPoints(frame, ref pi, ref pj) == 0)
+                        if (model.FrameObj.GetPoints(frame, ref pi, ref pj) == 0)
                         {
                             double xi = 0, yi = 0, zi = 0, xj = 0, yj = 0, zj = 0;
-                            bool ii = dt.PointObj.GetCoordCartesian(pi, ref xi, ref yi, ref zi, "Global") == 0;
-                            bool jj = dt.PointObj.GetCoordCartesian(pj, ref xj, ref yj, ref zj, "Global") == 0;
+                            bool ii = model.PointObj.GetCoordCartesian(pi, ref xi, ref yi, ref zi, "Global") == 0;
+                            bool jj = model.PointObj.GetCoordCartesian(pj, ref xj, ref yj, ref zj, "Global") == 0;
                             // The lower end gives the plan position: with both ends read, the one
                             // with the smaller z wins (zi 10 and zj 0 use j); with only one end
                             // read, that one is used.
@@ -222,7 +222,7 @@ namespace EtabsWebBridge
                         double ang = 0; bool mir = false;
                         // The angle is passed as ETABS gives it, with no unit factor; the mirror
                         // flag is read but not sent.
-                        if (dt.FrameObj.GetLocalAxes(frame, ref ang, ref mir) == 0) angle = ang;
+                        if (model.FrameObj.GetLocalAxes(frame, ref ang, ref mir) == 0) angle = ang;
                     }
                     catch (Exception ex) { nPosition++; positionError ??= BridgeErrors.Describe(ex); }
 
@@ -265,7 +265,7 @@ namespace EtabsWebBridge
             if (nPosition > 0) dto.Notes.Add($"Couldn't read where {nPosition} column(s) stand (FrameObj.GetPoints / PointObj.GetCoordCartesian: {positionError}) — the page can't join them by position or draw them on the plan.");
 
             // The grid and the column positions share a coordinate system — the page draws them together.
-            try { dto.Grids = new FoundationModelReader(dt).GridLines(toIn, dto.Notes); }
+            try { dto.Grids = new FoundationModelReader(model).GridLines(toIn, dto.Notes); }
             catch (Exception ex) { dto.Notes.Add("Couldn't read the grid (" + BridgeErrors.Describe(ex) + ") — the plan is drawn without it."); }
             return dto;
         }
@@ -280,7 +280,7 @@ namespace EtabsWebBridge
             List<ColumnDesignStoryDto> stories = new();
             foreach (string api in new[] { "GetStories_2", "GetStories" })
             {
-                Dictionary<string, object>? got = FoundationModelReader.Call(dt.Story, typeof(cStory), api, new Dictionary<string, object>());
+                Dictionary<string, object>? got = FoundationModelReader.Call(model.Story, typeof(cStory), api, new Dictionary<string, object>());
                 if (got == null) continue;
                 // Names are taken by output name, else from the first string array among the
                 // outputs.
@@ -298,13 +298,13 @@ namespace EtabsWebBridge
             {
                 int count = 0;
                 string[] names = Array.Empty<string>();
-                if (dt.Story.GetNameList(ref count, ref names) == 0 && names != null)
+                if (model.Story.GetNameList(ref count, ref names) == 0 && names != null)
                     foreach (string name in names)
                     {
                         double elevation = 0, height = 0;
                         // A story that fails here is skipped silently; only an empty result gets a
                         // note below.
-                        try { if (dt.Story.GetElevation(name, ref elevation) == 0 && dt.Story.GetHeight(name, ref height) == 0) stories.Add(new ColumnDesignStoryDto { Name = name, Elevation = elevation * toIn, Height = height * toIn }); }
+                        try { if (model.Story.GetElevation(name, ref elevation) == 0 && model.Story.GetHeight(name, ref height) == 0) stories.Add(new ColumnDesignStoryDto { Name = name, Elevation = elevation * toIn, Height = height * toIn }); }
                         catch { }
                     }
             }
@@ -329,14 +329,14 @@ namespace EtabsWebBridge
                 // A rectangle is accepted only when both depths are positive; a failed or
                 // zero-size read falls through to the circle, and any exception falls through to
                 // the shape polygon.
-                if (dt.PropFrame.GetRectangle(prop, ref fileName, ref mat, ref t3, ref t2, ref color, ref notes, ref guid) == 0 && t3 > 0 && t2 > 0)
+                if (model.PropFrame.GetRectangle(prop, ref fileName, ref mat, ref t3, ref t2, ref color, ref notes, ref guid) == 0 && t3 > 0 && t2 > 0)
                     return new Size(t3 * toIn, t2 * toIn, "rectangle", Fc(mat, toPsi, fcByMaterial));
                 double t = 0;
-                if (dt.PropFrame.GetCircle(prop, ref fileName, ref mat, ref t, ref color, ref notes, ref guid) == 0 && t > 0)
+                if (model.PropFrame.GetCircle(prop, ref fileName, ref mat, ref t, ref color, ref notes, ref guid) == 0 && t > 0)
                     return new Size(null, null, "circle", Fc(mat, toPsi, fcByMaterial), null, t * toIn);
             }
             catch { }
-            var shape = SectionShapes.Read(dt, prop, out why);
+            var shape = SectionShapes.Read(model, prop, out why);
             // With no shape, the size is empty and no f'c is read, since there is no material to
             // read it from.
             if (shape == null) return new Size(null, null, "", null);
@@ -368,8 +368,8 @@ namespace EtabsWebBridge
                 int symType = 0;
                 // kind stays null unless both the section's material and that material's type are
                 // read.
-                if (dt.PropFrame.GetMaterial(prop, ref mat) == 0 && !string.IsNullOrWhiteSpace(mat)
-                    && dt.PropMaterial.GetTypeOAPI(mat, ref type, ref symType) == 0)
+                if (model.PropFrame.GetMaterial(prop, ref mat) == 0 && !string.IsNullOrWhiteSpace(mat)
+                    && model.PropMaterial.GetTypeOAPI(mat, ref type, ref symType) == 0)
                     kind = type == eMatType.Concrete;
             }
             catch { }
@@ -391,7 +391,7 @@ namespace EtabsWebBridge
                 int ssType = 0, ssHysType = 0;
                 // A read that fails or gives an f'c of zero or less leaves null, and that null is
                 // cached like a real value.
-                if (dt.PropMaterial.GetOConcrete_1(mat, ref f, ref lightweight, ref fcsFactor, ref ssType, ref ssHysType,
+                if (model.PropMaterial.GetOConcrete_1(mat, ref f, ref lightweight, ref fcsFactor, ref ssType, ref ssHysType,
                         ref strainAtFc, ref strainUltimate, ref finalSlope, ref frictionAngle, ref dilatationalAngle, 0) == 0 && f > 0)
                     fc = f * toPsi;
             }

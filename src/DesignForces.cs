@@ -28,7 +28,7 @@ internal static class DesignForces
             string table = column ? FindTable(sapModel, ColumnTable, "column") : PierTable;
             // Fallback factors from the present units, used where a field carries no unit of its own.
             var convert = UnitConversion.FactorsFor((int)sapModel.GetPresentUnits());
-            double forceToKip = convert.Item1, momentToKipFt = convert.Item2, lengthToFt = convert.Item3;
+            double forceToKip = convert.Force, momentToKipFt = convert.Moment, lengthToFt = convert.Length;
             var units = FieldUnits(sapModel, table);
 
             // Read with the "All" group first, then with no group.

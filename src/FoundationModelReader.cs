@@ -69,9 +69,9 @@ namespace EtabsWebBridge
         {
             // Every length goes to inches.
             var from = UnitConversion.FactorsFor((int)sapModel.GetPresentUnits());
-            // The multiplier applied to every raw length below. The Item3 factor from
+            // The multiplier applied to every raw length below. The length factor from
             // UnitConversion is scaled by 12 to reach inches.
-            double toIn = from.Item3 * 12;
+            double toIn = from.Length * 12;
             var model = new FoundationModelDto();
             // The units name is informational only; if it can't be read, the DTO keeps its
             // default.

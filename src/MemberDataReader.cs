@@ -26,14 +26,14 @@ public sealed class MemberDataReader
     /// The model handle every read goes through; results output selection changed through it stays
     /// set in the model after a method returns.
     /// </summary>
-    private readonly cSapModel et;
+    private readonly cSapModel model;
 
     // ETABS object-type codes returned by SelectObj.GetSelected — 2 is a frame,
     // 5 an area.
     private const int FrameType = 2;
     private const int AreaType = 5;
 
-    public MemberDataReader(cSapModel sapModel) => et = sapModel;
+    public MemberDataReader(cSapModel sapModel) => model = sapModel;
 
     /// <summary>The pier or column member selected in the ETABS window now, or null if
     /// the selection holds neither. An area with a pier label wins over a frame; a frame
@@ -41,7 +41,7 @@ public sealed class MemberDataReader
     /// orientation is Column.</summary>
     public MemberRefDto? GetSelectedMember()
     {
-        var sel = et.SelectObj;
+        var sel = model.SelectObj;
         // GetSelected fills n and the parallel arrays types and names, one entry per selected
         // object.
         int n = 0;
@@ -59,11 +59,11 @@ public sealed class MemberDataReader
             string pier = "";
             // An area whose pier lookup fails, or whose pier is blank or "None", is skipped so the
             // scan goes on to the next selected object.
-            if (et.AreaObj.GetPier(names[i], ref pier) != 0 || !HasLabel(pier)) continue;
+            if (model.AreaObj.GetPier(names[i], ref pier) != 0 || !HasLabel(pier)) continue;
             string label = "", story = "";
             // The return code isn't checked; if the call fails, story stays "" and the pier is
             // reported without a story.
-            et.AreaObj.GetLabelFromName(names[i], ref label, ref story);
+            model.AreaObj.GetLabelFromName(names[i], ref label, ref story);
             // A pier's UniqueName is its label, because PierRows and PierDesignRows find a pier's
             // rows by label.
             return new MemberRefDto { Kind = "pier", Label = pier, UniqueName = pier, Story = story };
@@ -74,15 +74,15 @@ public sealed class MemberDataReader
             string label = "", story = "";
             // The label is read before the pier test because the column branch below returns it as
             // the member's Label.
-            et.FrameObj.GetLabelFromName(names[i], ref label, ref story);
+            model.FrameObj.GetLabelFromName(names[i], ref label, ref story);
             string pier = "";
             // A frame assigned to a pier is reported as that pier, ahead of any column test.
-            if (et.FrameObj.GetPier(names[i], ref pier) == 0 && HasLabel(pier))
+            if (model.FrameObj.GetPier(names[i], ref pier) == 0 && HasLabel(pier))
                 return new MemberRefDto { Kind = "pier", Label = pier, UniqueName = pier, Story = story };
             eFrameDesignOrientation o = eFrameDesignOrientation.Null;
             // Frames that fail the orientation read or aren't Column-oriented (beams, braces) are
             // passed over, and the loop moves on to the next frame.
-            if (et.FrameObj.GetDesignOrientation(names[i], ref o) == 0 && o == eFrameDesignOrientation.Column)
+            if (model.FrameObj.GetDesignOrientation(names[i], ref o) == 0 && o == eFrameDesignOrientation.Column)
                 return new MemberRefDto { Kind = "column", Label = label, UniqueName = names[i], Story = story };
         }
         // Reached when no selected area or frame qualified, including selections of only points or
@@ -100,7 +100,7 @@ public sealed class MemberDataReader
         // ETABS's design-force table first, when that's what's asked for. A pier's
         // rows are found by its label, a column's by its frame (or its label and
         // story); anything else falls through to the analysis rows below.
-        if (designForces && DesignForces.Read(et, kind, out _) is { } design)
+        if (designForces && DesignForces.Read(model, kind, out _) is { } design)
         {
             // DesignForces.Read returns null when it has no table for this kind, and its note is
             // discarded here. The rows kept are those of this member whose combination passes
@@ -122,20 +122,20 @@ public sealed class MemberDataReader
 
         // fk, mk and lf scale the present units' forces, moments and lengths. The enum is passed
         // as its integer code.
-        var (fk, mk, lf) = UnitConversion.FactorsFor((int)et.GetPresentUnits());
+        var (fk, mk, lf) = UnitConversion.FactorsFor((int)model.GetPresentUnits());
         // A null or empty caseNames means the strength combinations for this kind; the property
         // pattern covers both cases.
         var combos = caseNames is { Count: > 0 } ? caseNames : StrengthCombos(kind);
         // Output selection is model-wide, so it is cleared first; otherwise combinations chosen by
         // an earlier read would add rows here.
-        et.Results.Setup.DeselectAllCasesAndCombosForOutput();
+        model.Results.Setup.DeselectAllCasesAndCombosForOutput();
         foreach (string c in combos)
         {
             // Each name is selected both as a combination and as a load case, so the list may mix
             // the two. Only the case call is guarded, so a throw from it for a name that is only a
             // combination is ignored.
-            et.Results.Setup.SetComboSelectedForOutput(c, true);
-            try { et.Results.Setup.SetCaseSelectedForOutput(c, true); } catch { }
+            model.Results.Setup.SetComboSelectedForOutput(c, true);
+            try { model.Results.Setup.SetCaseSelectedForOutput(c, true); } catch { }
         }
         // Piers are filtered by label and story inside PierRows; a column's rows come from a
         // FrameForce call on its own frame name.
@@ -162,7 +162,7 @@ public sealed class MemberDataReader
         // The return code isn't checked, but a throw returns no rows, and a blank label (for
         // example one left as "" by a failed call) returns none either. This way a blank label
         // never matches every design row that has no label.
-        try { et.FrameObj.GetLabelFromName(frame, ref label, ref story); }
+        try { model.FrameObj.GetLabelFromName(frame, ref label, ref story); }
         catch { return Array.Empty<DesignForces.Row>(); }
         if (string.IsNullOrWhiteSpace(label)) return Array.Empty<DesignForces.Row>();
         // Label and story must both match, since a column label alone repeats from story to story
@@ -185,7 +185,7 @@ public sealed class MemberDataReader
         var rows = new List<MemberForceRowDto>();
         // A nonzero return gives an empty list without a note; each caller reports that in its own
         // way.
-        if (et.Results.PierForce(ref n, ref stories, ref name, ref combo, ref capEnd,
+        if (model.Results.PierForce(ref n, ref stories, ref name, ref combo, ref capEnd,
             ref p, ref v2, ref v3, ref t, ref m2, ref m3) != 0)
             return rows;
         // For each key, holds the index of its latest occurrence: 0 after the first row, 1 after
@@ -232,7 +232,7 @@ public sealed class MemberDataReader
         string label = "", story = "";
         // The return code isn't checked; a failed call leaves the label and story empty on every
         // row.
-        et.FrameObj.GetLabelFromName(frame, ref label, ref story);
+        model.FrameObj.GetLabelFromName(frame, ref label, ref story);
         int n = 0;
         string[] obj = Array.Empty<string>(), elm = Array.Empty<string>(),
                  lCase = Array.Empty<string>(), step = Array.Empty<string>();
@@ -243,7 +243,7 @@ public sealed class MemberDataReader
         var rows = new List<MemberForceRowDto>();
         // ObjectElm asks for results of the named frame object. A nonzero return gives an empty
         // list, while a throw reaches the caller (GetMembers counts it as a failure).
-        if (et.Results.FrameForce(frame, eItemTypeElm.ObjectElm, ref n, ref obj, ref loc,
+        if (model.Results.FrameForce(frame, eItemTypeElm.ObjectElm, ref n, ref obj, ref loc,
             ref elm, ref elmSta, ref lCase, ref step, ref stepNum,
             ref p, ref v2, ref v3, ref t, ref m2, ref m3) != 0)
             return rows;
@@ -268,7 +268,7 @@ public sealed class MemberDataReader
     {
         var dto = new MembersDto { Kind = kind };
         // The units name is best-effort; if the call throws, Units keeps its default.
-        try { dto.Units = et.GetPresentUnits().ToString(); } catch { }
+        try { dto.Units = model.GetPresentUnits().ToString(); } catch { }
 
         if (kind == "pier") ListPiers(dto); else ListColumns(dto);
         // With no members, no geometry or forces are read; the listing's note stays on the DTO.
@@ -290,7 +290,7 @@ public sealed class MemberDataReader
         if (designForces)
         {
             // A null result means no design table; designNote then says why, and is used below.
-            var dRows = DesignForces.Read(et, kind, out string designNote);
+            var dRows = DesignForces.Read(model, kind, out string designNote);
             if (dRows is not null)
             {
                 // Frame keys: a column's row may already name its frame, else the
@@ -327,13 +327,13 @@ public sealed class MemberDataReader
 
         // The analysis path resets output selection exactly as GetMemberForces does, so rows from
         // earlier reads don't leak in.
-        var (fk, mk, lf) = UnitConversion.FactorsFor((int)et.GetPresentUnits());
+        var (fk, mk, lf) = UnitConversion.FactorsFor((int)model.GetPresentUnits());
         var combos = caseNames is { Count: > 0 } ? caseNames : StrengthCombos(kind);
-        et.Results.Setup.DeselectAllCasesAndCombosForOutput();
+        model.Results.Setup.DeselectAllCasesAndCombosForOutput();
         foreach (string c in combos)
         {
-            et.Results.Setup.SetComboSelectedForOutput(c, true);
-            try { et.Results.Setup.SetCaseSelectedForOutput(c, true); } catch { }
+            model.Results.Setup.SetComboSelectedForOutput(c, true);
+            try { model.Results.Setup.SetCaseSelectedForOutput(c, true); } catch { }
         }
         if (kind == "pier")
         {
@@ -370,7 +370,7 @@ public sealed class MemberDataReader
         try
         {
             // A failed or null listing is treated as an empty list, which triggers the note below.
-            if (et.PierLabel.GetNameList(ref count, ref pierNames) != 0 || pierNames is null)
+            if (model.PierLabel.GetNameList(ref count, ref pierNames) != 0 || pierNames is null)
                 pierNames = Array.Empty<string>();
         }
         catch { pierNames = Array.Empty<string>(); }
@@ -391,7 +391,7 @@ public sealed class MemberDataReader
             {
                 // The section read is what supplies the stories the label spans; a failed read or
                 // a throw skips the label.
-                if (et.PierLabel.GetSectionProperties(pier, ref n, ref stories, ref angle,
+                if (model.PierLabel.GetSectionProperties(pier, ref n, ref stories, ref angle,
                     ref numAreas, ref numLines, ref width, ref thickness, ref width2, ref thickness2,
                     ref material, ref cgx, ref cgy, ref z1, ref cgx2, ref cgy2, ref z2) != 0)
                     continue;
@@ -410,7 +410,7 @@ public sealed class MemberDataReader
         {
             // When the listing fails, the method returns before the loop, so the later "no Column
             // frames" note isn't added as well.
-            if (et.FrameObj.GetNameList(ref count, ref frames) != 0 || frames is null)
+            if (model.FrameObj.GetNameList(ref count, ref frames) != 0 || frames is null)
             {
                 dto.Notes.Add("Couldn't list the frame objects (FrameObj.GetNameList).");
                 return;
@@ -429,11 +429,11 @@ public sealed class MemberDataReader
             try
             {
                 eFrameDesignOrientation o = eFrameDesignOrientation.Null;
-                if (et.FrameObj.GetDesignOrientation(frame, ref o) != 0 || o != eFrameDesignOrientation.Column)
+                if (model.FrameObj.GetDesignOrientation(frame, ref o) != 0 || o != eFrameDesignOrientation.Column)
                     continue;
                 string label = "", story = "";
                 // The return code isn't checked; null results are replaced with "" below.
-                et.FrameObj.GetLabelFromName(frame, ref label, ref story);
+                model.FrameObj.GetLabelFromName(frame, ref label, ref story);
                 dto.Members.Add(new MemberEntryDto
                 {
                     Kind = "column", Label = label ?? "", UniqueName = frame, Story = story ?? "",
@@ -454,19 +454,19 @@ public sealed class MemberDataReader
     /// else the analysis forces.</summary>
     public PierModelDto GetPierModel(IReadOnlyList<string> caseNames, bool designForces = false)
     {
-        var (fk, mk, lf) = UnitConversion.FactorsFor((int)et.GetPresentUnits());
+        var (fk, mk, lf) = UnitConversion.FactorsFor((int)model.GetPresentUnits());
         // lf scales model length to feet (GetMemberGeometry uses it that way for HeightFt), so ×12
         // gives inches. fk/lf² gives kip/ft², and ×1000/144 gives psi. Example: with fk = 1 and lf
         // = 1, a strength of 4 becomes 4 × 1000/144 ≈ 27.8 psi.
         double toIn = lf * 12d, toPsi = fk / (lf * lf) * 1000d / 144d;
         var dto = new PierModelDto();
-        try { dto.Units = et.GetPresentUnits().ToString(); } catch { }
+        try { dto.Units = model.GetPresentUnits().ToString(); } catch { }
 
         int count = 0;
         string[] pierNames = Array.Empty<string>();
         try
         {
-            if (et.PierLabel.GetNameList(ref count, ref pierNames) != 0 || pierNames is null)
+            if (model.PierLabel.GetNameList(ref count, ref pierNames) != 0 || pierNames is null)
                 pierNames = Array.Empty<string>();
         }
         catch { pierNames = Array.Empty<string>(); }
@@ -493,7 +493,7 @@ public sealed class MemberDataReader
             int[] numAreas = Array.Empty<int>(), numLines = Array.Empty<int>();
             // Unlike ListPiers, a label that returns zero stories is also counted as unread and
             // named in the note below.
-            if (et.PierLabel.GetSectionProperties(pier, ref n, ref stories, ref angle,
+            if (model.PierLabel.GetSectionProperties(pier, ref n, ref stories, ref angle,
                 ref numAreas, ref numLines, ref widthBot, ref thicknessBot, ref widthTop, ref thicknessTop,
                 ref material, ref cgBotX, ref cgBotY, ref cgBotZ, ref cgTopX, ref cgTopY, ref cgTopZ) != 0
                 || n == 0)
@@ -535,7 +535,7 @@ public sealed class MemberDataReader
         {
             // The null-conditional keeps a null table null, so only a non-empty filtered set takes
             // the design branch.
-            var design = DesignForces.Read(et, "pier", out string designNote)?
+            var design = DesignForces.Read(model, "pier", out string designNote)?
                 .Where(r => DesignForces.InCases(r.Combo, caseNames)).ToList();
             if (design is { Count: > 0 })
             {
@@ -562,11 +562,11 @@ public sealed class MemberDataReader
         // no rows.
         dto.Combos = combos.ToList();
         dto.ForcesSource = "analysis";
-        et.Results.Setup.DeselectAllCasesAndCombosForOutput();
+        model.Results.Setup.DeselectAllCasesAndCombosForOutput();
         foreach (string c in combos)
         {
-            et.Results.Setup.SetComboSelectedForOutput(c, true);
-            try { et.Results.Setup.SetCaseSelectedForOutput(c, true); } catch { }
+            model.Results.Setup.SetComboSelectedForOutput(c, true);
+            try { model.Results.Setup.SetCaseSelectedForOutput(c, true); } catch { }
         }
 
         int rowCount = 0;
@@ -576,7 +576,7 @@ public sealed class MemberDataReader
                  t = Array.Empty<double>(), m2 = Array.Empty<double>(), m3 = Array.Empty<double>();
         // With a failed call or no rows, the DTO still carries its sections and panels but no
         // forces, plus a note.
-        if (et.Results.PierForce(ref rowCount, ref rowStory, ref rowPier, ref rowCombo, ref rowLocation,
+        if (model.Results.PierForce(ref rowCount, ref rowStory, ref rowPier, ref rowCombo, ref rowLocation,
             ref p, ref v2, ref v3, ref t, ref m2, ref m3) != 0 || rowCount == 0)
         {
             dto.Notes.Add("ETABS gave no pier forces — run the analysis (and check the design combinations have results), then read again.");
@@ -617,7 +617,7 @@ public sealed class MemberDataReader
         {
             // A failed listing returns no panels without a note; GetPierModel then finds none to
             // test for planarity.
-            if (et.AreaObj.GetNameList(ref count, ref areas) != 0 || areas is null)
+            if (model.AreaObj.GetNameList(ref count, ref areas) != 0 || areas is null)
                 return panels;
         }
         catch { return panels; }
@@ -628,20 +628,20 @@ public sealed class MemberDataReader
         {
             string pier = "";
             // Areas that aren't assigned to a pier are skipped.
-            if (et.AreaObj.GetPier(area, ref pier) != 0 || !HasLabel(pier)) continue;
+            if (model.AreaObj.GetPier(area, ref pier) != 0 || !HasLabel(pier)) continue;
             string label = "", story = "";
-            et.AreaObj.GetLabelFromName(area, ref label, ref story);
+            model.AreaObj.GetLabelFromName(area, ref label, ref story);
             int m = 0;
             string[] points = Array.Empty<string>();
             // Fewer than two points can't give a plan line.
-            if (et.AreaObj.GetPoints(area, ref m, ref points) != 0 || points is not { Length: >= 2 }) continue;
+            if (model.AreaObj.GetPoints(area, ref m, ref points) != 0 || points is not { Length: >= 2 }) continue;
             var corners = new List<(double X, double Y, double Z)>();
             foreach (string point in points)
             {
                 double x = 0, y = 0, z = 0;
                 // A point whose coordinates can't be read is dropped. The rest are global
                 // coordinates converted to inches.
-                if (et.PointObj.GetCoordCartesian(point, ref x, ref y, ref z, "Global") == 0)
+                if (model.PointObj.GetCoordCartesian(point, ref x, ref y, ref z, "Global") == 0)
                     corners.Add((x * toIn, y * toIn, z * toIn));
             }
             // Starting below zero makes any pair, even two coincident ones, set the line. If fewer
@@ -673,7 +673,7 @@ public sealed class MemberDataReader
             string property = "";
             try
             {
-                if (et.AreaObj.GetProperty(area, ref property) == 0 && !string.IsNullOrWhiteSpace(property))
+                if (model.AreaObj.GetProperty(area, ref property) == 0 && !string.IsNullOrWhiteSpace(property))
                 {
                     panel.Property = property;
                     if (!thicknessByProperty.TryGetValue(property, out double? thickness))
@@ -681,7 +681,7 @@ public sealed class MemberDataReader
                         // GetWall is called on PropArea by name with only the Name argument, and
                         // Thickness is taken from the returned values. Only a positive double
                         // counts, converted to inches.
-                        var wall = FoundationModelReader.Call(et.PropArea, typeof(cPropArea), "GetWall",
+                        var wall = FoundationModelReader.Call(model.PropArea, typeof(cPropArea), "GetWall",
                             new Dictionary<string, object> { ["Name"] = property });
                         thickness = wall is not null && wall.TryGetValue("Thickness", out var value)
                             && value is double th && th > 0
@@ -754,7 +754,7 @@ public sealed class MemberDataReader
                 string[] combos = Array.Empty<string>();
                 // A column's set comes from concrete frame design; a failed or empty answer falls
                 // back to every combination.
-                if (et.DesignConcrete.GetComboStrength(ref n, ref combos) == 0 && n > 0 && combos is not null)
+                if (model.DesignConcrete.GetComboStrength(ref n, ref combos) == 0 && n > 0 && combos is not null)
                     return combos;
             }
             else if (ShearWallStrengthCombos() is { Length: > 0 } walls)
@@ -765,7 +765,7 @@ public sealed class MemberDataReader
         string[] everything = Array.Empty<string>();
         // The return code isn't checked; a null list becomes empty, and callers then select no
         // output.
-        et.RespCombo.GetNameList(ref all, ref everything);
+        model.RespCombo.GetNameList(ref all, ref everything);
         return everything ?? Array.Empty<string>();
     }
 
@@ -777,7 +777,7 @@ public sealed class MemberDataReader
         // Looked up by name through reflection, so the code still compiles and runs against a
         // wrapper without that property.
         var prop = typeof(cSapModel).GetProperty("DesignShearWall");
-        var wall = prop?.GetValue(et);
+        var wall = prop?.GetValue(model);
         var getCombos = prop?.PropertyType.GetMethod("GetComboStrength");
         if (wall is null || getCombos is null) return null;
         // The ref/out arguments are passed in an array, and Invoke writes the returned combination
@@ -794,7 +794,7 @@ public sealed class MemberDataReader
     /// the member's story height.</summary>
     public MemberGeometryDto GetMemberGeometry(string kind, string name, string story)
     {
-        var (fk, _, lf) = UnitConversion.FactorsFor((int)et.GetPresentUnits());
+        var (fk, _, lf) = UnitConversion.FactorsFor((int)model.GetPresentUnits());
         // These are the same inch and psi factors GetPierModel derives, explained there.
         double toIn = lf * 12d, toPsi = fk / (lf * lf) * 1000d / 144d;
         var dto = new MemberGeometryDto { Kind = kind, Label = name, Story = story };
@@ -807,7 +807,7 @@ public sealed class MemberDataReader
         double storyHeight = 0;
         // The story may have been filled in by ReadPier or ReadColumn. A failed or zero height
         // leaves HeightFt unset, with no note.
-        if (dto.Story.Length > 0 && et.Story.GetHeight(dto.Story, ref storyHeight) == 0
+        if (dto.Story.Length > 0 && model.Story.GetHeight(dto.Story, ref storyHeight) == 0
             && storyHeight > 0)
         {
             // lf scales the story height to feet.
@@ -829,7 +829,7 @@ public sealed class MemberDataReader
                  cgy = Array.Empty<double>(), z1 = Array.Empty<double>(),
                  cgx2 = Array.Empty<double>(), cgy2 = Array.Empty<double>(), z2 = Array.Empty<double>();
         int[] numAreas = Array.Empty<int>(), numLines = Array.Empty<int>();
-        if (et.PierLabel.GetSectionProperties(pier, ref n, ref thisStory, ref angle,
+        if (model.PierLabel.GetSectionProperties(pier, ref n, ref thisStory, ref angle,
             ref numAreas, ref numLines, ref width, ref thickness, ref width2, ref thickness2,
             ref material, ref cgx, ref cgy, ref z1, ref cgx2, ref cgy2, ref z2) != 0
             || n == 0)
@@ -861,7 +861,7 @@ public sealed class MemberDataReader
     {
         string sectionName = "", sAuto = "";
         // A failed section lookup leaves only a note, with no sizes or strengths.
-        if (et.FrameObj.GetSection(frame, ref sectionName, ref sAuto) != 0)
+        if (model.FrameObj.GetSection(frame, ref sectionName, ref sAuto) != 0)
         {
             g.Notes.Add("Couldn't read the section of column " + frame + ".");
             return;
@@ -870,7 +870,7 @@ public sealed class MemberDataReader
         string label = "", story = "";
         // The frame's label replaces the name passed in; its story is used only when the caller
         // gave none.
-        if (et.FrameObj.GetLabelFromName(frame, ref label, ref story) == 0)
+        if (model.FrameObj.GetLabelFromName(frame, ref label, ref story) == 0)
         {
             g.Label = label;
             if (g.Story.Length == 0)
@@ -882,7 +882,7 @@ public sealed class MemberDataReader
         int color = 0;
         // A nonzero return from GetRectangle is taken to mean a non-rectangular section, and the
         // method returns with no sizes.
-        if (et.PropFrame.GetRectangle(sectionName, ref propName, ref mat, ref depth, ref width,
+        if (model.PropFrame.GetRectangle(sectionName, ref propName, ref mat, ref depth, ref width,
             ref color, ref sa, ref tc) != 0)
         {
             g.Notes.Add("Section " + sectionName + " isn't a rectangle; this check handles rectangular columns only.");
@@ -907,7 +907,7 @@ public sealed class MemberDataReader
         bool designed = false;
         // A layout other than pattern 1 (the rectangular one, per the note) ends the read with no
         // bar data.
-        if (et.PropFrame.GetRebarColumn(sectionName, ref matLong, ref matConfine, ref pattern,
+        if (model.PropFrame.GetRebarColumn(sectionName, ref matLong, ref matConfine, ref pattern,
             ref confineType, ref cover, ref numBars, ref nR3, ref nR2,
             ref rebarSize, ref tieSize, ref tieSpacing, ref nTies2, ref nTies3, ref designed) != 0
             || pattern != 1)
@@ -954,7 +954,7 @@ public sealed class MemberDataReader
                    frictionAngle = 0, dilatationalAngle = 0;
             bool lw = false;
             // f'c must be positive to count. A nonzero return or a throw gives null.
-            if (et.PropMaterial.GetOConcrete_1(mat, ref fc, ref lw, ref fcsFactor, ref ssType,
+            if (model.PropMaterial.GetOConcrete_1(mat, ref fc, ref lw, ref fcsFactor, ref ssType,
                 ref ssHysType, ref strainAtFc, ref strainUltimate, ref finalSlope,
                 ref frictionAngle, ref dilatationalAngle, 0) == 0
                 && fc > 0)
@@ -976,7 +976,7 @@ public sealed class MemberDataReader
             double fy = 0, fu = 0, efy = 0, efu = 0, ssh = 0, ssu = 0, eushein = 0;
             int color = 0, mat2 = 0;
             bool hyst = false;
-            if (et.PropMaterial.GetORebar_1(mat, ref fy, ref fu, ref efy, ref efu, ref mat2,
+            if (model.PropMaterial.GetORebar_1(mat, ref fy, ref fu, ref efy, ref efu, ref mat2,
                 ref color, ref ssh, ref ssu, ref eushein, ref hyst, 0) == 0 && fy > 0)
                 return fy * toPsi;
         }
@@ -990,7 +990,7 @@ public sealed class MemberDataReader
     {
         // A blank size gives 0, which ReadColumn treats as an unknown diameter.
         if (string.IsNullOrWhiteSpace(size)) return 0;
-        var cat = et.PropRebar;
+        var cat = model.PropRebar;
         try
         {
             // Any GetRebarProp overload taking the name and returning the diameter third.

@@ -161,15 +161,15 @@ namespace EtabsWebBridge
 
         /// <summary>
         /// Multiplicative factors for the given eUnits code: force to kip,
-        /// moment to kip-ft and the length-to-ft factor used for shear.
+        /// moment to kip-ft and length to ft.
         /// </summary>
-        public static (double Force, double Moment, double Shear) FactorsFor(int eUnitsCode)
+        public static (double Force, double Moment, double Length) FactorsFor(int eUnitsCode)
         {
             var u = Array.Find(Systems, s => s.Code == eUnitsCode) ?? Systems[3];
             var fk = ForceToKip(u.Force);
             var lf = LengthToFt(u.Length);
-            // Shear gets only the length factor. For code 6 (kN, m): force 0.224809, moment
-            // 0.224809 × 3.28084 ≈ 0.73756, shear 3.28084.
+            // For code 6 (kN, m): force 0.224809, moment 0.224809 × 3.28084 ≈ 0.73756, length
+            // 3.28084.
             return (fk, fk * lf, lf);
         }
     }
