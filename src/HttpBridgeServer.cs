@@ -389,13 +389,13 @@ public sealed class HttpBridgeServer : IDisposable
 
             case "/api/piers":
             {
-                query.TryGetValue("cases", out var pierCsv);
-                var pierCases = string.IsNullOrWhiteSpace(pierCsv)
+                query.TryGetValue("cases", out var csv);
+                var cases = string.IsNullOrWhiteSpace(csv)
                     ? null
-                    : pierCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-                query.TryGetValue("forces", out var pierWhich);
-                var pierDesign = string.Equals(pierWhich, "design", StringComparison.OrdinalIgnoreCase);
-                WriteJson(ctx, 200, RunOnUiThread(() => _members.GetPierModel(pierCases, pierDesign)));
+                    : csv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+                query.TryGetValue("forces", out var forcesWhich);
+                var design = string.Equals(forcesWhich, "design", StringComparison.OrdinalIgnoreCase);
+                WriteJson(ctx, 200, RunOnUiThread(() => _members.GetPierModel(cases, design)));
                 break;
             }
 
@@ -427,24 +427,24 @@ public sealed class HttpBridgeServer : IDisposable
 
             case "/api/story-results":
             {
-                query.TryGetValue("cases", out var srCsv);
-                var srCases = string.IsNullOrWhiteSpace(srCsv)
+                query.TryGetValue("cases", out var csv);
+                var cases = string.IsNullOrWhiteSpace(csv)
                     ? null
-                    : srCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-                WriteJson(ctx, 200, RunOnUiThread(() => _stories.GetStoryResults(srCases)));
+                    : csv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+                WriteJson(ctx, 200, RunOnUiThread(() => _stories.GetStoryResults(cases)));
                 break;
             }
 
             case "/api/story-tables":
             {
                 // Any table in the model, and every key the table carries.
-                query.TryGetValue("tables", out var stCsv);
+                query.TryGetValue("tables", out var csv);
                 // Unlike the other lists, this one defaults to an empty array, so the length
                 // checks below need no null test.
-                var stNames = string.IsNullOrWhiteSpace(stCsv)
+                var tables = string.IsNullOrWhiteSpace(csv)
                     ? Array.Empty<string>()
-                    : stCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-                if (stNames.Length == 0)
+                    : csv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+                if (tables.Length == 0)
                 {
                     WriteJson(ctx, 400, new ErrorDto
                     {
@@ -455,7 +455,7 @@ public sealed class HttpBridgeServer : IDisposable
                 // Each name is one read in ETABS, one after another, on the thread
                 // that also draws the window: unbounded, one request is as much work as
                 // you care to send, and on that thread.
-                if (stNames.Length > 12)
+                if (tables.Length > StoryResultsReader.MaxTables)
                 {
                     WriteJson(ctx, 400, new ErrorDto
                     {
@@ -463,11 +463,11 @@ public sealed class HttpBridgeServer : IDisposable
                     });
                     break;
                 }
-                query.TryGetValue("cases", out var stCases);
-                var stCaseList = string.IsNullOrWhiteSpace(stCases)
+                query.TryGetValue("cases", out var casesCsv);
+                var cases = string.IsNullOrWhiteSpace(casesCsv)
                     ? null
-                    : stCases.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-                WriteJson(ctx, 200, RunOnUiThread(() => _stories.GetStoryTables(stNames, stCaseList)));
+                    : casesCsv.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+                WriteJson(ctx, 200, RunOnUiThread(() => _stories.GetStoryTables(tables, cases)));
                 break;
             }
 
