@@ -144,7 +144,7 @@ namespace EtabsWebBridge
                     string[] combos = results == null ? Array.Empty<string>() : Strings(results, "PMMCombo", 1);
                     // When the outputs aren't named, errors come from the second-to-last string
                     // array and warnings from the last.
-                    string[] errorings = results == null ? Array.Empty<string>() : Strings(results, "ErrorSummary", -2);
+                    string[] errorSummary = results == null ? Array.Empty<string>() : Strings(results, "ErrorSummary", -2);
                     string[] warnings = results == null ? Array.Empty<string>() : Strings(results, "WarningSummary", -1);
 
                     api = "FrameObj.GetLabelFromName";
@@ -158,7 +158,7 @@ namespace EtabsWebBridge
                     Dictionary<string, object>? designSection = FoundationModelReader.Call(design, typeof(cDesignConcrete), "GetDesignSection", new Dictionary<string, object> { ["Name"] = frame });
                     // The PropName output is used when it is a string; otherwise the last string
                     // output stands in.
-                    if (designSection != null) prop = designSection.TryGetValue("PropName", out var _p) && _p is string ps ? ps : designSection.Values.OfType<string>().LastOrDefault() ?? "";
+                    if (designSection != null) prop = designSection.TryGetValue("PropName", out var propName) && propName is string ps ? ps : designSection.Values.OfType<string>().LastOrDefault() ?? "";
                     // When the design section is blank or only repeats the frame name, the frame's
                     // assigned section is used.
                     if (string.IsNullOrWhiteSpace(prop) || prop == frame)
@@ -172,11 +172,11 @@ namespace EtabsWebBridge
                     // SectionSize's reason is stored only when non-empty, so shapeWhy holds only
                     // sections whose shape failed.
                     if (!bySection.TryGetValue(prop, out Size? dim))
-                    { bySection[prop] = dim = SectionSize(prop, toIn, toPsi, concreteFc, out string pprop); if (pprop != "") shapeWhy[prop] = pprop; }
+                    { bySection[prop] = dim = SectionSize(prop, toIn, toPsi, concreteFc, out string reason); if (reason != "") shapeWhy[prop] = reason; }
                     // Steel is null when MyOption came back with entries and none equals 2, or
                     // when no area came back. Area is a squared length, so the factor is applied
                     // twice: 0.1 ft² with toIn 12 gives 14.4 in².
-                    double? curve = option.Length > 0 && !option.Any(o => o == 2) ? null : area.Length == 0 ? null : area.Max() * toIn * toIn;
+                    double? steel = option.Length > 0 && !option.Any(o => o == 2) ? null : area.Length == 0 ? null : area.Max() * toIn * toIn;
                     double? ratioMax = ratio.Length == 0 ? null : ratio.Max();
                     // The combo is the one at the index of the largest area: areas {2.1, 3.4, 2.8}
                     // give i = 1 and so combos[1]. With no areas, i is 0.
@@ -198,7 +198,7 @@ namespace EtabsWebBridge
                         // set, the row is marked designed but carries no steel. Otherwise the
                         // column is listed as missing, yet it is still added with its shape and
                         // place.
-                        if (t != null && (t.As != null || t.Check)) { fromTable = true; nFromTable++; curve = t.Check ? null : t.As; combo = t.Combo; }
+                        if (t != null && (t.As != null || t.Check)) { fromTable = true; nFromTable++; steel = t.Check ? null : t.As; combo = t.Combo; }
                         else { nMissing++; missing.Add($"{label} at {storyName} ({prop})"); }
                     }
 
@@ -240,7 +240,7 @@ namespace EtabsWebBridge
                         Pieces = dim.Pieces,
                         Diameter = dim.Diameter,
                         Fc = dim.Fc,
-                        As = curve,
+                        As = steel,
                         Ratio = ratioMax,
                         X = x,
                         Y = y,
@@ -248,7 +248,7 @@ namespace EtabsWebBridge
                         Combo = combo,
                         Designed = fromTable,
                         Warnings = Distinct(warnings),
-                        Errors = Distinct(errorings)
+                        Errors = Distinct(errorSummary)
                     });
                 }
                 catch (Exception ex) { nError++; if (errors.Count < 5) errors.Add($"frame {frame}{(label != "" ? $" ({label} at {storyName})" : "")} at {api}: {BridgeErrors.Describe(ex)}"); }

@@ -46,7 +46,7 @@ internal sealed class ColumnDesignTable
     /// </summary>
     public Entry? Find(string uniqueName, string story, string label)
         => byName.TryGetValue(uniqueName, out Entry? hit) ? hit
-         : byLabel.TryGetValue(story + "|" + label, out Entry? by2) ? by2 : null;
+         : byLabel.TryGetValue(story + "|" + label, out Entry? onLabel) ? onLabel : null;
 
     /// <summary>One frame's design: the longitudinal steel area in in² (null when the row has none),
     /// whether the design option is a check, the governing combo and the design section.</summary>
@@ -83,17 +83,17 @@ internal sealed class ColumnDesignTable
                 int r = 0;
                 // Returns the index of the first accepted name present, in the order listed, or -1
                 // when none is, so earlier names take priority.
-                int i(params string[] names) => names.Select(k => Array.IndexOf(keys, k)).FirstOrDefault(x => x >= 0, -1);
+                int Column(params string[] names) => names.Select(k => Array.IndexOf(keys, k)).FirstOrDefault(x => x >= 0, -1);
                 // A missing column (index -1) reads as an empty cell, so optional fields such as
                 // combo or section simply come out blank.
                 string Cell(int c) => c < 0 ? "" : (data[r * width + c] ?? "").Trim();
 
-                int story = i("story", "storyname"), label = i("label", "framelabel", "column"),
-                    unique = i("uniquename", "unique"),
-                    asC = i("as", "aslong", "longitudinalrebar", "asrequired", "asreq", "pmmarea"),
-                    code = i("designopt", "designoption", "designtype"),
-                    pmm = i("pmmcombo", "combo"),
-                    section = i("designsect", "designsection", "section", "sectionname");
+                int story = Column("story", "storyname"), label = Column("label", "framelabel", "column"),
+                    unique = Column("uniquename", "unique"),
+                    asC = Column("as", "aslong", "longitudinalrebar", "asrequired", "asreq", "pmmarea"),
+                    code = Column("designopt", "designoption", "designtype"),
+                    pmm = Column("pmmcombo", "combo"),
+                    section = Column("designsect", "designsection", "section", "sectionname");
                 // The steel area is required, plus either a unique name or both story and label;
                 // the && binds first.
                 if (asC < 0 || unique < 0 && (story < 0 || label < 0))
@@ -149,8 +149,8 @@ internal sealed class ColumnDesignTable
         {
             // Matches on the key and the display name together, so either one may carry the words
             // "concrete column" and "summary".
-            string gn = string.Concat(tableKeys[i], " ", tableNames != null && i < tableNames.Length ? tableNames[i] : "").ToLowerInvariant();
-            if (gn.Contains("concrete column") && gn.Contains("summary"))
+            string words = string.Concat(tableKeys[i], " ", tableNames != null && i < tableNames.Length ? tableNames[i] : "").ToLowerInvariant();
+            if (words.Contains("concrete column") && words.Contains("summary"))
                 return tableKeys[i];
         }
         return "";
