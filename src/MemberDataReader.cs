@@ -845,9 +845,9 @@ public sealed class MemberDataReader
         g.SectionName = "Pier " + pier;
         // Both sides are converted to inches; which one ETABS calls width doesn't matter, since B
         // takes the smaller and H the larger.
-        double lk = thickness[at] * toIn, sk = width[at] * toIn;
-        g.B = Math.Min(lk, sk);   // the wall's thickness
-        g.H = Math.Max(lk, sk);   // the wall's length
+        double thick = thickness[at] * toIn, wide = width[at] * toIn;
+        g.B = Math.Min(thick, wide);   // the wall's thickness
+        g.H = Math.Max(thick, wide);   // the wall's length
         // Any line object, or anything other than exactly one area, gets the note that the pier is
         // treated as one rectangle.
         if (numLines[at] > 0 || numAreas[at] != 1)
@@ -859,9 +859,9 @@ public sealed class MemberDataReader
 
     private void ReadColumn(MemberGeometryDto g, string frame, double toIn, double toPsi)
     {
-        string sectionName = "", sAuto = "";
+        string sectionName = "", autoSelect = "";
         // A failed section lookup leaves only a note, with no sizes or strengths.
-        if (model.FrameObj.GetSection(frame, ref sectionName, ref sAuto) != 0)
+        if (model.FrameObj.GetSection(frame, ref sectionName, ref autoSelect) != 0)
         {
             g.Notes.Add("Couldn't read the section of column " + frame + ".");
             return;
@@ -877,13 +877,13 @@ public sealed class MemberDataReader
                 g.Story = story;
         }
 
-        string mat = "", propName = "", sa = "", tc = "";
+        string mat = "", fileName = "", notes = "", guid = "";
         double depth = 0, width = 0;
         int color = 0;
         // A nonzero return from GetRectangle is taken to mean a non-rectangular section, and the
         // method returns with no sizes.
-        if (model.PropFrame.GetRectangle(sectionName, ref propName, ref mat, ref depth, ref width,
-            ref color, ref sa, ref tc) != 0)
+        if (model.PropFrame.GetRectangle(sectionName, ref fileName, ref mat, ref depth, ref width,
+            ref color, ref notes, ref guid) != 0)
         {
             g.Notes.Add("Section " + sectionName + " isn't a rectangle; this check handles rectangular columns only.");
             return;
@@ -935,9 +935,8 @@ public sealed class MemberDataReader
         // The counts follow the same B/H reordering as the sides. When b ≤ h, Nb takes nR3 and Nh
         // nR2; when b > h they trade places. Example: with b = 24 and h = 12, Nb takes nR2 and Nh
         // nR3.
-        int countB = nR3, counth = nR2;
-        g.Nb = b <= h ? countB : counth;
-        g.Nh = b <= h ? counth : countB;
+        g.Nb = b <= h ? nR3 : nR2;
+        g.Nh = b <= h ? nR2 : nR3;
         g.Notes.Add("Bar counts per face were mapped from ETABS's R3/R2 bar counts — check them against the section before relying on the result.");
     }
 
@@ -973,11 +972,11 @@ public sealed class MemberDataReader
         if (string.IsNullOrWhiteSpace(mat)) return null;
         try
         {
-            double fy = 0, fu = 0, efy = 0, efu = 0, ssh = 0, ssu = 0, eushein = 0;
-            int color = 0, mat2 = 0;
-            bool hyst = false;
-            if (model.PropMaterial.GetORebar_1(mat, ref fy, ref fu, ref efy, ref efu, ref mat2,
-                ref color, ref ssh, ref ssu, ref eushein, ref hyst, 0) == 0 && fy > 0)
+            double fy = 0, fu = 0, efy = 0, efu = 0, strainAtHardening = 0, strainUltimate = 0, finalSlope = 0;
+            int ssType = 0, ssHysType = 0;
+            bool useCaltransDefaults = false;
+            if (model.PropMaterial.GetORebar_1(mat, ref fy, ref fu, ref efy, ref efu, ref ssType,
+                ref ssHysType, ref strainAtHardening, ref strainUltimate, ref finalSlope, ref useCaltransDefaults, 0) == 0 && fy > 0)
                 return fy * toPsi;
         }
         catch { }
@@ -990,7 +989,7 @@ public sealed class MemberDataReader
     {
         // A blank size gives 0, which ReadColumn treats as an unknown diameter.
         if (string.IsNullOrWhiteSpace(size)) return 0;
-        var cat = model.PropRebar;
+        var propRebar = model.PropRebar;
         try
         {
             // Any GetRebarProp overload taking the name and returning the diameter third.
@@ -1003,7 +1002,7 @@ public sealed class MemberDataReader
                 var ps = m.GetParameters();
                 if (ps.Length != 3 || ps[0].ParameterType != typeof(string) || !ps[2].ParameterType.IsByRef) continue;
                 var args = new object?[] { size, 0.0, 0.0 };
-                if (m.Invoke(cat, args) is 0 && args[2] is double dia && dia > 0)
+                if (m.Invoke(propRebar, args) is 0 && args[2] is double dia && dia > 0)
                     return dia * toIn;
             }
             // The other way: list every rebar name with its data and take the diameter from the
@@ -1012,7 +1011,7 @@ public sealed class MemberDataReader
             if (list is not null && list.GetParameters().Length == 4)
             {
                 var args = new object?[] { 0, Array.Empty<string>(), Array.Empty<double>(), Array.Empty<double>() };
-                if (list.Invoke(cat, args) is 0 && args[1] is string[] names && args[3] is double[] dias)
+                if (list.Invoke(propRebar, args) is 0 && args[1] is string[] names && args[3] is double[] dias)
                 {
                     int i = Array.FindIndex(names, n => string.Equals(n, size, StringComparison.OrdinalIgnoreCase));
                     // The index is checked against the diameter array's length as well, and a
@@ -1039,8 +1038,8 @@ public sealed class MemberDataReader
     {
         var s = size.Trim();
         // "#8" gives 1.0 in. A number missing from the table, such as "#12", gives 0.
-        if (System.Text.RegularExpressions.Regex.Match(s, @"^#\s*(\d+)$") is { Success: true } hs)
-            return AstmBarIn.TryGetValue(int.Parse(hs.Groups[1].Value), out var imp) ? imp : 0;
+        if (System.Text.RegularExpressions.Regex.Match(s, @"^#\s*(\d+)$") is { Success: true } bar)
+            return AstmBarIn.TryGetValue(int.Parse(bar.Groups[1].Value), out var inches) ? inches : 0;
         // Up to two leading letters, a number, and an optional "mm" or "M", case-insensitive.
         // "A25", "25mm" and "25M" all read as 25 mm.
         var m = System.Text.RegularExpressions.Regex.Match(s, @"^[A-Za-z]{0,2}\s*(\d+(?:\.\d+)?)\s*(?:mm|M)?$",
