@@ -42,14 +42,14 @@ public sealed class BeamDesignReader
     /// </summary>
     public BeamDesignDto GetBeamDesign(IReadOnlyList<string>? frameNames, string? gravity, bool all = false)
     {
-        // Only the force and length factors are used. toPsi and toIn12 are derived once here and
+        // Only the force and length factors are used. toPsi and toIn are derived once here and
         // passed down, so every reader converts with the same units.
         var (forceF, _, lenF) = UnitConversion.FactorsFor((int)model.GetPresentUnits());
         // If lenF yields feet, as the ×12 to inches below implies, and forceF kips, then ×1000/144
         // turns kip/ft² into lb/in². For example, with both factors 1, toPsi ≈ 6.944, so a stress
         // of 4 ksf becomes about 27.8 psi.
         double toPsi = forceF / (lenF * lenF) * 1000.0 / 144.0; // stress → psi
-        double toIn12 = lenF * 12.0;                            // length → in
+        double toIn = lenF * 12.0;                              // length → in
 
         var dto = new BeamDesignDto { Gravity = gravity ?? "" };
         // The unit label is informational only, so a failure to read it is ignored.
@@ -100,9 +100,9 @@ public sealed class BeamDesignReader
         // ETABS once. Keys are case-sensitive, unlike the material cache.
         var sections = new Dictionary<string, SectionInfo>();
         var framingType = FramingOverwrite(design, dto.Code);
-        // nonC counts skipped columns, designless counts frames with no design stations, and
+        // columns counts skipped columns, designless counts frames with no design stations, and
         // unreadable counts frames whose read threw. Each feeds a summary note after the loop.
-        int nonC = 0, designless = 0, unreadable = 0;
+        int columns = 0, designless = 0, unreadable = 0;
         var missing = new List<string>();
         foreach (var frame in names)
         {
@@ -110,18 +110,18 @@ public sealed class BeamDesignReader
             // stage is updated before each ETABS call, so the catch below can say which step a
             // failing frame reached.
             string stage = "FrameObj.GetDesignOrientation";
-            string lab = "", story = "";
+            string label = "", story = "";
             try
             {
-                eFrameDesignOrientation fdo = eFrameDesignOrientation.Null;
+                eFrameDesignOrientation orientation = eFrameDesignOrientation.Null;
                 // A failed orientation read leaves Null. Such a frame is treated as a beam, and
                 // only an explicit Column is skipped.
-                try { model.FrameObj.GetDesignOrientation(frame, ref fdo); } catch { }
-                if (fdo == eFrameDesignOrientation.Column) { nonC++; continue; }
+                try { model.FrameObj.GetDesignOrientation(frame, ref orientation); } catch { }
+                if (orientation == eFrameDesignOrientation.Column) { columns++; continue; }
 
                 stage = "FrameObj.GetLabelFromName";
-                model.FrameObj.GetLabelFromName(frame, ref lab, ref story);
-                var f = new BeamFrameDto { UniqueName = frame, Label = lab ?? "", Story = story ?? "" };
+                model.FrameObj.GetLabelFromName(frame, ref label, ref story);
+                var f = new BeamFrameDto { UniqueName = frame, Label = label ?? "", Story = story ?? "" };
 
                 stage = "FrameObj.GetPoints";
                 string pointI = "", pointJ = "";
@@ -137,16 +137,16 @@ public sealed class BeamDesignReader
                 // Each end is converted only on success. A failed coordinate read leaves that
                 // end's X/Y/Z at whatever the DTO initialises them to.
                 if (model.PointObj.GetCoordCartesian(pointI, ref x, ref y, ref z) == 0)
-                    (f.Xi, f.Yi, f.Zi) = (x * toIn12, y * toIn12, z * toIn12);
+                    (f.Xi, f.Yi, f.Zi) = (x * toIn, y * toIn, z * toIn);
                 if (model.PointObj.GetCoordCartesian(pointJ, ref x, ref y, ref z) == 0)
-                    (f.Xj, f.Yj, f.Zj) = (x * toIn12, y * toIn12, z * toIn12);
+                    (f.Xj, f.Yj, f.Zj) = (x * toIn, y * toIn, z * toIn);
 
                 // the design results — a frame with none is not a designed
                 // concrete beam and is left out.
                 stage = "the design results";
                 // With no design interface there are no stations, so every frame then counts as
                 // designless and none is kept.
-                if (design is not null) ReadStations(design, frame, f, toIn12);
+                if (design is not null) ReadStations(design, frame, f, toIn);
                 if (f.Stations.Count == 0) { designless++; continue; }
 
                 // the design section — it may differ from the analysis section
@@ -174,7 +174,7 @@ public sealed class BeamDesignReader
                 // A section that fails to read is still cached, as an info record with an empty
                 // shape and null sizes, so it isn't retried for later spans.
                 if (!sections.TryGetValue(section, out var info))
-                    sections[section] = info = Section(section, toIn12, toPsi, materials);
+                    sections[section] = info = Section(section, toIn, toPsi, materials);
                 f.Shape = info.Shape;
                 f.H = info.H;
                 f.B = info.B;
@@ -196,12 +196,12 @@ public sealed class BeamDesignReader
                 // Only the first five failures keep a message. The note at the end adds "…" when
                 // more frames failed than were described.
                 if (missing.Count < 5)
-                    missing.Add($"frame {frame}" + (lab != "" ? $" ({lab} at {story})" : "") + $" at {stage}: {BridgeErrors.Describe(e)}");
+                    missing.Add($"frame {frame}" + (label != "" ? $" ({label} at {story})" : "") + $" at {stage}: {BridgeErrors.Describe(e)}");
             }
         }
         // In whole-model mode columns are expected, so they are not reported.
-        if (nonC > 0 && !all)
-            dto.Notes.Add($"{nonC} column(s) among the frames left out — only the beam's frames are read.");
+        if (columns > 0 && !all)
+            dto.Notes.Add($"{columns} column(s) among the frames left out — only the beam's frames are read.");
         if (designless > 0)
             dto.Notes.Add($"{designless} {(all ? "" : "selected ")}frame(s) with no concrete beam design results left out — not a concrete beam, or Design ▸ Concrete Frame Design hasn't been run since the last change.");
         if (unreadable > 0)
@@ -210,7 +210,7 @@ public sealed class BeamDesignReader
         // skipped.
         if (dto.Frames.Count == 0) return dto;
 
-        try { dto.Joints = Joints(dto.Frames, toIn12, sections, materials, dto.Notes); }
+        try { dto.Joints = Joints(dto.Frames, toIn, sections, materials, dto.Notes); }
         catch (Exception e) { dto.Notes.Add("Couldn't read the columns at the beam's joints (" + BridgeErrors.Describe(e) + ") — set the clear spans by hand."); }
 
         // ReadForces leaves ETABS's output selection set to whatever it selected last: the
@@ -461,7 +461,7 @@ public sealed class BeamDesignReader
     /// connectivity can't be read, every frame's own GetPoints is scanned instead.
     /// </summary>
     private List<BeamJointDto> Joints(
-        List<BeamFrameDto> frames, double toIn12, Dictionary<string, SectionInfo> sections,
+        List<BeamFrameDto> frames, double toIn, Dictionary<string, SectionInfo> sections,
         Dictionary<string, double?> materials, List<string> notes)
     {
         // Adjacent spans share end points, so each joint appears once. Its coordinates come from
@@ -519,12 +519,12 @@ public sealed class BeamDesignReader
         }
 
         int unreadable = 0;
-        foreach (var (joint, attachedSeq) in connected)
+        foreach (var (joint, attached) in connected)
         {
             var jt = joints[joint];
             // Distinct keeps a frame listed more than once at a joint from being added as two
             // columns.
-            foreach (var other in attachedSeq.Distinct())
+            foreach (var other in attached.Distinct())
             {
                 string a = "", b = "";
                 if (model.FrameObj.GetPoints(other, ref a, ref b) != 0) continue;
@@ -533,17 +533,17 @@ public sealed class BeamDesignReader
                 string far = a == joint ? b : a;
                 double ox = 0, oy = 0, oz = 0;
                 if (model.PointObj.GetCoordCartesian(far, ref ox, ref oy, ref oz) != 0) continue;
-                ox *= toIn12; oy *= toIn12; oz *= toIn12;
-                eFrameDesignOrientation fdo = eFrameDesignOrientation.Null;
-                try { model.FrameObj.GetDesignOrientation(other, ref fdo); } catch { }
+                ox *= toIn; oy *= toIn; oz *= toIn;
+                eFrameDesignOrientation orientation = eFrameDesignOrientation.Null;
+                try { model.FrameObj.GetDesignOrientation(other, ref orientation); } catch { }
                 // Plumb means the far end is within PlumbIn (in inches) of the joint in both x and
                 // y, but more than PlumbIn away in z. For example, a joint at (100,200,120) and a
                 // far end at (100.5,200,0) give dx 0.5, dy 0 and dz 120, so the frame is plumb.
                 bool inPlan = Math.Abs(ox - jt.X) <= PlumbIn && Math.Abs(oy - jt.Y) <= PlumbIn && Math.Abs(oz - jt.Z) > PlumbIn;
                 // A design orientation of Column always counts. Beam and Brace never count, and
                 // any other orientation counts only when plumb.
-                bool vertical = fdo == eFrameDesignOrientation.Column
-                    || (fdo != eFrameDesignOrientation.Beam && fdo != eFrameDesignOrientation.Brace && inPlan);
+                bool vertical = orientation == eFrameDesignOrientation.Column
+                    || (orientation != eFrameDesignOrientation.Beam && orientation != eFrameDesignOrientation.Brace && inPlan);
                 if (!vertical) continue;
                 var column = new BeamColumnDto { UniqueName = other, Below = oz < jt.Z };
                 string cLab = "", cStory = "";
@@ -553,7 +553,7 @@ public sealed class BeamDesignReader
                 if (model.FrameObj.GetSection(other, ref cSec, ref cAuto) == 0 && !string.IsNullOrWhiteSpace(cSec))
                 {
                     column.Section = cSec;
-                    (column.T3, column.T2, column.Diameter, column.Shape) = ColumnSize(cSec, toIn12);
+                    (column.T3, column.T2, column.Diameter, column.Shape) = ColumnSize(cSec, toIn);
                     // Only a readable section that is neither a rectangle nor a circle is counted.
                     // A failed GetSection leaves the column with no size and adds nothing to the
                     // note.
@@ -573,7 +573,7 @@ public sealed class BeamDesignReader
     }
 
     /// <summary>A column section's dimensions — rectangle (t3 deep × t2 wide) or circle diameter.</summary>
-    private (double? T3, double? T2, double? Diameter, string Shape) ColumnSize(string prop, double toIn12)
+    private (double? T3, double? T2, double? Diameter, string Shape) ColumnSize(string prop, double toIn)
     {
         string file = "", mat = "", notes = "", guid = "";
         int color = 0;
@@ -581,12 +581,12 @@ public sealed class BeamDesignReader
         {
             double t3 = 0, t2 = 0;
             if (model.PropFrame.GetRectangle(prop, ref file, ref mat, ref t3, ref t2, ref color, ref notes, ref guid) == 0 && t3 > 0 && t2 > 0)
-                return (t3 * toIn12, t2 * toIn12, null, "rectangle");
+                return (t3 * toIn, t2 * toIn, null, "rectangle");
             double d = 0;
             // The circle is tried only after the rectangle fails, so a section that reads as a
             // rectangle never reaches this call.
             if (model.PropFrame.GetCircle(prop, ref file, ref mat, ref d, ref color, ref notes, ref guid) == 0 && d > 0)
-                return (null, null, d * toIn12, "circle");
+                return (null, null, d * toIn, "circle");
         }
         catch { }
         // Any failure, or a shape that is neither, yields all-null sizes and an empty shape;
