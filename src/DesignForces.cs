@@ -81,7 +81,7 @@ internal static class DesignForces
                     if (combo.Length == 0) continue;
                     // The raw station is kept in model units only long enough to scale it; a
                     // column row with no numeric station cannot be placed and is skipped.
-                    double? station = cols.Station is int i && Number(Cell(i), out double column_station) ? column_station * stationFactor : null;
+                    double? station = cols.Station is int i && Number(Cell(i), out double rawStation) ? rawStation * stationFactor : null;
                     if (column && station is null) continue;
                     string label = Cell(cols.Label).Trim();
                     // Pier tables have no unique-name field, so the label stands in for it.
@@ -126,11 +126,11 @@ internal static class DesignForces
     {
         try
         {
-            int all = 0;
+            int tableCount = 0;
             string[] tableKeys = System.Array.Empty<string>(), titles = System.Array.Empty<string>();
             int[] importTypes = System.Array.Empty<int>();
             bool[] isEmpty = System.Array.Empty<bool>();
-            if (sapModel.DatabaseTables.GetAllTables(ref all, ref tableKeys, ref titles, ref importTypes, ref isEmpty) != 0 || tableKeys is null)
+            if (sapModel.DatabaseTables.GetAllTables(ref tableCount, ref tableKeys, ref titles, ref importTypes, ref isEmpty) != 0 || tableKeys is null)
                 return name;
             // An exact key or title match wins before any loose match, so an alias such as "... 1"
             // can only be chosen when the exact table is absent.

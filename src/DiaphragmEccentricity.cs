@@ -476,12 +476,12 @@ public sealed class DiaphragmEccentricity
         var bestOrder = 0;
         foreach (var (table, title) in tables)
         {
-            var l = (table + " " + title).ToLowerInvariant();
+            var text = (table + " " + title).ToLowerInvariant();
             // Both "eccentric" and "overwrite" or "override" must appear, so an auto seismic table
             // that merely carries a ratio is never taken.
-            if (!l.Contains("eccentric") || !(l.Contains("overwrite") || l.Contains("override"))) continue;
-            var spectrum = l.Contains("spectrum") || l.Contains("load case");
-            var seismic = l.Contains("seismic") || l.Contains("load pattern");
+            if (!text.Contains("eccentric") || !(text.Contains("overwrite") || text.Contains("override"))) continue;
+            var spectrum = text.Contains("spectrum") || text.Contains("load case");
+            var seismic = text.Contains("seismic") || text.Contains("load pattern");
             // Order 2 names the wanted kind, 1 names neither, 0 names only the other kind; since
             // bestOrder starts at 0, a table naming only the other kind is never chosen.
             var order = kind == "spectrum" ? (spectrum ? 2 : seismic ? 0 : 1) : (seismic ? 2 : spectrum ? 0 : 1);
@@ -559,7 +559,6 @@ public sealed class DiaphragmEccentricity
     /// when it took, else why not. The edit is cancelled when the table couldn't be set.</summary>
     private string? Apply(string table, int version, string[] fields, List<string[]> rows)
     {
-        var names = fields;
         // The rows are flattened back in field order, the same layout ReadForEditing cut them
         // from.
         var values = rows.SelectMany(r => r).ToArray();
@@ -567,7 +566,7 @@ public sealed class DiaphragmEccentricity
         {
             // When the set fails the pending edit is cancelled, so it isn't left to be applied
             // with some later table.
-            var set = model.DatabaseTables.SetTableForEditingArray(table, ref version, ref names, rows.Count, ref values);
+            var set = model.DatabaseTables.SetTableForEditingArray(table, ref version, ref fields, rows.Count, ref values);
             if (set != 0)
             {
                 try { model.DatabaseTables.CancelTableEditing(); } catch { }
@@ -635,8 +634,8 @@ public sealed class DiaphragmEccentricity
             toModel = ftFrom / UnitConversion.LengthToFtFromLabel(presentLength).Value;
         }
 
-        var origin_ = string.IsNullOrWhiteSpace(origin) ? "A web page" : origin;
-        var prompt = $"{origin_} asks to write the accidental eccentricity into the model open in ETABS:\n\n" +
+        var asker = string.IsNullOrWhiteSpace(origin) ? "A web page" : origin;
+        var prompt = $"{asker} asks to write the accidental eccentricity into the model open in ETABS:\n\n" +
                      string.Join("\n", loads.Select(l =>
                      {
                          var parts = new List<string>();
@@ -679,11 +678,11 @@ public sealed class DiaphragmEccentricity
                 {
                     var got = model.LoadCases.ResponseSpectrum.SetEccentricity(l.Name, ratio);
                     if (got != 0) result.Notes.Add($"{l.Name}: ResponseSpectrum.SetEccentricity returned {got}.");
-                    var chk = 0.0;
+                    var readBack = 0.0;
                     // The ratio reported is the one read back, not the one asked, and stays unset
                     // if the read fails.
-                    if (model.LoadCases.ResponseSpectrum.GetEccentricity(l.Name, ref chk) == 0) written[l.Name].Ratio = chk;
-                    how[l.Name].Add($"ratio by ResponseSpectrum.SetEccentricity");
+                    if (model.LoadCases.ResponseSpectrum.GetEccentricity(l.Name, ref readBack) == 0) written[l.Name].Ratio = readBack;
+                    how[l.Name].Add("ratio by ResponseSpectrum.SetEccentricity");
                 }
                 catch (Exception x) { result.Notes.Add($"{l.Name}: its ratio couldn't be written ({x.GetBaseException().Message})."); }
                 continue;
@@ -782,10 +781,10 @@ public sealed class DiaphragmEccentricity
         why = "no editable auto seismic table lists it";
         foreach (var (table, title) in tables)
         {
-            var l = (table + " " + title).ToLowerInvariant();
+            var text = (table + " " + title).ToLowerInvariant();
             // Overwrite tables are excluded so a diaphragm length is never taken for the pattern's
             // ratio.
-            if (!l.Contains("auto seismic") || l.Contains("overwrite") || l.Contains("override")) continue;
+            if (!text.Contains("auto seismic") || text.Contains("overwrite") || text.Contains("override")) continue;
             if (ReadForEditing(table) is not var (version, fields, rows) || fields.Length == 0) continue;
             var iName = Array.FindIndex(fields, f => Norm(f) is "name" or "loadpattern" or "pattern");
             // The ratio field must name both eccentricity and a ratio.

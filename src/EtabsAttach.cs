@@ -51,12 +51,12 @@ internal static class EtabsAttach
         {
             var only = etabsProcesses[0];
             // A failure here only records why; the raw ways are still tried through TryIt.
-            var attachedArg = Typed(() => helper.GetObject(EtabsObject), out var why);
+            var typed = Typed(() => helper.GetObject(EtabsObject), out var why);
             try
             {
                 // The active object by ProgID is tried before the running-object table entry keyed
                 // by this process id.
-                if (TryIt(attachedArg, only, () => Raw(() => ActiveObject(EtabsObject), () => RotObject($"{EtabsObject}:{only.Id}")), out var attachedOnly))
+                if (TryIt(typed, only, () => Raw(() => ActiveObject(EtabsObject), () => RotObject($"{EtabsObject}:{only.Id}")), out var attachedOnly))
                 {
                     error = "";
                     return attachedOnly;
@@ -190,7 +190,7 @@ internal static class EtabsAttach
             lateBound = true;
         }
 
-        var path = (string?)null;
+        string? path = null;
         try
         {
             // The argument true asks for the full path, which Path.GetFileName trims for the

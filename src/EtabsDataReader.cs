@@ -300,7 +300,7 @@ public sealed class EtabsDataReader
         try { units = _model.GetPresentUnits().ToString(); } catch { }
 
         // The bridge assembly's own version, cut to three parts, for example 1.4.2.
-        var b = typeof(EtabsDataReader).Assembly.GetName().Version?.ToString(3) ?? "";
+        var bridge = typeof(EtabsDataReader).Assembly.GetName().Version?.ToString(3) ?? "";
 
         // Open when the model answers with its file or its units.
         var path = TryGetModelPath();
@@ -310,7 +310,7 @@ public sealed class EtabsDataReader
             ModelPath = path,
             Version = version,
             Units = units,
-            Bridge = b,
+            Bridge = bridge,
         };
     }
 

@@ -338,12 +338,12 @@ namespace EtabsWebBridge
                 {
                     var o = Call(sdShape, sdType, "GetPolygon", args);
                     if (o != null && o.TryGetValue("X", out var x) && x is double[] xs && o.TryGetValue("Y", out var y) && y is double[] ys)
-                        for (int k = 0; k < System.Math.Min(xs.Length, ys.Length); k++) Add(xs[k], ys[k]);
+                        for (int k = 0; k < Math.Min(xs.Length, ys.Length); k++) Add(xs[k], ys[k]);
                 }
             }
             // A box with no width or no height returns null. Otherwise the Y extent comes first so
             // that it becomes t3.
-            return x1 > x0 && y1 > y0 ? ((double w, double h)?)((y1 - y0, x1 - x0)) : null;   // (extent along Y, extent along X): t3 first
+            return x1 > x0 && y1 > y0 ? (y1 - y0, x1 - x0) : null;   // (extent along Y, extent along X): t3 first
         }
 
         /// <summary>
@@ -351,7 +351,7 @@ namespace EtabsWebBridge
         /// null.
         /// </summary>
         private static double? Num(Dictionary<string, object> values, string name) =>
-            values.TryGetValue(name, out var v) && v is double d ? d : (double?)null;
+            values.TryGetValue(name, out var v) && v is double d ? d : null;
 
         /// <summary>
         /// Invokes an API method by name through reflection. Inputs are matched to parameters by name
@@ -494,7 +494,7 @@ namespace EtabsWebBridge
                         var values = Call(sapModel.PropArea, typeof(cPropArea), "GetWall", new Dictionary<string, object> { ["Name"] = prop });
                         // The wall thickness comes from the "Thickness" output of GetWall,
                         // converted only when it is positive.
-                        thickness[prop] = inches = values != null && Num(values, "Thickness") is double t && t > 0 ? t * toIn : (double?)null;
+                        thickness[prop] = inches = values != null && Num(values, "Thickness") is double t && t > 0 ? t * toIn : null;
                     }
                     dto.Thickness = inches;
                 }
@@ -574,7 +574,7 @@ namespace EtabsWebBridge
                     if (!thickness.TryGetValue(prop, out var inches))
                     {
                         var props = Call(sapModel.PropArea, typeof(cPropArea), "GetSlab", new Dictionary<string, object> { ["Name"] = prop });
-                        thickness[prop] = inches = props != null && Num(props, "Thickness") is double t && t > 0 ? t * toIn : (double?)null;
+                        thickness[prop] = inches = props != null && Num(props, "Thickness") is double t && t > 0 ? t * toIn : null;
                     }
                     slab.Thickness = inches;
                     if (inches == null) unthicknessed++;

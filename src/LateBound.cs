@@ -89,7 +89,7 @@ public class LateBound : System.Reflection.DispatchProxy
         // A copy, so by-ref results can be converted back into the caller's arguments.
         var passed = (object?[])args.Clone();
         ParameterModifier[]? byRef = null;
-        if (Enumerable.Any(parameters, p => p.ParameterType.IsByRef))
+        if (parameters.Any(p => p.ParameterType.IsByRef))
         {
             var modifier = new ParameterModifier(parameters.Length);
             for (int i = 0; i < parameters.Length; i++)

@@ -189,8 +189,8 @@ internal static class SectionShapes
         double xc = D(rect, "XCenter"), yc = D(rect, "YCenter");
         double rot = D(rect, "Rotation") * Math.PI / 180;
         // The corners around the centre, then turned — about the centre, which is where ETABS puts it.
-        pieces.Add([.. new (double, double)[] { (-ww / 2, -hh / 2), (ww / 2, -hh / 2), (ww / 2, hh / 2), (-ww / 2, hh / 2) }
-                      .Select(p => new[] { xc + p.Item1 * Math.Cos(rot) - p.Item2 * Math.Sin(rot), yc + p.Item1 * Math.Sin(rot) + p.Item2 * Math.Cos(rot) })]);
+        pieces.Add([.. new (double X, double Y)[] { (-ww / 2, -hh / 2), (ww / 2, -hh / 2), (ww / 2, hh / 2), (-ww / 2, hh / 2) }
+                      .Select(p => new[] { xc + p.X * Math.Cos(rot) - p.Y * Math.Sin(rot), yc + p.X * Math.Sin(rot) + p.Y * Math.Cos(rot) })]);
       }
       else if (type is 0 or SdCircle && FoundationModelReader.Call(instance, api, "GetSolidCircle", args) is { } circle && D(circle, "Diameter") > 0)
       {

@@ -511,8 +511,8 @@ public sealed class StoryResultsReader(cSapModel sapModel)
             .Split(' ', StringSplitOptions.RemoveEmptyEntries);
         foreach (var (key, display) in tables)
         {
-            var at = (key + " " + display).ToLowerInvariant();
-            if (words.All(at.Contains))
+            var text = (key + " " + display).ToLowerInvariant();
+            if (words.All(text.Contains))
             {
                 return key;
             }
