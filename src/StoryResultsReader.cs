@@ -92,7 +92,8 @@ public sealed class StoryResultsReader(cSapModel sapModel)
 
         // An empty or null list means every combination; with no combinations the read still runs,
         // and the force and drift tables are expected to come back empty.
-        var combos = cases != null && cases.Count > 0 ? cases.ToArray() : ListCombos();
+        var modelCombos = ListCombos();
+        var combos = cases != null && cases.Count > 0 ? cases.ToArray() : modelCombos;
         if (combos.Length == 0)
         {
             dto.Notes.Add("The model has no load combinations, so there are no story forces or drifts to read.");
@@ -103,7 +104,9 @@ public sealed class StoryResultsReader(cSapModel sapModel)
         var restore = Selection();
         try
         {
-            Select(combos, cases);
+            // Only the model's combinations among those: a load case or unknown name would make the
+            // setter refuse them all.
+            Select(modelCombos.Where(c => combos.Contains(c, StringComparer.OrdinalIgnoreCase)).ToArray(), cases);
             AddTable(dto, tables, StoryForces);
             // Short-circuit order sets the preference: the first drift table that returns rows
             // wins and the later ones are never read.
@@ -351,13 +354,12 @@ public sealed class StoryResultsReader(cSapModel sapModel)
     }
 
     /// <summary>
-    ///     Shows the given combinations that the model has, and of the load
-    ///     cases only those that were asked for by name.
+    ///     Shows the given combinations, and of the load cases only those that
+    ///     were asked for by name.
     /// </summary>
     private void Select(string[] combos, IReadOnlyCollection<string> asked)
     {
-        // A load case or unknown name among the combinations would make the setter refuse them all.
-        var shownCombos = ListCombos().Where(c => combos.Contains(c, StringComparer.OrdinalIgnoreCase)).ToArray();
+        var shownCombos = combos;
         // Unlike the setters in GetStoryTables, this call isn't guarded; a throw here goes to the
         // caller's finally, which still restores the selection.
         sapModel.DatabaseTables.SetLoadCombinationsSelectedForDisplay(ref shownCombos);
